@@ -1,0 +1,24 @@
+using System.Windows;
+using System.Windows.Controls;
+using Reporting.ViewModels;
+
+namespace Reporting.Views
+{
+    public partial class TemplateEditorView : UserControl
+    {
+        public TemplateEditorView()
+        {
+            InitializeComponent();
+
+            // Assigned on Loaded because the DataContext is normally inherited only after
+            // construction; a context of another type leaves the editor's default document.
+            this.Loaded += (_, __) =>
+            {
+                if (DataContext is TemplateEditorViewModel vm)
+                {
+                    EditorRichTextBox.Document = vm.Document;
+                }
+            };
+        }
+    }
+}
