@@ -23,7 +23,9 @@ namespace Licensing
             await _api.init();
             if (!_api.IsInitialized)
             {
-                throw LicenseFailures.FromServer(_api.response.message);
+                LicenseException failure = LicenseFailures.FromServer(_api.response.message);
+                failure.ServerReason = _api.ServerReason;
+                throw failure;
             }
         }
 
@@ -33,6 +35,7 @@ namespace Licensing
             if (!_api.response.success)
             {
                 LicenseException failure = LicenseFailures.FromServer(_api.response.message);
+                failure.ServerReason = _api.ServerReason;
                 // A Session failure also drops the api session before the failure is rethrown.
                 if (failure.Code == LicenseFailureCode.Session)
                 {

@@ -1,0 +1,115 @@
+// Stand-in for AutoCAD's Autodesk.AutoCAD.Geometry: plain vector math. Not the real API: only
+// what the add-in calls.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Globalization;
+
+namespace Autodesk.AutoCAD.Geometry
+{
+    public class Tolerance
+    {
+        public Tolerance(double equalVector, double equalPoint)
+        {
+            EqualVector = equalVector;
+            EqualPoint = equalPoint;
+        }
+
+        public static Tolerance Global { get; } = new Tolerance(1e-12, 1e-10);
+        public double EqualVector { get; }
+        public double EqualPoint { get; }
+    }
+
+    public struct Point2d : IEquatable<Point2d>
+    {
+        public Point2d(double x, double y) { X = x; Y = y; }
+
+        public double X { get; }
+        public double Y { get; }
+
+        public static Point2d Origin => new Point2d(0, 0);
+
+        public double GetDistanceTo(Point2d other) => (other - this).Length;
+
+        public static Vector2d operator -(Point2d a, Point2d b) => new Vector2d(a.X - b.X, a.Y - b.Y);
+        public static Point2d operator +(Point2d p, Vector2d v) => new Point2d(p.X + v.X, p.Y + v.Y);
+        public static Point2d operator -(Point2d p, Vector2d v) => new Point2d(p.X - v.X, p.Y - v.Y);
+        public static bool operator ==(Point2d a, Point2d b) => a.Equals(b);
+        public static bool operator !=(Point2d a, Point2d b) => !a.Equals(b);
+
+        public bool Equals(Point2d other) => X == other.X && Y == other.Y;
+        public override bool Equals(object obj) => obj is Point2d p && Equals(p);
+        public override int GetHashCode() => X.GetHashCode() ^ (Y.GetHashCode() * 397);
+        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0},{1})", X, Y);
+    }
+
+    public struct Vector2d
+    {
+        public Vector2d(double x, double y) { X = x; Y = y; }
+
+        public double X { get; }
+        public double Y { get; }
+        public double Length => Math.Sqrt(X * X + Y * Y);
+
+        public static Vector2d operator /(Vector2d v, double d) => new Vector2d(v.X / d, v.Y / d);
+        public static Vector2d operator *(Vector2d v, double d) => new Vector2d(v.X * d, v.Y * d);
+    }
+
+    public struct Point3d : IEquatable<Point3d>
+    {
+        public Point3d(double x, double y, double z) { X = x; Y = y; Z = z; }
+
+        public double X { get; }
+        public double Y { get; }
+        public double Z { get; }
+
+        public static Point3d Origin => new Point3d(0, 0, 0);
+
+        public double DistanceTo(Point3d other) => (other - this).Length;
+
+        public bool IsEqualTo(Point3d other) => DistanceTo(other) <= Tolerance.Global.EqualPoint;
+
+        public static Vector3d operator -(Point3d a, Point3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
+        public static Point3d operator +(Point3d p, Vector3d v) => new Point3d(p.X + v.X, p.Y + v.Y, p.Z + v.Z);
+        public static Point3d operator -(Point3d p, Vector3d v) => new Point3d(p.X - v.X, p.Y - v.Y, p.Z - v.Z);
+        public static bool operator ==(Point3d a, Point3d b) => a.Equals(b);
+        public static bool operator !=(Point3d a, Point3d b) => !a.Equals(b);
+
+        public bool Equals(Point3d other) => X == other.X && Y == other.Y && Z == other.Z;
+        public override bool Equals(object obj) => obj is Point3d p && Equals(p);
+        public override int GetHashCode() => X.GetHashCode() ^ (Y.GetHashCode() * 397) ^ (Z.GetHashCode() * 7919);
+        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0},{1},{2})", X, Y, Z);
+    }
+
+    public struct Vector3d
+    {
+        public Vector3d(double x, double y, double z) { X = x; Y = y; Z = z; }
+
+        public double X { get; }
+        public double Y { get; }
+        public double Z { get; }
+        public double Length => Math.Sqrt(X * X + Y * Y + Z * Z);
+
+        public static Vector3d XAxis => new Vector3d(1, 0, 0);
+        public static Vector3d ZAxis => new Vector3d(0, 0, 1);
+
+        public static Vector3d operator *(Vector3d v, double d) => new Vector3d(v.X * d, v.Y * d, v.Z * d);
+        public static Vector3d operator /(Vector3d v, double d) => new Vector3d(v.X / d, v.Y / d, v.Z / d);
+    }
+
+    public class Point3dCollection : IEnumerable<Point3d>
+    {
+        private readonly List<Point3d> _points = new List<Point3d>();
+
+        public Point3dCollection() { }
+        public Point3dCollection(IEnumerable<Point3d> points) { _points.AddRange(points); }
+
+        public int Count => _points.Count;
+        public Point3d this[int index] { get => _points[index]; set => _points[index] = value; }
+        public int Add(Point3d point) { _points.Add(point); return _points.Count - 1; }
+        public void RemoveAt(int index) => _points.RemoveAt(index);
+
+        public IEnumerator<Point3d> GetEnumerator() => _points.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+}
