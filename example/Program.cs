@@ -39,7 +39,9 @@ namespace RenreBex.Example
 
             // AutoCAD looks only in the [assembly: CommandClass] types when the assembly has any.
             Type[] classes = addIn.GetCustomAttributes<CommandClassAttribute>().Select(a => a.Type).ToArray();
-            if (classes.Length == 0) classes = addIn.GetExportedTypes();
+            if (classes.Length == 0)
+                try { classes = addIn.GetExportedTypes(); }
+                catch (ReflectionTypeLoadException e) { classes = e.Types.Where(t => t != null && t.IsPublic).ToArray(); } // WPF views can't load here
             foreach (Type type in classes)
                 foreach (MethodInfo method in type.GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static))
                     try
