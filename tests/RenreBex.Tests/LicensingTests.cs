@@ -62,6 +62,18 @@ namespace RenreBex.Tests
             Assert.DoesNotContain(Owner, error.ServerReason);
         }
 
+        [Fact]
+        public async Task Licence_request_refusal_hides_the_key_in_its_reason()
+        {
+            var client = new KeyAuthLicenseClient(new api(_config.AppName, _config.OwnerId, _config.Version,
+                new KeyAuthTransport(new Server(() => Signed("{\"success\":false,\"message\":\"Invalid license key " + Key + "\"}")), ServerPublicKey)));
+
+            var error = await Assert.ThrowsAsync<LicenseException>(() => client.ActivateAsync(Key));
+
+            Assert.Equal(LicenseFailureCode.InvalidKey, error.Code);
+            Assert.DoesNotContain(Key, error.ServerReason);
+        }
+
         [Theory]
         [InlineData(401, "server", LicenseFailureCode.AccessDenied)]
         [InlineData(407, "server", LicenseFailureCode.ProxyAuthentication)]

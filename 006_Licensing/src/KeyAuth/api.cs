@@ -70,7 +70,7 @@ namespace KeyAuth
             {
                 ["type"] = "license",
                 ["key"] = key,
-                ["hwid"] = WindowsIdentity.GetCurrent().User?.Value,
+                ["hwid"] = UserSid(),
                 ["sessionid"] = _sessionid,
                 ["name"] = _name,
                 ["ownerid"] = _ownerid,
@@ -105,6 +105,19 @@ namespace KeyAuth
             response = reply;
             ServerReason = reply.success ? null : LicenseDiagnostics.SanitizeServerReason(reply.message, values);
             return reply;
+        }
+
+        /// <summary>The Windows user's SID, which the service binds the licence to; none where the platform has no SIDs.</summary>
+        private static string UserSid()
+        {
+            try
+            {
+                return WindowsIdentity.GetCurrent().User?.Value;
+            }
+            catch (NotImplementedException)
+            {
+                return null;
+            }
         }
 
         /// <summary>SHA-256 of the program that hosts the add-in, which the service may check.</summary>
