@@ -42,7 +42,7 @@ namespace RenreBex.Tools.SectionViewer.Services
                 {
                     // Alignment ids come from the Civil document, but they are opened through this
                     // database's transaction, so both must refer to the same drawing.
-                    ObjectId[] alignIds = CivilApplication.ActiveDocument.GetAlignmentIds();
+                    ObjectIdCollection alignIds = CivilApplication.ActiveDocument.GetAlignmentIds();
                     foreach (ObjectId id in alignIds)
                     {
                         var align = tr.GetObject(id, OpenMode.ForRead) as Alignment;
@@ -80,7 +80,7 @@ namespace RenreBex.Tools.SectionViewer.Services
                     var align = tr.GetObject(alignmentId, OpenMode.ForRead) as Alignment;
                     if (align != null)
                     {
-                        ObjectId[] slgIds = align.GetSampleLineGroupIds();
+                        ObjectIdCollection slgIds = align.GetSampleLineGroupIds();
                         foreach (ObjectId id in slgIds)
                         {
                             var slg = tr.GetObject(id, OpenMode.ForRead) as SampleLineGroup;
@@ -120,13 +120,13 @@ namespace RenreBex.Tools.SectionViewer.Services
                     var slg = tr.GetObject(slgId, OpenMode.ForRead) as SampleLineGroup;
                     if (slg != null)
                     {
-                        ObjectId[] slIds = slg.GetSampleLineIds();
+                        ObjectIdCollection slIds = slg.GetSampleLineIds();
                         foreach (ObjectId slId in slIds)
                         {
                             var sl = tr.GetObject(slId, OpenMode.ForRead) as SampleLine;
                             if (sl != null)
                             {
-                                ObjectId[] svIds = sl.GetSectionViewIds();
+                                ObjectIdCollection svIds = sl.GetSectionViewIds();
                                 foreach (ObjectId svId in svIds)
                                 {
                                     var sv = tr.GetObject(svId, OpenMode.ForRead) as SectionView;
