@@ -10,8 +10,6 @@ using RenreBex.Core; // IMPORTANTE: Para acessar a sessão
 using RenreBex.Tools.Core.Utils;
 using RenreBex.Tools.DynamicTable.Services;
 
-[assembly: CommandClass(typeof(DynamicTableCommand))]
-
 namespace RenreBex.Commands
 {
     /// <summary>

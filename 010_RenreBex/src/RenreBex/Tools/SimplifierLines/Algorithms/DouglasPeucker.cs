@@ -37,10 +37,11 @@ namespace RenreBex.Tools.SimplifierLines.Algorithms
             while (points[startIndex].DistanceTo(points[endIndex]) == 0 && endIndex > 0)
             {
                 // When the last points coincide with the first, the search end moves back so the
-                // chord has length; index endIndex stays in the keep list, so a closed ring keeps
-                // its closing point.
+                // chord has length; the original last index stays in the keep list, so a closed
+                // ring keeps its closing point, and the shifted end is kept below with its corner.
                 endIndex--;
             }
+            if (!pointIndexsToKeep.Contains(endIndex)) pointIndexsToKeep.Add(endIndex);
 
             try
             {
