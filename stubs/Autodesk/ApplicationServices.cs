@@ -23,7 +23,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
         public static void ShowModelessWindow(System.Windows.Window window) => Core.Application.ShowModelessWindow(window);
 
-        public static bool? ShowModalWindow(System.Windows.Window window) => Core.Application.ShowModalWindow(window);
     }
 
     public class DocumentCollection
@@ -32,36 +31,14 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
         public Document MdiActiveDocument { get; set; }
 
-        public int Count => _documents.Count;
-
-        public event DocumentCollectionEventHandler DocumentActivated;
-        public event DocumentCollectionEventHandler DocumentToBeDestroyed;
-
         /// <summary>Opens a new, empty drawing and makes it the active one.</summary>
         public Document Add(string templateFileName)
         {
             var document = new Document(new Database(true, false), templateFileName);
             _documents.Add(document);
             MdiActiveDocument = document;
-            DocumentActivated?.Invoke(this, new DocumentCollectionEventArgs(document));
             return document;
         }
-
-        public void Close(Document document)
-        {
-            DocumentToBeDestroyed?.Invoke(this, new DocumentCollectionEventArgs(document));
-            _documents.Remove(document);
-            if (MdiActiveDocument == document)
-                MdiActiveDocument = _documents.Count > 0 ? _documents[_documents.Count - 1] : null;
-        }
-    }
-
-    public delegate void DocumentCollectionEventHandler(object sender, DocumentCollectionEventArgs e);
-
-    public class DocumentCollectionEventArgs : EventArgs
-    {
-        public DocumentCollectionEventArgs(Document document) { Document = document; }
-        public Document Document { get; }
     }
 
     public class Document
@@ -86,13 +63,12 @@ namespace Autodesk.AutoCAD.ApplicationServices
             CommandRunner?.Invoke(this, command.Trim());
         }
 
-        public DocumentLock LockDocument() => new DocumentLock(this);
+        public DocumentLock LockDocument() => new DocumentLock();
     }
 
     public sealed class DocumentLock : IDisposable
     {
-        internal DocumentLock(Document document) { Document = document; }
-        public Document Document { get; }
+        internal DocumentLock() { }
         public void Dispose() { }
     }
 }
@@ -127,8 +103,6 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
         }
 
         public static void ShowModelessWindow(System.Windows.Window window) => window.Show();
-
-        public static bool? ShowModalWindow(System.Windows.Window window) => window.ShowDialog();
     }
 }
 

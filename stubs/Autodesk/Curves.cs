@@ -57,13 +57,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return _vertices[index].Bulge;
         }
 
-        public void SetBulgeAt(int index, double bulge)
-        {
-            CheckIndex(index);
-            var vertex = _vertices[index];
-            _vertices[index] = (vertex.Point, bulge, vertex.StartWidth, vertex.EndWidth);
-        }
-
         private void CheckIndex(int index)
         {
             if (index < 0 || index >= _vertices.Count) throw new Runtime.Exception(Runtime.ErrorStatus.InvalidIndex);
@@ -133,25 +126,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         private readonly List<PolylineVertex3d> _vertices = new List<PolylineVertex3d>();
 
-        public Polyline3d() { }
-
         public Polyline3d(Poly3dType type, Point3dCollection vertices, bool closed)
         {
-            PolyType = type;
             Closed = closed;
             foreach (Point3d point in vertices) _vertices.Add(new PolylineVertex3d(point));
         }
 
         internal override string ClassName => "AcDb3dPolyline";
         internal override string DxfName => "POLYLINE";
-
-        public Poly3dType PolyType { get; set; }
-
-        public ObjectId AppendVertex(PolylineVertex3d vertex)
-        {
-            _vertices.Add(vertex);
-            return Database == null ? ObjectId.Null : vertex.AddToDatabase(Database, ObjectId);
-        }
 
         protected override void OnAddedToDatabase()
         {

@@ -18,12 +18,6 @@ namespace Autodesk.AutoCAD.Runtime
         internal RXClass(string name, string dxfName) { Name = name; DxfName = dxfName; }
         public string Name { get; }
         public string DxfName { get; }
-
-        public static RXClass GetClass(Type type)
-        {
-            var probe = (DatabaseServices.DBObject)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(type);
-            return new RXClass(probe.ClassName, probe.DxfName);
-        }
     }
 }
 
@@ -32,8 +26,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public enum OpenMode
     {
         ForRead = 0,
-        ForWrite = 1,
-        ForNotify = 2
+        ForWrite = 1
     }
 
     public struct Handle : IEquatable<Handle>
@@ -101,13 +94,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         private readonly List<ObjectId> _ids = new List<ObjectId>();
 
-        public ObjectIdCollection() { }
         public ObjectIdCollection(IEnumerable<ObjectId> ids) { _ids.AddRange(ids); }
 
         public int Count => _ids.Count;
-        public ObjectId this[int index] => _ids[index];
-        public int Add(ObjectId id) { _ids.Add(id); return _ids.Count - 1; }
-        public bool Contains(ObjectId id) => _ids.Contains(id);
 
         public IEnumerator<ObjectId> GetEnumerator() => _ids.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -121,7 +110,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Handle Handle { get; private set; }
         public bool IsErased { get; private set; }
         public bool IsWriteEnabled { get; internal set; }
-        public bool IsNewObject => ObjectId.IsNull;
 
         /// <summary>AutoCAD's run-time class name (AcDbPolyline, AeccDbAlignment…).</summary>
         internal virtual string ClassName => "AcDb" + GetType().Name;
@@ -149,8 +137,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (!IsWriteEnabled) Database?.TransactionManager.NoteOpenForWrite(this);
             IsWriteEnabled = true;
         }
-
-        public void DowngradeOpen() => IsWriteEnabled = false;
 
         public void Erase() => Erase(true);
 
@@ -279,8 +265,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public class LayerTableRecord : SymbolTableRecord
     {
-        public Color Color { get; set; } = Color.FromColorIndex(ColorMethod.ByAci, 7);
-        public bool IsOff { get; set; }
     }
 
     public class BlockTableRecord : SymbolTableRecord, IEnumerable<ObjectId>
@@ -390,7 +374,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal TransactionManager(Database database) { _database = database; }
 
         public Transaction TopTransaction => _transactions.Count > 0 ? _transactions.Peek() : null;
-        public int NumberOfActiveTransactions => _transactions.Count;
 
         public Transaction StartTransaction() => Push(new Transaction(this));
 
@@ -412,7 +395,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         /// <summary>Lets the innermost transaction keep the object's state, to put it back on abort.</summary>
         internal void NoteOpenForWrite(DBObject obj) => TopTransaction?.Keep(obj);
 
-        public DBObject GetObject(ObjectId id, OpenMode mode) => TopTransaction.GetObject(id, mode);
     }
 
     public class Transaction : IDisposable
@@ -431,12 +413,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public TransactionManager TransactionManager => _manager;
 
-        public DBObject GetObject(ObjectId id, OpenMode mode) => GetObject(id, mode, false);
-
-        public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased)
+        public DBObject GetObject(ObjectId id, OpenMode mode)
         {
             DBObject obj = id.GetObject();
-            if (obj.IsErased && !openErased) throw new Runtime.Exception(ErrorStatus.WasErased);
+            if (obj.IsErased) throw new Runtime.Exception(ErrorStatus.WasErased);
             if (mode == OpenMode.ForWrite)
             {
                 Keep(obj);
@@ -499,10 +479,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public enum DxfCode
     {
-        Operator = -4,
-        Start = 0,
-        Text = 1,
-        LayerName = 8
+        Start = 0
     }
 
     public struct TypedValue
@@ -518,10 +495,7 @@ namespace Autodesk.AutoCAD.Colors
     public enum ColorMethod
     {
         ByAci = 195,
-        ByBlock = 193,
-        ByLayer = 192,
-        ByColor = 194,
-        None = 200
+        ByLayer = 192
     }
 
     public sealed class Color

@@ -15,8 +15,6 @@ namespace Autodesk.AutoCAD.EditorInput
     public enum PromptStatus
     {
         None = 5000,
-        Modeless = 5027,
-        Other = 5028,
         OK = 5100,
         Keyword = -5005,
         Cancel = -5002,
@@ -74,7 +72,6 @@ namespace Autodesk.AutoCAD.EditorInput
 
         public int Count => _items.Count;
         public SelectedObject this[int index] => _items[index];
-        public ObjectId[] GetObjectIds() => _items.Select(item => item.ObjectId).ToArray();
 
         public IEnumerator<SelectedObject> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -137,8 +134,6 @@ namespace Autodesk.AutoCAD.EditorInput
     public class KeywordCollection : IEnumerable<string>
     {
         internal readonly List<(string Global, string Local)> Items = new List<(string, string)>();
-
-        public string Default { get; set; }
 
         public void Add(string globalName) => Add(globalName, globalName);
 
@@ -211,16 +206,12 @@ namespace Autodesk.AutoCAD.EditorInput
     {
         public PromptDoubleOptions(string message) : base(message) { }
         public bool AllowNone { get; set; }
-        public bool AllowNegative { get; set; } = true;
-        public bool AllowZero { get; set; } = true;
         public double DefaultValue { get; set; }
         public bool UseDefaultValue { get; set; }
     }
 
     public class PromptKeywordOptions : PromptOptions
     {
-        public PromptKeywordOptions(string message) : base(message) { }
-
         /// <summary>The local keywords are read from the message's "[A/B]" list, the global ones from the second string.</summary>
         public PromptKeywordOptions(string messageAndKeywords, string globalKeywords) : base(messageAndKeywords)
         {
@@ -240,8 +231,6 @@ namespace Autodesk.AutoCAD.EditorInput
     public class PromptSelectionOptions
     {
         public string MessageForAdding { get; set; }
-        public string MessageForRemoval { get; set; }
-        public bool SingleOnly { get; set; }
     }
 
     /// <summary>AutoCAD's command line for one document.</summary>
@@ -250,8 +239,6 @@ namespace Autodesk.AutoCAD.EditorInput
         private readonly Document _document;
 
         internal Editor(Document document) { _document = document; }
-
-        public Document Document => _document;
 
         /// <summary>Prompt answers waiting to be used, one line each.</summary>
         public Queue<string> Answers { get; } = new Queue<string>();
@@ -262,11 +249,7 @@ namespace Autodesk.AutoCAD.EditorInput
         /// <summary>The last view set with SetCurrentView.</summary>
         public ViewTableRecord CurrentView { get; private set; } = new ViewTableRecord();
 
-        public int RegenCount { get; private set; }
-
         public void WriteMessage(string message) => Console.Write(message);
-
-        public void WriteMessage(string format, params object[] args) => Console.Write(format, args);
 
         private string Next(string prompt)
         {
@@ -297,8 +280,6 @@ namespace Autodesk.AutoCAD.EditorInput
             point = new Point3d(parts[0], parts[1], parts[2]);
             return true;
         }
-
-        public PromptEntityResult GetEntity(string message) => GetEntity(new PromptEntityOptions(message));
 
         public PromptEntityResult GetEntity(PromptEntityOptions options)
         {
@@ -334,8 +315,6 @@ namespace Autodesk.AutoCAD.EditorInput
             }
         }
 
-        public PromptDoubleResult GetDouble(string message) => GetDouble(new PromptDoubleOptions(message));
-
         public PromptDoubleResult GetDouble(PromptDoubleOptions options)
         {
             string text = options.UseDefaultValue
@@ -354,35 +333,22 @@ namespace Autodesk.AutoCAD.EditorInput
                 if (keyword != null) return new PromptDoubleResult(PromptStatus.Keyword, 0, keyword);
                 if (!double.TryParse(answer.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out double value))
                 { WriteMessage("\nRequires numeric value."); continue; }
-                if (!options.AllowNegative && value < 0) { WriteMessage("\nValue must be positive."); continue; }
-                if (!options.AllowZero && value == 0) { WriteMessage("\nValue must be nonzero."); continue; }
                 return new PromptDoubleResult(PromptStatus.OK, value);
             }
         }
 
         public PromptResult GetKeywords(PromptKeywordOptions options)
         {
-            string text = options.Keywords.Default != null
-                ? options.Text.TrimEnd(' ', ':') + " <" + options.Keywords.Default + ">: "
-                : options.Text;
             while (true)
             {
-                string answer = Next(text);
+                string answer = Next(options.Text);
                 if (answer == null) return new PromptResult(PromptStatus.Cancel);
-                if (answer.Trim().Length == 0)
-                {
-                    if (options.Keywords.Default != null) return new PromptResult(PromptStatus.OK, options.Keywords.Default);
-                    return new PromptResult(options.AllowNone ? PromptStatus.None : PromptStatus.Cancel);
-                }
+                if (answer.Trim().Length == 0) return new PromptResult(options.AllowNone ? PromptStatus.None : PromptStatus.Cancel);
                 string keyword = options.Keywords.Match(answer);
                 if (keyword != null) return new PromptResult(PromptStatus.OK, keyword);
                 WriteMessage("\nInvalid option keyword.");
             }
         }
-
-        public PromptSelectionResult GetSelection() => GetSelection(new PromptSelectionOptions(), null);
-
-        public PromptSelectionResult GetSelection(SelectionFilter filter) => GetSelection(new PromptSelectionOptions(), filter);
 
         /// <summary>Handles on one line, separated by spaces or commas; objects the filter refuses are left out.</summary>
         public PromptSelectionResult GetSelection(PromptSelectionOptions options, SelectionFilter filter)
@@ -399,8 +365,6 @@ namespace Autodesk.AutoCAD.EditorInput
             WriteMessage($"\n{ids.Count} found");
             return ids.Count == 0 ? new PromptSelectionResult(PromptStatus.Error) : new PromptSelectionResult(PromptStatus.OK, new SelectionSet(ids));
         }
-
-        public PromptSelectionResult SelectAll() => SelectAll(null);
 
         /// <summary>Every entity of model space the filter takes, without a prompt.</summary>
         public PromptSelectionResult SelectAll(SelectionFilter filter)
@@ -431,13 +395,12 @@ namespace Autodesk.AutoCAD.EditorInput
                 : new PromptPointResult(PromptStatus.Error);
         }
 
-        public void Regen() => RegenCount++;
+        public void Regen() { }
 
         public void UpdateScreen() { }
 
         public void SetCurrentView(ViewTableRecord view) => CurrentView = view;
 
-        public ViewTableRecord GetCurrentView() => CurrentView;
     }
 
     public enum SamplerStatus
@@ -450,17 +413,8 @@ namespace Autodesk.AutoCAD.EditorInput
     [Flags]
     public enum UserInputControls
     {
-        GovernedByOrthoMode = 1,
-        NullResponseAccepted = 2,
-        DoNotEchoCancelForCtrlC = 4,
-        DoNotUpdateLastPoint = 8,
-        NoDwgLimitsChecking = 16,
-        NoZeroResponseAccepted = 32,
         NoNegativeResponseAccepted = 64,
-        Accept3dCoordinates = 128,
-        AcceptMouseUpAsPoint = 256,
-        AnyBlankTerminatesInput = 512,
-        InitialBlankTerminatesInput = 1024
+        Accept3dCoordinates = 128
     }
 
     public class JigPromptPointOptions
@@ -468,8 +422,6 @@ namespace Autodesk.AutoCAD.EditorInput
         public JigPromptPointOptions(string message) { Message = message; }
         public string Message { get; set; }
         public UserInputControls UserInputControls { get; set; }
-        public bool UseBasePoint { get; set; }
-        public Point3d BasePoint { get; set; }
     }
 
     public class JigPrompts

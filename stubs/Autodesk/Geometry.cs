@@ -9,14 +9,9 @@ namespace Autodesk.AutoCAD.Geometry
 {
     public class Tolerance
     {
-        public Tolerance(double equalVector, double equalPoint)
-        {
-            EqualVector = equalVector;
-            EqualPoint = equalPoint;
-        }
+        private Tolerance(double equalPoint) { EqualPoint = equalPoint; }
 
-        public static Tolerance Global { get; } = new Tolerance(1e-12, 1e-10);
-        public double EqualVector { get; }
+        public static Tolerance Global { get; } = new Tolerance(1e-10);
         public double EqualPoint { get; }
     }
 
@@ -27,13 +22,10 @@ namespace Autodesk.AutoCAD.Geometry
         public double X { get; }
         public double Y { get; }
 
-        public static Point2d Origin => new Point2d(0, 0);
-
         public double GetDistanceTo(Point2d other) => (other - this).Length;
 
         public static Vector2d operator -(Point2d a, Point2d b) => new Vector2d(a.X - b.X, a.Y - b.Y);
         public static Point2d operator +(Point2d p, Vector2d v) => new Point2d(p.X + v.X, p.Y + v.Y);
-        public static Point2d operator -(Point2d p, Vector2d v) => new Point2d(p.X - v.X, p.Y - v.Y);
         public static bool operator ==(Point2d a, Point2d b) => a.Equals(b);
         public static bool operator !=(Point2d a, Point2d b) => !a.Equals(b);
 
@@ -52,7 +44,6 @@ namespace Autodesk.AutoCAD.Geometry
         public double Length => Math.Sqrt(X * X + Y * Y);
 
         public static Vector2d operator /(Vector2d v, double d) => new Vector2d(v.X / d, v.Y / d);
-        public static Vector2d operator *(Vector2d v, double d) => new Vector2d(v.X * d, v.Y * d);
     }
 
     public struct Point3d : IEquatable<Point3d>
@@ -63,15 +54,12 @@ namespace Autodesk.AutoCAD.Geometry
         public double Y { get; }
         public double Z { get; }
 
-        public static Point3d Origin => new Point3d(0, 0, 0);
-
         public double DistanceTo(Point3d other) => (other - this).Length;
 
         public bool IsEqualTo(Point3d other) => DistanceTo(other) <= Tolerance.Global.EqualPoint;
 
         public static Vector3d operator -(Point3d a, Point3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static Point3d operator +(Point3d p, Vector3d v) => new Point3d(p.X + v.X, p.Y + v.Y, p.Z + v.Z);
-        public static Point3d operator -(Point3d p, Vector3d v) => new Point3d(p.X - v.X, p.Y - v.Y, p.Z - v.Z);
         public static bool operator ==(Point3d a, Point3d b) => a.Equals(b);
         public static bool operator !=(Point3d a, Point3d b) => !a.Equals(b);
 
@@ -93,8 +81,6 @@ namespace Autodesk.AutoCAD.Geometry
         public static Vector3d XAxis => new Vector3d(1, 0, 0);
         public static Vector3d ZAxis => new Vector3d(0, 0, 1);
 
-        public static Vector3d operator *(Vector3d v, double d) => new Vector3d(v.X * d, v.Y * d, v.Z * d);
-        public static Vector3d operator /(Vector3d v, double d) => new Vector3d(v.X / d, v.Y / d, v.Z / d);
     }
 
     public class Point3dCollection : IEnumerable<Point3d>
@@ -107,7 +93,6 @@ namespace Autodesk.AutoCAD.Geometry
         public int Count => _points.Count;
         public Point3d this[int index] { get => _points[index]; set => _points[index] = value; }
         public int Add(Point3d point) { _points.Add(point); return _points.Count - 1; }
-        public void RemoveAt(int index) => _points.RemoveAt(index);
 
         public IEnumerator<Point3d> GetEnumerator() => _points.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

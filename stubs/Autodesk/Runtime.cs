@@ -8,13 +8,7 @@ namespace Autodesk.AutoCAD.Runtime
     [Flags]
     public enum CommandFlags
     {
-        Modal = 0,
-        Transparent = 1,
-        UsePickSet = 2,
-        Redraw = 4,
-        NoPaperSpace = 8,
-        NoTileMode = 16,
-        Session = 0x200000
+        Modal = 0
     }
 
     [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
@@ -61,9 +55,7 @@ namespace Autodesk.AutoCAD.Runtime
         InvalidInput = 5,
         NullObjectId = 45,
         WasErased = 86,
-        NotOpenForWrite = 87,
-        InvalidIndex = 110,
-        WrongObjectType = 300
+        InvalidIndex = 110
     }
 
     public class Exception : System.Exception
