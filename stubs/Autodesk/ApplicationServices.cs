@@ -27,15 +27,12 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
     public class DocumentCollection
     {
-        private readonly List<Document> _documents = new List<Document>();
-
         public Document MdiActiveDocument { get; set; }
 
         /// <summary>Opens a new, empty drawing and makes it the active one.</summary>
         public Document Add(string templateFileName)
         {
             var document = new Document(new Database(true, false), templateFileName);
-            _documents.Add(document);
             MdiActiveDocument = document;
             return document;
         }

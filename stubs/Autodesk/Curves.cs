@@ -39,15 +39,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
             _vertices.RemoveAt(index);
         }
 
-        public Point2d GetPoint2dAt(int index)
-        {
-            CheckIndex(index);
-            return _vertices[index].Point;
-        }
-
         public Point3d GetPoint3dAt(int index)
         {
-            Point2d point = GetPoint2dAt(index);
+            CheckIndex(index);
+            Point2d point = _vertices[index].Point;
             return new Point3d(point.X, point.Y, Elevation);
         }
 

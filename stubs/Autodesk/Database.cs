@@ -209,10 +209,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         /// <summary>The points whose bounding box gives the extents.</summary>
         protected virtual IEnumerable<Point3d> ExtentPoints() => Enumerable.Empty<Point3d>();
 
-        public void SetDatabaseDefaults() => SetDatabaseDefaults(Application.DocumentManager.MdiActiveDocument?.Database);
-
-        public void SetDatabaseDefaults(Database database)
+        public void SetDatabaseDefaults()
         {
+            Database database = ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument?.Database;
             if (database == null) return;
             LayerId = database.Clayer;
             Color = Color.FromColorIndex(ColorMethod.ByLayer, 256);
@@ -222,11 +221,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             if (_layerId.IsNull) _layerId = Database.GetLayerId(_layer);
         }
-    }
-
-    internal static class Application
-    {
-        internal static ApplicationServices.DocumentCollection DocumentManager => ApplicationServices.Core.Application.DocumentManager;
     }
 
     public struct Extents3d
@@ -270,7 +264,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public class BlockTableRecord : SymbolTableRecord, IEnumerable<ObjectId>
     {
         public const string ModelSpace = "*Model_Space";
-        public const string PaperSpace = "*Paper_Space";
 
         private readonly List<ObjectId> _entities = new List<ObjectId>();
 
@@ -333,7 +326,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             LayerTableId = layerTable.AddToDatabase(this, ObjectId.Null);
             Clayer = layerTable.Add(new LayerTableRecord { Name = "0" });
             ModelSpaceId = blockTable.Add(new BlockTableRecord { Name = BlockTableRecord.ModelSpace });
-            blockTable.Add(new BlockTableRecord { Name = BlockTableRecord.PaperSpace });
             Tablestyle = new TableStyle { Name = "Standard" }.AddToDatabase(this, ObjectId.Null);
             CurrentSpaceId = ModelSpaceId;
         }

@@ -9,21 +9,11 @@ namespace RenreBex.Tests.Tools010
     /// <summary>A new active drawing in the stand-in, with Civil objects put in its model space.</summary>
     internal sealed class CivilDrawing
     {
-        public CivilDrawing() { Document = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.Add("civil.dwt"); }
+        private readonly TestDrawing _drawing = new TestDrawing();
 
-        public Document Document { get; }
+        public Document Document => _drawing.Document;
 
-        public ObjectId Add(Entity entity)
-        {
-            using (Transaction tr = Document.Database.TransactionManager.StartTransaction())
-            {
-                var space = (BlockTableRecord)tr.GetObject(Document.Database.CurrentSpaceId, OpenMode.ForWrite);
-                ObjectId id = space.AppendEntity(entity);
-                tr.AddNewlyCreatedDBObject(entity, true);
-                tr.Commit();
-                return id;
-            }
-        }
+        public ObjectId Add(Entity entity) => _drawing.Add(entity).ObjectId;
 
         public T Get<T>(ObjectId id) where T : DBObject
         {
