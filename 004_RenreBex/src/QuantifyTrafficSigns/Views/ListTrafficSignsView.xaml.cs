@@ -1,0 +1,12 @@
+using System.Windows;
+
+namespace QuantifyTrafficSigns.Views
+{
+    public partial class ListTrafficSignsView : Window
+    {
+        public ListTrafficSignsView()
+        {
+            InitializeComponent();
+        }
+    }
+}
