@@ -46,6 +46,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return new Point3d(point.X, point.Y, Elevation);
         }
 
+        public Point2d GetPoint2dAt(int index)
+        {
+            CheckIndex(index);
+            return _vertices[index].Point;
+        }
+
         public double GetBulgeAt(int index)
         {
             CheckIndex(index);

@@ -44,6 +44,17 @@ namespace Autodesk.AutoCAD.Geometry
         public double Length => Math.Sqrt(X * X + Y * Y);
 
         public static Vector2d operator /(Vector2d v, double d) => new Vector2d(v.X / d, v.Y / d);
+        public static Vector2d operator *(Vector2d v, double d) => new Vector2d(v.X * d, v.Y * d);
+
+        /// <summary>The unsigned angle to another vector, from 0 to π.</summary>
+        public double GetAngleTo(Vector2d other) => Math.Abs(Math.Atan2(X * other.Y - Y * other.X, X * other.X + Y * other.Y));
+        /// <summary>The vector turned a quarter turn counter-clockwise: (−Y, X).</summary>
+        public Vector2d GetPerpendicularVector() => new Vector2d(-Y, X);
+        public Vector2d GetNormal() => this / Length;
+        public Vector2d Negate() => new Vector2d(-X, -Y);
+        /// <summary>The vector turned counter-clockwise by angle radians.</summary>
+        public Vector2d RotateBy(double angle) =>
+            new Vector2d(X * Math.Cos(angle) - Y * Math.Sin(angle), X * Math.Sin(angle) + Y * Math.Cos(angle));
     }
 
     public struct Point3d : IEquatable<Point3d>

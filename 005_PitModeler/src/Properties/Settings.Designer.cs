@@ -15,7 +15,7 @@ namespace PitModeler.Properties {
         
         [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("\"0\"")]
+        [global::System.Configuration.DefaultSettingValueAttribute("0")]
         public string RampLayer {
             get {
                 return ((string)(this["RampLayer"]));
@@ -27,7 +27,7 @@ namespace PitModeler.Properties {
         
         [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("\"0\"")]
+        [global::System.Configuration.DefaultSettingValueAttribute("0")]
         public string FaceLayer {
             get {
                 return ((string)(this["FaceLayer"]));
@@ -39,7 +39,7 @@ namespace PitModeler.Properties {
         
         [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("\"0\"")]
+        [global::System.Configuration.DefaultSettingValueAttribute("0")]
         public string BermLayer {
             get {
                 return ((string)(this["BermLayer"]));
