@@ -350,6 +350,8 @@ namespace Autodesk.AutoCAD.EditorInput
             }
         }
 
+        public PromptSelectionResult GetSelection(PromptSelectionOptions options) => GetSelection(options, null);
+
         /// <summary>Handles on one line, separated by spaces or commas; objects the filter refuses are left out.</summary>
         public PromptSelectionResult GetSelection(PromptSelectionOptions options, SelectionFilter filter)
         {
