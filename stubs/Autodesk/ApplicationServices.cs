@@ -100,6 +100,8 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
         }
 
         public static void ShowModelessWindow(System.Windows.Window window) => window.Show();
+
+        public static bool? ShowModalWindow(System.Windows.Window window) => window.ShowDialog();
     }
 }
 

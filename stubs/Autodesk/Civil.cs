@@ -100,7 +100,7 @@ namespace Autodesk.Civil.DatabaseServices
             .Select(id => ((CogoPoint)id.GetObject()).PointNumber).OrderBy(n => n).ToArray();
     }
 
-    public class Alignment : Entity
+    public partial class Alignment : Entity
     {
         internal override string ClassName => "AeccDbAlignment";
         internal override string DxfName => "AECC_ALIGNMENT";
@@ -180,14 +180,14 @@ namespace Autodesk.Civil.DatabaseServices
         public ObjectId AlignmentId { get; set; }
     }
 
-    public class Network : Entity
+    public partial class Network : Entity
     {
         internal override string ClassName => "AeccDbPipeNetwork";
         internal override string DxfName => "AECC_PIPE_NETWORK";
         public string Name { get; set; }
     }
 
-    public class Corridor : Entity
+    public partial class Corridor : Entity
     {
         internal override string ClassName => "AeccDbCorridor";
         internal override string DxfName => "AECC_CORRIDOR";

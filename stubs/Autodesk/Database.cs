@@ -67,6 +67,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Handle Handle => IsValid ? GetObject().Handle : default;
         public RXClass ObjectClass => IsValid ? new RXClass(GetObject().ClassName, GetObject().DxfName) : null;
 
+        /// <summary>Opens the object outside any transaction.</summary>
+        public DBObject Open(OpenMode mode) => GetObject();
+
         internal DBObject GetObject()
         {
             if (IsNull) throw new Runtime.Exception(ErrorStatus.NullObjectId);

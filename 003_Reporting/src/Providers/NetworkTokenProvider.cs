@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Autodesk.Civil.DatabaseServices;
 using Reporting.Models;
 
@@ -74,7 +75,7 @@ namespace Reporting.Providers
             // array so the same loop handles it.
             var items = civilObject as IEnumerable<object> ?? new object[] { civilObject };
 
-            if (civilObject is Network net)
+            if (items.OfType<Network>().LastOrDefault() is Network net)
             {
                 dict["{{Net.Name}}"] = net.Name;
                 dict["{{Net.Description}}"] = net.Description;

@@ -1,5 +1,7 @@
+using System;
 using System.Windows;
 using System.Windows.Controls;
+using Reporting.Models;
 using Reporting.ViewModels;
 
 namespace Reporting.Views
@@ -19,6 +21,13 @@ namespace Reporting.Views
                     EditorRichTextBox.Document = vm.Document;
                 }
             };
+        }
+
+        /// <summary>Puts the token chosen in the tree at the editor's caret.</summary>
+        private void OnInsertToken(object sender, RoutedEventArgs e)
+        {
+            if (DataContext is TemplateEditorViewModel vm && TokensTree.SelectedItem is TemplateToken token)
+                vm.InsertTokenAtCaretCommand.Execute(Tuple.Create(token, EditorRichTextBox));
         }
     }
 }

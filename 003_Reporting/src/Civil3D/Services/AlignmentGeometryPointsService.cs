@@ -5,26 +5,6 @@ using System.Linq;
 
 namespace Reporting.Civil3D.Services
 {
-    /// <summary>
-    /// One notable point on a horizontal alignment. ExtendedStation is set only for PI vertices
-    /// built from tangent intersections; other points leave it null.
-    /// </summary>
-    public class AlignmentNotablePoint
-    {
-        public NotablePointType Type { get; set; }
-        public string RawTypeName { get; set; } // Para o debug explícito do usuário
-        public double Station { get; set; }
-        public string StationFormatted { get; set; }
-        public double? ExtendedStation { get; set; }
-        public string ExtendedStationFormatted { get; set; }
-        public Autodesk.AutoCAD.Geometry.Point3d Coordinate { get; set; }
-        
-        public override string ToString() 
-        {
-            return $"{Type,-5} | Est: {StationFormatted,-12} | Ext: {ExtendedStationFormatted,-12} | E: {Coordinate.X,10:F4} | N: {Coordinate.Y,10:F4}";
-        }
-    }
-
     public enum NotablePointType { INÍCIO, FINAL, PC, PT, PRC, PI, TS, SC, CS, ST, SPI, CPI, ECC, Other }
 
     public class AlignmentGeometryPointsService

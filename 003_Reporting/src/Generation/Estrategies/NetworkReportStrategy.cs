@@ -67,6 +67,8 @@ namespace Reporting.Generation.Estrategies
                 var currentCivilObjects = new List<object>();
                 if (i < pipeIds.Count) currentCivilObjects.Add(pipeIds[i]);
                 if (i < structIds.Count) currentCivilObjects.Add(structIds[i]);
+                // The selected network goes on every page, for its {{Net.*}} tokens.
+                currentCivilObjects.AddRange(civilObjects.OfType<Network>());
 
                 // Extrai/Resolve os tokens apenas daqueles dois itens desta "página"
                 var pageTokens = provider.ResolveAll(currentCivilObjects, settings);
