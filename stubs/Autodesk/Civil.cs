@@ -27,6 +27,8 @@ namespace Autodesk.Civil.ApplicationServices
 
         internal CivilDocument(Database database) { _database = database; }
 
+        public static CivilDocument GetCivilDocument(Database database) => new CivilDocument(database);
+
         public ObjectIdCollection GetAlignmentIds() => Drawing.Find<Alignment>(_database);
         public ObjectIdCollection GetSurfaceIds() => Drawing.Find<Surface>(_database);
         public ObjectIdCollection GetPipeNetworkIds() => Drawing.Find<Network>(_database);
@@ -165,7 +167,7 @@ namespace Autodesk.Civil.DatabaseServices
         public ObjectId FeatureId { get; set; }
     }
 
-    public class Surface : Entity
+    public partial class Surface : Entity
     {
         internal override string ClassName => "AeccDbSurface";
         internal override string DxfName => "AECC_SURFACE";

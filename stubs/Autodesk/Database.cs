@@ -94,6 +94,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         private readonly List<ObjectId> _ids = new List<ObjectId>();
 
+        public ObjectIdCollection() { }
         public ObjectIdCollection(IEnumerable<ObjectId> ids) { _ids.AddRange(ids); }
 
         public int Count => _ids.Count;
