@@ -50,6 +50,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public string Name { get; }
         public Database Database { get; }
         public Editor Editor { get; }
+        public TransactionManager TransactionManager => Database.TransactionManager;
 
         /// <summary>Runs a command line the way AutoCAD queues typed input; the host sets it.</summary>
         public static Action<Document, string> CommandRunner { get; set; }

@@ -79,6 +79,16 @@ namespace Autodesk.Civil.DatabaseServices
             ObjectId id = Drawing.Find<CogoPoint>(_database, p => p.PointNumber == pointNumber).FirstOrDefault();
             return id.IsNull ? throw new ArgumentException("No point numbered " + pointNumber) : id;
         }
+
+        /// <summary>A new point in model space, numbered one past the drawing's highest number.</summary>
+        public ObjectId Add(Point3d location, bool useNextPointNumberSetting)
+        {
+            uint number = Drawing.Find<CogoPoint>(_database).Select(id => ((CogoPoint)id.GetObject()).PointNumber).DefaultIfEmpty(0u).Max() + 1;
+            var point = new CogoPoint { PointNumber = number, Location = location };
+            ObjectId pointId = ((BlockTableRecord)_database.ModelSpaceId.GetObject()).AppendEntity(point);
+            _database.TransactionManager.TopTransaction?.AddNewlyCreatedDBObject(point, true);
+            return pointId;
+        }
     }
 
     public class CogoPoint : Entity
@@ -86,6 +96,12 @@ namespace Autodesk.Civil.DatabaseServices
         internal override string ClassName => "AeccDbCogoPoint";
         internal override string DxfName => "AECC_COGO_POINT";
         public uint PointNumber { get; set; }
+        public string RawDescription { get; set; } = "";
+        public Point3d Location { get; set; }
+        public ObjectId StyleId { get; set; }
+        public ObjectId LabelStyleId { get; set; }
+
+        protected override IEnumerable<Point3d> ExtentPoints() => new[] { Location };
     }
 
     /// <summary>A point group not held in model space; it takes in the drawing's points whose numbers it includes.</summary>

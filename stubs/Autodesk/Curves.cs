@@ -121,6 +121,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         private readonly List<PolylineVertex3d> _vertices = new List<PolylineVertex3d>();
 
+        public Polyline3d() { }
+
         public Polyline3d(Poly3dType type, Point3dCollection vertices, bool closed)
         {
             Closed = closed;
@@ -134,6 +136,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             base.OnAddedToDatabase();
             foreach (PolylineVertex3d vertex in _vertices) vertex.AddToDatabase(Database, ObjectId);
+        }
+
+        /// <summary>Adds the vertex at the end; once the polyline is in a drawing, the vertex joins it too.</summary>
+        public ObjectId AppendVertex(PolylineVertex3d vertex)
+        {
+            _vertices.Add(vertex);
+            return Database == null ? ObjectId.Null : vertex.AddToDatabase(Database, ObjectId);
         }
 
         private List<Point3d> Points() => _vertices.Where(v => !v.IsErased).Select(v => v.Position).ToList();

@@ -231,6 +231,7 @@ namespace Autodesk.AutoCAD.EditorInput
     public class PromptSelectionOptions
     {
         public string MessageForAdding { get; set; }
+        public bool RejectObjectsOnLockedLayers { get; set; }
     }
 
     /// <summary>AutoCAD's command line for one document.</summary>
