@@ -46,6 +46,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return new Point3d(point.X, point.Y, Elevation);
         }
 
+        public Point2d GetPoint2dAt(int index)
+        {
+            CheckIndex(index);
+            return _vertices[index].Point;
+        }
+
         public double GetBulgeAt(int index)
         {
             CheckIndex(index);
@@ -121,6 +127,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         private readonly List<PolylineVertex3d> _vertices = new List<PolylineVertex3d>();
 
+        public Polyline3d() { }
+
         public Polyline3d(Poly3dType type, Point3dCollection vertices, bool closed)
         {
             Closed = closed;
@@ -134,6 +142,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             base.OnAddedToDatabase();
             foreach (PolylineVertex3d vertex in _vertices) vertex.AddToDatabase(Database, ObjectId);
+        }
+
+        /// <summary>Adds the vertex at the end; once the polyline is in a drawing, the vertex joins it too.</summary>
+        public ObjectId AppendVertex(PolylineVertex3d vertex)
+        {
+            _vertices.Add(vertex);
+            return Database == null ? ObjectId.Null : vertex.AddToDatabase(Database, ObjectId);
         }
 
         private List<Point3d> Points() => _vertices.Where(v => !v.IsErased).Select(v => v.Position).ToList();
