@@ -42,7 +42,7 @@ namespace RenreBex.Example
             if (classes.Length == 0)
                 try { classes = addIn.GetExportedTypes(); }
                 catch (ReflectionTypeLoadException e) { classes = e.Types.Where(t => t != null && t.IsPublic).ToArray(); } // WPF views can't load here
-            foreach (Type type in classes)
+            foreach (Type type in classes.Where(HasLoadableMethods))
                 foreach (MethodInfo method in type.GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static))
                     try
                     {
@@ -79,6 +79,13 @@ namespace RenreBex.Example
         }
 
         /// <summary>A failure prints its exception, as AutoCAD does, and the host goes on.</summary>
+        /// <summary>False for a type Mono can't lay out because a virtual method's signature names WPF; no command class is one.</summary>
+        private static bool HasLoadableMethods(Type type)
+        {
+            try { return type.GetMethods().Length >= 0; }
+            catch (TypeLoadException) { return false; }
+        }
+
         private static void Try(string what, Action action)
         {
             try { action(); }

@@ -80,7 +80,7 @@ namespace Reporting.ViewModels
             ExportCommand = new RelayCommand(() =>
             {
                 var items = CheckedObjects();
-                if (SelectedTemplate != null && SelectedExporter != null && items.Any())
+                if (SelectedTemplate != null && items.Any())
                     _export(SelectedObjectType, items, SelectedTemplate, SelectedExporter, MergeReports);
             });
             RefreshCommand = new RelayCommand(() => { LoadObjects(); RefreshTemplates(); });

@@ -7,6 +7,7 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Xml;
+using FenlaTix.ViewModel;
 using Reporting.Civil3D.Services;
 using Reporting.Export;
 using Reporting.Models;
@@ -498,7 +499,9 @@ namespace Reporting.ViewModels
             }
             else
             {
-                Document = XamlToFlowDoc(tpl.FlowDocumentXaml);
+                // An empty template opens an empty document.
+                TemplateXaml = "";
+                Document = new FlowDocument();
                 OnPropertyChanged(nameof(Document));
             }
 
