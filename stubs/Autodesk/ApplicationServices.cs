@@ -23,6 +23,8 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
         public static void ShowModelessWindow(System.Windows.Window window) => Core.Application.ShowModelessWindow(window);
 
+        public static bool? ShowModalWindow(System.Windows.Window window) => Core.Application.ShowModalWindow(window);
+
     }
 
     public class DocumentCollection
@@ -50,6 +52,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public string Name { get; }
         public Database Database { get; }
         public Editor Editor { get; }
+        public TransactionManager TransactionManager => Database.TransactionManager;
 
         /// <summary>Runs a command line the way AutoCAD queues typed input; the host sets it.</summary>
         public static Action<Document, string> CommandRunner { get; set; }
@@ -100,6 +103,8 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
         }
 
         public static void ShowModelessWindow(System.Windows.Window window) => window.Show();
+
+        public static bool? ShowModalWindow(System.Windows.Window window) => window.ShowDialog();
     }
 }
 

@@ -100,11 +100,51 @@ namespace Autodesk.Civil.DatabaseServices
             .Select(id => ((CogoPoint)id.GetObject()).PointNumber).OrderBy(n => n).ToArray();
     }
 
-    public class Alignment : Entity
+    /// <summary>
+    /// An alignment: a path in plan (Civil 3D builds it from its entities; here it is given as a
+    /// polyline) stationed from StartingStation. Its parameter is the distance along the path;
+    /// offsets are positive to the right.
+    /// </summary>
+    public class Alignment : Curve
     {
         internal override string ClassName => "AeccDbAlignment";
         internal override string DxfName => "AECC_ALIGNMENT";
         public string Name { get; set; }
+        public Polyline Path { get; set; }
+        public double StartingStation { get; set; }
+        public double EndingStation => StartingStation + Length;
+        public override double Length => Path?.Length ?? 0;
+        public override double Area => 0;
+
+        internal override List<CurveSegment> Pieces() => Path?.Pieces() ?? throw new AutoCAD.Runtime.Exception(AutoCAD.Runtime.ErrorStatus.InvalidInput, "The alignment has no geometry.");
+        internal override double ParamAt(int piece, double fraction) => Pieces().Take(piece).Sum(p => p.Length) + Pieces()[piece].Length * fraction;
+        internal override (int Piece, double Fraction) PieceAt(double param) => PieceAtDistance(param);
+
+        /// <summary>The point at the station and offset; a station off the alignment is a range error.</summary>
+        public void PointLocation(double station, double offset, ref double easting, ref double northing)
+        {
+            if (station < StartingStation - 1e-8 || station > EndingStation + 1e-8)
+                throw new AutoCAD.Runtime.Exception(AutoCAD.Runtime.ErrorStatus.OutOfRange, "The station is off the alignment.");
+            var (piece, fraction) = PieceAtDistance(Math.Max(0, Math.Min(Length, station - StartingStation)));
+            CurveSegment segment = Pieces()[piece];
+            Point3d point = segment.At(fraction);
+            Vector3d direction = segment.Direction(fraction);
+            easting = point.X + direction.Y * offset;
+            northing = point.Y - direction.X * offset;
+        }
+
+        /// <summary>The station and offset (right positive) of the point's closest point on the alignment.</summary>
+        public void StationOffset(double easting, double northing, ref double station, ref double offset)
+        {
+            var point = new Point3d(easting, northing, 0);
+            Point3d onPath = GetClosestPointTo(point, false);
+            double distance = GetDistAtPoint(onPath);
+            Vector3d direction = GetFirstDerivative(distance).GetNormal();
+            station = StartingStation + distance;
+            offset = (point.X - onPath.X) * direction.Y - (point.Y - onPath.Y) * direction.X;
+        }
+
+        public override void Explode(DBObjectCollection entitySet) => ExplodePieces(entitySet);
 
         public ObjectIdCollection GetSampleLineGroupIds() => Drawing.Find<SampleLineGroup>(Database, g => g.ParentAlignmentId == ObjectId);
         public ObjectIdCollection GetProfileViewIds() => Drawing.Find<ProfileView>(Database, v => v.AlignmentId == ObjectId);

@@ -94,9 +94,15 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         private readonly List<ObjectId> _ids = new List<ObjectId>();
 
+        public ObjectIdCollection() { }
         public ObjectIdCollection(IEnumerable<ObjectId> ids) { _ids.AddRange(ids); }
 
         public int Count => _ids.Count;
+        public ObjectId this[int index] { get => _ids[index]; set => _ids[index] = value; }
+        public int Add(ObjectId id) { _ids.Add(id); return _ids.Count - 1; }
+        public bool Contains(ObjectId id) => _ids.Contains(id);
+        public void Remove(ObjectId id) => _ids.Remove(id);
+        public void Clear() => _ids.Clear();
 
         public IEnumerator<ObjectId> GetEnumerator() => _ids.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -172,6 +178,19 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     yield return field;
         }
 
+        /// <summary>A copy of the object outside any database.</summary>
+        public virtual object Clone()
+        {
+            DBObject copy = Snapshot();
+            copy.ObjectId = ObjectId.Null;
+            copy.OwnerId = ObjectId.Null;
+            copy.Database = null;
+            copy.Handle = default;
+            copy.IsErased = false;
+            copy.IsWriteEnabled = false;
+            return copy;
+        }
+
         public void Dispose() { }
     }
 
@@ -181,6 +200,17 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private string _layer = "0";
 
         public Color Color { get; set; } = Color.FromColorIndex(ColorMethod.ByLayer, 256);
+        public Transparency Transparency { get; set; }
+
+        public int ColorIndex
+        {
+            get => Color.ColorIndex;
+            set => Color = Color.FromColorIndex(value == 256 ? ColorMethod.ByLayer : ColorMethod.ByAci, (short)value);
+        }
+
+        public virtual void Explode(DBObjectCollection entitySet) => throw new Runtime.Exception(ErrorStatus.NotApplicable);
+
+        public virtual void TransformBy(Matrix3d transform) => throw new Runtime.Exception(ErrorStatus.NotApplicable);
         public ObjectId LinetypeId { get; set; }
         public bool Visible { get; set; } = true;
 
@@ -259,6 +289,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public class LayerTableRecord : SymbolTableRecord
     {
+        public Color Color { get; set; } = Color.FromColorIndex(ColorMethod.ByAci, 7);
     }
 
     public class BlockTableRecord : SymbolTableRecord, IEnumerable<ObjectId>
@@ -301,11 +332,23 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public class BlockTable : SymbolTable { }
 
+    public class TextStyleTable : SymbolTable { }
+
+    public class TextStyleTableRecord : SymbolTableRecord
+    {
+        public string FileName { get; set; }
+    }
+
     public class LayerTable : SymbolTable { }
 
     public class TableStyle : DBObject
     {
         public string Name { get; set; }
+    }
+
+    public static class HostApplicationServices
+    {
+        public static Database WorkingDatabase => ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument?.Database;
     }
 
     public static class SymbolUtilityServices
@@ -339,8 +382,53 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId CurrentSpaceId { get; set; }
         public ObjectId Clayer { get; set; }
         public ObjectId Tablestyle { get; set; }
+        private ObjectId _namedObjectsDictionaryId;
+        private ObjectId _textStyleTableId;
+
+        // Made on first use, so a new drawing's handles stay as they were.
+        public ObjectId NamedObjectsDictionaryId => _namedObjectsDictionaryId.IsNull
+            ? _namedObjectsDictionaryId = new DBDictionary().AddToDatabase(this, ObjectId.Null) : _namedObjectsDictionaryId;
+
+        public ObjectId TextStyleTableId
+        {
+            get
+            {
+                if (!_textStyleTableId.IsNull) return _textStyleTableId;
+                var textStyles = new TextStyleTable();
+                _textStyleTableId = textStyles.AddToDatabase(this, ObjectId.Null);
+                textStyles.Add(new TextStyleTableRecord { Name = "Standard", FileName = "txt" });
+                return _textStyleTableId;
+            }
+        }
 
         internal Handle NextHandle() => new Handle(++_lastHandle);
+
+        private LayerManager.LayerFilterTree _layerFilters = new LayerManager.LayerFilterTree(new LayerManager.LayerFilter { Name = "All" });
+
+        /// <summary>A copy of the drawing's filter tree; changes count once it is assigned back.</summary>
+        public LayerManager.LayerFilterTree LayerFilters
+        {
+            get
+            {
+                var root = new LayerManager.LayerFilter { Name = _layerFilters.Root.Name };
+                foreach (LayerManager.LayerFilter filter in _layerFilters.Root.NestedFilters) root.NestedFilters.Add(filter);
+                return new LayerManager.LayerFilterTree(root);
+            }
+            set => _layerFilters = value;
+        }
+
+        /// <summary>Copies the objects into the owner block (a space or a block definition), mapping each id to its copy.</summary>
+        public void DeepCloneObjects(ObjectIdCollection identifiers, ObjectId id, IdMapping mapping, bool deferXlation)
+        {
+            var owner = (BlockTableRecord)id.GetObject();
+            foreach (ObjectId source in identifiers)
+            {
+                var copy = (Entity)((Entity)source.GetObject()).Clone();
+                ObjectId copyId = owner.AppendEntity(copy);
+                TransactionManager.TopTransaction?.AddNewlyCreatedDBObject(copy, true);
+                mapping.Add(source, copyId);
+            }
+        }
 
         public bool TryGetObjectId(Handle handle, out ObjectId id)
         {
@@ -370,6 +458,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Transaction StartTransaction() => Push(new Transaction(this));
 
         public OpenCloseTransaction StartOpenCloseTransaction() => (OpenCloseTransaction)Push(new OpenCloseTransaction(this));
+
+        /// <summary>There is no screen to refresh.</summary>
+        public void QueueForGraphicsFlush() { }
 
         private Transaction Push(Transaction transaction)
         {
@@ -471,6 +562,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public enum DxfCode
     {
+        Operator = -4,
         Start = 0
     }
 
@@ -502,5 +594,11 @@ namespace Autodesk.AutoCAD.Colors
         public override bool Equals(object obj) => obj is Color other && other.ColorMethod == ColorMethod && other.ColorIndex == ColorIndex;
         public override int GetHashCode() => (int)ColorMethod * 1000 + ColorIndex;
         public override string ToString() => ColorMethod == ColorMethod.ByLayer ? "BYLAYER" : ColorIndex.ToString();
+    }
+
+    public struct Transparency
+    {
+        public Transparency(byte alpha) { Alpha = alpha; }
+        public byte Alpha { get; }
     }
 }

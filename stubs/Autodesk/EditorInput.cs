@@ -72,6 +72,7 @@ namespace Autodesk.AutoCAD.EditorInput
 
         public int Count => _items.Count;
         public SelectedObject this[int index] => _items[index];
+        public ObjectId[] GetObjectIds() => _items.Select(i => i.ObjectId).ToArray();
 
         public IEnumerator<SelectedObject> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -200,6 +201,7 @@ namespace Autodesk.AutoCAD.EditorInput
         public bool AllowNone { get; set; }
         public bool UseBasePoint { get; set; }
         public Point3d BasePoint { get; set; }
+        public bool UseDashedLine { get; set; }
     }
 
     public class PromptDoubleOptions : PromptOptions

@@ -38,6 +38,9 @@ namespace Autodesk.Civil.DatabaseServices
         public override bool Closed => _points.Count > 2 && _points[0].Point.IsEqualTo(_points[_points.Count - 1].Point);
 
         public double Length3D => Segments().Sum(s => s.Start.DistanceTo(s.End));
+        public double Length2D => Length;
+
+        internal override List<CurveSegment> Pieces() => Segments().Select(s => new CurveSegment(s.Start, s.End)).ToList();
 
         /// <summary>The plan length.</summary>
         public override double Length =>

@@ -21,8 +21,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         /// <summary>Plain text is taken as it is; RTF markup is not converted here.</summary>
         public void SetContentsRtf(string text) => Contents = text;
-
-        public object Clone() => MemberwiseClone();
     }
 
     public class MLeader : Entity

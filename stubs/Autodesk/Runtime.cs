@@ -54,8 +54,11 @@ namespace Autodesk.AutoCAD.Runtime
         OK = 0,
         InvalidInput = 5,
         NullObjectId = 45,
+        KeyNotFound = 52,
         WasErased = 86,
-        InvalidIndex = 110
+        InvalidIndex = 110,
+        NotApplicable = 3,
+        OutOfRange = 155
     }
 
     public class Exception : System.Exception

@@ -13,7 +13,31 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public enum CellAlignment
     {
         TopLeft = 1,
+        MiddleLeft = 4,
         MiddleCenter = 5
+    }
+
+    public enum LineWeight
+    {
+        LineWeight018 = 18,
+        LineWeight035 = 35
+    }
+
+    public sealed class CellBorder
+    {
+        public LineWeight LineWeight { get; set; }
+        public Color Color { get; set; }
+    }
+
+    /// <summary>The borders of a cell range: its outer edges and the grid lines inside it.</summary>
+    public sealed class CellBorders
+    {
+        public CellBorder Top { get; } = new CellBorder();
+        public CellBorder Bottom { get; } = new CellBorder();
+        public CellBorder Left { get; } = new CellBorder();
+        public CellBorder Right { get; } = new CellBorder();
+        public CellBorder Horizontal { get; } = new CellBorder();
+        public CellBorder Vertical { get; } = new CellBorder();
     }
 
     public enum FieldEvaluationContext
@@ -31,7 +55,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
             public CellAlignment Alignment;
             public Color BackgroundColor;
             public Color ContentColor;
+            public ObjectId TextStyleId;
         }
+
+        internal CellBorders Borders { get; } = new CellBorders();
 
         // Value-type lists, so a transaction's snapshot copies the cells whole.
         internal readonly List<CellData> Grid = new List<CellData>();
@@ -133,6 +160,17 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private readonly Table _table;
         internal CellRange(Table table) { _table = table; }
         public Cell this[int row, int column] => new Cell(_table, row, column);
+        public CellBorders Borders => _table.Borders;
+
+        /// <summary>The text style of the cells: setting it sets every cell's.</summary>
+        public ObjectId TextStyleId
+        {
+            get => _table.Grid.Count > 0 ? _table.Grid[0].TextStyleId : ObjectId.Null;
+            set
+            {
+                for (int i = 0; i < _table.Grid.Count; i++) _table.Grid[i] = _table.Grid[i] with { TextStyleId = value };
+            }
+        }
     }
 
     public sealed class Cell
@@ -168,6 +206,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public CellAlignment Alignment { get => Data.Alignment; set => Data = Data with { Alignment = value }; }
         public Color BackgroundColor { get => Data.BackgroundColor; set => Data = Data with { BackgroundColor = value }; }
         public Color ContentColor { get => Data.ContentColor; set => Data = Data with { ContentColor = value }; }
+        public ObjectId TextStyleId => Data.TextStyleId;
     }
 
     /// <summary>A field: text whose object-property codes are replaced by the named object's property, read now.</summary>

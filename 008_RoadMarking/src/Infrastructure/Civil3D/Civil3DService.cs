@@ -1184,10 +1184,10 @@ namespace RoadMarking.Infrastructure.Civil3D
                         double startX = 0, startY = 0, endX = 0, endY = 0;
                         double startStation = 0, endStation = 0, length = 0;
 
-                        // Stations and end coordinates only come from the axis in ByAxis mode with
+                        // Stations and end coordinates only come from the axis in ByAlignment mode with
                         // a valid axis. In every other case the two picked points are used and
                         // both stations stay 0.
-                        if (axisId != ObjectId.Null && config.Mode == InsertionMode.ByAxis)
+                        if (axisId != ObjectId.Null && config.Mode == InsertionMode.ByAlignment)
                         {
                             var axis = RoadMarking.Core.Adapters.AxisFactory.Create(tr, axisId);
                             if (axis != null)

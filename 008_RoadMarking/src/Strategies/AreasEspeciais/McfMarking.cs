@@ -178,7 +178,7 @@ namespace RoadMarking.Strategies.AreasEspeciais
                 Point3d leftCenter = centerBase + (vAwayFlow * sideDist);
                 Point3d rightCenter = centerBase - (vAwayFlow * sideDist);
 
-                if (config.Mode == InsertionMode.ByKm)
+                if (config.Mode == InsertionMode.ByAlignment)
                 {
                     Alignment alignment = tr.GetObject(alignmentId, OpenMode.ForRead) as Alignment;
                     // In station mode sideDist is measured along the alignment, so the bars sit on

@@ -8,7 +8,6 @@ using Autodesk.Civil.DatabaseServices;
 using RoadMarking.Core.Interfaces;
 using RoadMarking.Core.Models;
 using RoadMarking.Core.Models.Symbols;
-using RoadMarking.Services;
 
 namespace RoadMarking.Strategies.Simbolos
 {

@@ -425,7 +425,7 @@ namespace RoadMarking.UI.ViewModels
         {
             return new MarkingConfig
             {
-                Mode = IsAlignmentMode ? Core.Models.InsertionMode.Alignment : Core.Models.InsertionMode.TwoPoints,
+                Mode = IsAlignmentMode ? Core.Models.InsertionMode.ByAlignment : Core.Models.InsertionMode.ByTwoPoints,
                 Width = ParseInput(MarkingWidth, 0.15),
                 DashLength = ParseInput(DashLength, 3.0),
                 Spacing = ParseInput(Spacing, 6.0),
