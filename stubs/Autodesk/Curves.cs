@@ -460,7 +460,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double GetStartWidthAt(int index) { CheckIndex(index); return _vertices[index].StartWidth; }
         public double GetEndWidthAt(int index) { CheckIndex(index); return _vertices[index].EndWidth; }
 
-        public Point2d GetPoint2dAt(int index) { CheckIndex(index); return _vertices[index].Point; }
 
         public void SetPointAt(int index, Point2d point)
         {
@@ -520,6 +519,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
             CheckIndex(index);
             Point2d point = _vertices[index].Point;
             return new Point3d(point.X, point.Y, Elevation);
+        }
+
+        public Point2d GetPoint2dAt(int index)
+        {
+            CheckIndex(index);
+            return _vertices[index].Point;
         }
 
         public double GetBulgeAt(int index)

@@ -71,6 +71,11 @@ namespace Autodesk.AutoCAD.Geometry
         public static Vector2d operator +(Vector2d a, Vector2d b) => new Vector2d(a.X + b.X, a.Y + b.Y);
         public static Vector2d operator -(Vector2d a, Vector2d b) => new Vector2d(a.X - b.X, a.Y - b.Y);
         public static Vector2d operator -(Vector2d v) => v.Negate();
+
+        /// <summary>The unsigned angle to another vector, from 0 to π.</summary>
+        public double GetAngleTo(Vector2d other) => Math.Abs(Math.Atan2(X * other.Y - Y * other.X, X * other.X + Y * other.Y));
+        /// <summary>The vector turned a quarter turn counter-clockwise: (−Y, X).</summary>
+        public Vector2d GetPerpendicularVector() => new Vector2d(-Y, X);
     }
 
     public struct LineSegment2d
