@@ -253,7 +253,7 @@ namespace Autodesk.AutoCAD.EditorInput
 
         public void WriteMessage(string message) => Console.Write(message);
 
-        private string Next(string prompt)
+        internal string Next(string prompt)
         {
             WriteMessage(prompt ?? "");
             string answer = Answers.Count > 0 ? Answers.Dequeue() : InputSource?.Invoke();
@@ -426,11 +426,43 @@ namespace Autodesk.AutoCAD.EditorInput
         public UserInputControls UserInputControls { get; set; }
     }
 
+    public enum CursorType
+    {
+        RubberBand = 2
+    }
+
+    public class JigPromptAngleOptions
+    {
+        public JigPromptAngleOptions(string message) { Message = message; }
+        public string Message { get; set; }
+        public Point3d BasePoint { get; set; }
+        public bool UseBasePoint { get; set; }
+        public CursorType Cursor { get; set; }
+    }
+
     public class JigPrompts
     {
         private readonly Editor _editor;
         internal JigPrompts(Editor editor) { _editor = editor; }
         public PromptPointResult AcquirePoint(JigPromptPointOptions options) => _editor.AcquirePoint(options);
+
+        /// <summary>An angle typed in degrees, or a point whose direction from the base point gives it; in radians.</summary>
+        public PromptDoubleResult AcquireAngle(JigPromptAngleOptions options)
+        {
+            string answer = _editor.Next(options.Message);
+            if (answer == null || answer.Trim().Length == 0) return new PromptDoubleResult(PromptStatus.Cancel);
+            if (double.TryParse(answer, NumberStyles.Float, CultureInfo.InvariantCulture, out double degrees))
+                return new PromptDoubleResult(PromptStatus.OK, degrees * Math.PI / 180);
+            if (options.UseBasePoint && Editor.TryParsePoint(answer, out Point3d point))
+                return new PromptDoubleResult(PromptStatus.OK, Math.Atan2(point.Y - options.BasePoint.Y, point.X - options.BasePoint.X));
+            return new PromptDoubleResult(PromptStatus.Error);
+        }
+    }
+
+    public abstract class DrawJig : Jig
+    {
+        protected abstract bool WorldDraw(GraphicsInterface.WorldDraw draw);
+        internal override void Refresh() => WorldDraw(new GraphicsInterface.WorldDraw());
     }
 
     public abstract class Jig
