@@ -29,13 +29,27 @@ namespace Autodesk.AutoCAD.ApplicationServices
     {
         public Document MdiActiveDocument { get; set; }
 
+        public event DocumentCollectionEventHandler DocumentActivated;
+        /// <summary>Never raised here: the stand-in closes no drawing.</summary>
+        public event DocumentCollectionEventHandler DocumentToBeDestroyed;
+
         /// <summary>Opens a new, empty drawing and makes it the active one.</summary>
         public Document Add(string templateFileName)
         {
             var document = new Document(new Database(true, false), templateFileName);
             MdiActiveDocument = document;
+            DocumentActivated?.Invoke(this, new DocumentCollectionEventArgs(document));
             return document;
         }
+    }
+
+    public delegate void DocumentCollectionEventHandler(object sender, DocumentCollectionEventArgs e);
+
+    public class DocumentCollectionEventArgs : EventArgs
+    {
+        internal DocumentCollectionEventArgs(Document document) { Document = document; }
+
+        public Document Document { get; }
     }
 
     public class Document

@@ -144,6 +144,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             Database?.TransactionManager.NoteOpenForWrite(this);
             IsErased = erasing;
+            Database?.RaiseObjectErased(this, erasing);
         }
 
         /// <summary>A copy of the object's state that a transaction restores when it is aborted.</summary>
@@ -339,6 +340,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId CurrentSpaceId { get; set; }
         public ObjectId Clayer { get; set; }
         public ObjectId Tablestyle { get; set; }
+
+        public event ObjectErasedEventHandler ObjectErased;
+
+        internal void RaiseObjectErased(DBObject dbObject, bool erased) => ObjectErased?.Invoke(this, new ObjectErasedEventArgs(dbObject, erased));
 
         internal Handle NextHandle() => new Handle(++_lastHandle);
 

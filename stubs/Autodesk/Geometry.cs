@@ -92,6 +92,15 @@ namespace Autodesk.AutoCAD.Geometry
         public static Vector3d XAxis => new Vector3d(1, 0, 0);
         public static Vector3d ZAxis => new Vector3d(0, 0, 1);
 
+        public static Vector3d operator *(Vector3d v, double d) => new Vector3d(v.X * d, v.Y * d, v.Z * d);
+
+        public Vector3d GetNormal() => new Vector3d(X / Length, Y / Length, Z / Length);
+        public Vector3d Negate() => new Vector3d(-X, -Y, -Z);
+        /// <summary>By the arbitrary axis rule: Z × v, or Y × v when v is near the Z axis.</summary>
+        public Vector3d GetPerpendicularVector() => Math.Abs(X) < 1.0 / 64 && Math.Abs(Y) < 1.0 / 64
+            ? new Vector3d(Z, 0, -X)
+            : new Vector3d(-Y, X, 0);
+
     }
 
     public class Point3dCollection : IEnumerable<Point3d>
