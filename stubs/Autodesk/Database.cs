@@ -150,6 +150,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             Database?.TransactionManager.NoteOpenForWrite(this);
             IsErased = erasing;
+            Database?.RaiseObjectErased(this, erasing);
         }
 
         /// <summary>A copy of the object's state that a transaction restores when it is aborted.</summary>
@@ -400,6 +401,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 return _textStyleTableId;
             }
         }
+
+        public event ObjectErasedEventHandler ObjectErased;
+
+        internal void RaiseObjectErased(DBObject dbObject, bool erased) => ObjectErased?.Invoke(this, new ObjectErasedEventArgs(dbObject, erased));
 
         internal Handle NextHandle() => new Handle(++_lastHandle);
 

@@ -137,6 +137,11 @@ namespace Autodesk.AutoCAD.Geometry
         public static Vector3d operator +(Vector3d a, Vector3d b) => new Vector3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
         public static Vector3d operator -(Vector3d a, Vector3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static Vector3d operator -(Vector3d v) => v.Negate();
+
+        /// <summary>By the arbitrary axis rule: Z × v, or Y × v when v is near the Z axis.</summary>
+        public Vector3d GetPerpendicularVector() => Math.Abs(X) < 1.0 / 64 && Math.Abs(Y) < 1.0 / 64
+            ? new Vector3d(Z, 0, -X)
+            : new Vector3d(-Y, X, 0);
     }
 
     public struct Plane
