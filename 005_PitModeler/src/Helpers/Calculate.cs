@@ -5,10 +5,10 @@ using Autodesk.AutoCAD.Runtime;
 using Autodesk.Civil.ApplicationServices;
 using Autodesk.Civil.DatabaseServices;
 using PitModeler.Models;
-using PitModeler.UI;
 using System.Collections.Generic;
 using System.Windows.Controls;
 using acApp = Autodesk.AutoCAD.ApplicationServices.Application;
+using Entity = Autodesk.AutoCAD.DatabaseServices.Entity;
 
 namespace PitModeler.Helpers
 {

@@ -35,11 +35,11 @@ namespace RenreBex.Tests.PitModeler
             Enumerable.Range(0, polyline.NumberOfVertices).Select(polyline.GetPoint2dAt).ToArray();
 
         [Theory]
-        [InlineData(nameof(Ramp.CreatePitRamp), 110.0)]
-        [InlineData(nameof(Ramp.CreatePitRampUpDown), 90.0)]
-        [InlineData(nameof(Ramp.CreateDumpRamp), 110.0)]
-        [InlineData(nameof(Ramp.CreateDumpRampUpDown), 90.0)]
-        public void RampButton_DrawsTheClosedRampOutlineOnTheRampLayer_AndTheTaperedBorder(string kind, double endElevation)
+        [InlineData(nameof(Ramp.CreatePitRamp), 110.0, 6)]
+        [InlineData(nameof(Ramp.CreatePitRampUpDown), 90.0, 5)]
+        [InlineData(nameof(Ramp.CreateDumpRamp), 110.0, 5)]
+        [InlineData(nameof(Ramp.CreateDumpRampUpDown), 90.0, 5)]
+        public void RampButton_DrawsTheClosedRampOutlineOnTheRampLayer_AndTheTaperedBorder(string kind, double endElevation, int pitVertices)
         {
             var make = (FormPit.RampMaker)System.Delegate.CreateDelegate(typeof(FormPit.RampMaker), typeof(Ramp).GetMethod(kind));
             var drawing = new TestDrawing();
@@ -66,6 +66,9 @@ namespace RenreBex.Tests.PitModeler
             Assert.Equal(outline.First(), outline.Last());
             Assert.Contains(outline, p => System.Math.Abs(p.Z - endElevation) < 1e-9);
 
+            // The first edge, 150 long, is halved down to half the ramp length for a pit ramp
+            // going up, to the full length for the others; the midpoints stay in the pit polyline.
+            Assert.Equal(pitVertices, pit.NumberOfVertices);
             Polyline border = drawing.All<Polyline>().Single(p => p != pit);
             Assert.Contains(new Point2d(0, 0), Vertices(border));
             Assert.Equal(pit.NumberOfVertices + 2, border.NumberOfVertices);
