@@ -25,9 +25,31 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
     }
 
+    public delegate void DocumentCollectionEventHandler(object sender, DocumentCollectionEventArgs e);
+
+    public class DocumentCollectionEventArgs : EventArgs
+    {
+        internal DocumentCollectionEventArgs(Document document) { Document = document; }
+        public Document Document { get; }
+    }
+
     public class DocumentCollection
     {
-        public Document MdiActiveDocument { get; set; }
+        private Document _active;
+
+        /// <summary>The drawing the user works in; making another one active raises DocumentActivated.</summary>
+        public Document MdiActiveDocument
+        {
+            get => _active;
+            set
+            {
+                if (_active == value) return;
+                _active = value;
+                if (value != null) DocumentActivated?.Invoke(this, new DocumentCollectionEventArgs(value));
+            }
+        }
+
+        public event DocumentCollectionEventHandler DocumentActivated;
 
         /// <summary>Opens a new, empty drawing and makes it the active one.</summary>
         public Document Add(string templateFileName)

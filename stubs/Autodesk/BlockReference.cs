@@ -1,6 +1,6 @@
 // Stand-in for AutoCAD's block reference (Autodesk.AutoCAD.DatabaseServices.BlockReference): an
 // insert of a block table record at a point, named after its record. Not the real API: only what
-// the add-in calls.
+// the add-in calls. Its attributes are text objects it owns.
 using Autodesk.AutoCAD.Geometry;
 
 namespace Autodesk.AutoCAD.DatabaseServices
@@ -11,6 +11,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             Position = position;
             BlockTableRecord = blockTableRecord;
+            DynamicBlockTableRecord = blockTableRecord;
+            AttributeCollection = new AttributeCollection(this);
         }
 
         internal override string DxfName => "INSERT";
@@ -18,5 +20,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Point3d Position { get; set; }
         public ObjectId BlockTableRecord { get; set; }
         public string Name => ((BlockTableRecord)BlockTableRecord.GetObject()).Name;
+
+        /// <summary>The dynamic block's own definition; an insert of a dynamic block names an anonymous copy as its record.</summary>
+        public ObjectId DynamicBlockTableRecord { get; set; }
+        public bool IsDynamicBlock => DynamicBlockTableRecord != BlockTableRecord;
+        public AttributeCollection AttributeCollection { get; }
     }
 }

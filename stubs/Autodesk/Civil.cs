@@ -33,6 +33,7 @@ namespace Autodesk.Civil.ApplicationServices
         public PointGroupCollection PointGroups => new PointGroupCollection(_database);
         public CorridorCollection CorridorCollection => new CorridorCollection(_database);
         public CogoPointCollection CogoPoints => new CogoPointCollection(_database);
+        public DatabaseServices.Styles.StylesRoot Styles => new DatabaseServices.Styles.StylesRoot(_database);
     }
 }
 

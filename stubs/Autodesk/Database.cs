@@ -259,6 +259,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public class LayerTableRecord : SymbolTableRecord
     {
+        public Color Color { get; set; } = Color.FromColorIndex(ColorMethod.ByAci, 7);
     }
 
     public class BlockTableRecord : SymbolTableRecord, IEnumerable<ObjectId>
@@ -324,7 +325,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             BlockTableId = blockTable.AddToDatabase(this, ObjectId.Null);
             var layerTable = new LayerTable();
             LayerTableId = layerTable.AddToDatabase(this, ObjectId.Null);
-            Clayer = layerTable.Add(new LayerTableRecord { Name = "0" });
+            Clayer = LayerZero = layerTable.Add(new LayerTableRecord { Name = "0" });
             ModelSpaceId = blockTable.Add(new BlockTableRecord { Name = BlockTableRecord.ModelSpace });
             Tablestyle = new TableStyle { Name = "Standard" }.AddToDatabase(this, ObjectId.Null);
             CurrentSpaceId = ModelSpaceId;
@@ -338,6 +339,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId LayerTableId { get; }
         public ObjectId CurrentSpaceId { get; set; }
         public ObjectId Clayer { get; set; }
+        public ObjectId LayerZero { get; }
         public ObjectId Tablestyle { get; set; }
 
         internal Handle NextHandle() => new Handle(++_lastHandle);
@@ -366,6 +368,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal TransactionManager(Database database) { _database = database; }
 
         public Transaction TopTransaction => _transactions.Count > 0 ? _transactions.Peek() : null;
+
+        public int NumberOfActiveTransactions => _transactions.Count;
 
         public Transaction StartTransaction() => Push(new Transaction(this));
 
@@ -487,6 +491,7 @@ namespace Autodesk.AutoCAD.Colors
     public enum ColorMethod
     {
         ByAci = 195,
+        ByBlock = 193,
         ByLayer = 192
     }
 

@@ -420,6 +420,7 @@ namespace Autodesk.AutoCAD.EditorInput
 
     public class JigPromptPointOptions
     {
+        public JigPromptPointOptions() { }
         public JigPromptPointOptions(string message) { Message = message; }
         public string Message { get; set; }
         public UserInputControls UserInputControls { get; set; }

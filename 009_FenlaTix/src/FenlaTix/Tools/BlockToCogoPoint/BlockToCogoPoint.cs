@@ -283,7 +283,7 @@ namespace FenlaTix.Tools.BlockToCogoPoint
                 if (labelStyle != null)
                 {
                     // Levamos apenas os componentes de texto (Number, Description, Elevation)
-                    ObjectId[] components = labelStyle.GetComponents(Autodesk.Civil.DatabaseServices.Styles.LabelStyleComponentType.Text);
+                    ObjectIdCollection components = labelStyle.GetComponents(Autodesk.Civil.DatabaseServices.Styles.LabelStyleComponentType.Text);
 
                     foreach (ObjectId compId in components)
                     {

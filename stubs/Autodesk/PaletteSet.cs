@@ -1,0 +1,72 @@
+// Stand-in for AutoCAD's palette sets (Autodesk.AutoCAD.Windows.PaletteSet): a plain object that
+// holds the WinForms controls put in it and tells when it is shown or hidden. Not the real API:
+// only what the add-in calls.
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+
+namespace Autodesk.AutoCAD.Windows
+{
+    [Flags]
+    public enum DockSides
+    {
+        None = 0,
+        Left = 0x1000,
+        Right = 0x2000
+    }
+
+    [Flags]
+    public enum PaletteSetStyles
+    {
+        ShowAutoHideButton = 0x2,
+        ShowCloseButton = 0x8,
+        ShowPropertiesMenu = 0x10
+    }
+
+    public enum StateEventIndex
+    {
+        Hide = 0,
+        Show = 1
+    }
+
+    public class PaletteSetStateEventArgs : EventArgs
+    {
+        internal PaletteSetStateEventArgs(StateEventIndex newState) { NewState = newState; }
+        public StateEventIndex NewState { get; }
+    }
+
+    public delegate void PaletteSetStateEventHandler(object sender, PaletteSetStateEventArgs e);
+
+    public class PaletteSet
+    {
+        private bool _visible;
+
+        public PaletteSet(string name) { Name = name; }
+        public PaletteSet(string name, Guid id) : this(name) { Id = id; }
+
+        public string Name { get; }
+        public Guid Id { get; }
+        public Size Size { get; set; }
+        public Size MinimumSize { get; set; }
+        public DockSides DockEnabled { get; set; }
+        public PaletteSetStyles Style { get; set; }
+
+        /// <summary>The palettes added, by name, in order.</summary>
+        public List<(string Name, System.Windows.Forms.Control Control)> Palettes { get; } = new List<(string, System.Windows.Forms.Control)>();
+
+        public bool Visible
+        {
+            get => _visible;
+            set
+            {
+                if (_visible == value) return;
+                _visible = value;
+                StateChanged?.Invoke(this, new PaletteSetStateEventArgs(value ? StateEventIndex.Show : StateEventIndex.Hide));
+            }
+        }
+
+        public event PaletteSetStateEventHandler StateChanged;
+
+        public void Add(string name, System.Windows.Forms.Control control) => Palettes.Add((name, control));
+    }
+}
