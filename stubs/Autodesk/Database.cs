@@ -94,6 +94,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         private readonly List<ObjectId> _ids = new List<ObjectId>();
 
+        public ObjectIdCollection() { }
         public ObjectIdCollection(IEnumerable<ObjectId> ids) { _ids.AddRange(ids); }
 
         public int Count => _ids.Count;
@@ -144,6 +145,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             Database?.TransactionManager.NoteOpenForWrite(this);
             IsErased = erasing;
+            Database?.RaiseObjectErased(this, erasing);
         }
 
         /// <summary>A copy of the object's state that a transaction restores when it is aborted.</summary>
@@ -341,6 +343,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId Clayer { get; set; }
         public ObjectId LayerZero { get; }
         public ObjectId Tablestyle { get; set; }
+
+        public event ObjectErasedEventHandler ObjectErased;
+
+        internal void RaiseObjectErased(DBObject dbObject, bool erased) => ObjectErased?.Invoke(this, new ObjectErasedEventArgs(dbObject, erased));
 
         internal Handle NextHandle() => new Handle(++_lastHandle);
 

@@ -11,8 +11,8 @@ namespace Autodesk.AutoCAD.Windows
     public enum DockSides
     {
         None = 0,
-        Left = 0x1000,
-        Right = 0x2000
+        Left = 0x2000,
+        Right = 0x4000
     }
 
     [Flags]
@@ -51,7 +51,7 @@ namespace Autodesk.AutoCAD.Windows
         public DockSides DockEnabled { get; set; }
         public PaletteSetStyles Style { get; set; }
 
-        /// <summary>The palettes added, by name, in order.</summary>
+        /// <summary>The palettes, one tab each, in the order added.</summary>
         public List<(string Name, System.Windows.Forms.Control Control)> Palettes { get; } = new List<(string, System.Windows.Forms.Control)>();
 
         public bool Visible
