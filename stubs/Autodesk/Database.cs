@@ -261,6 +261,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public class LayerTableRecord : SymbolTableRecord
     {
+        public Color Color { get; set; } = Color.FromColorIndex(ColorMethod.ByAci, 7);
     }
 
     public class BlockTableRecord : SymbolTableRecord, IEnumerable<ObjectId>
@@ -326,7 +327,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             BlockTableId = blockTable.AddToDatabase(this, ObjectId.Null);
             var layerTable = new LayerTable();
             LayerTableId = layerTable.AddToDatabase(this, ObjectId.Null);
-            Clayer = layerTable.Add(new LayerTableRecord { Name = "0" });
+            Clayer = LayerZero = layerTable.Add(new LayerTableRecord { Name = "0" });
             ModelSpaceId = blockTable.Add(new BlockTableRecord { Name = BlockTableRecord.ModelSpace });
             Tablestyle = new TableStyle { Name = "Standard" }.AddToDatabase(this, ObjectId.Null);
             CurrentSpaceId = ModelSpaceId;
@@ -340,6 +341,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId LayerTableId { get; }
         public ObjectId CurrentSpaceId { get; set; }
         public ObjectId Clayer { get; set; }
+        public ObjectId LayerZero { get; }
         public ObjectId Tablestyle { get; set; }
 
         public event ObjectErasedEventHandler ObjectErased;
@@ -372,6 +374,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal TransactionManager(Database database) { _database = database; }
 
         public Transaction TopTransaction => _transactions.Count > 0 ? _transactions.Peek() : null;
+
+        public int NumberOfActiveTransactions => _transactions.Count;
 
         public Transaction StartTransaction() => Push(new Transaction(this));
 
@@ -493,6 +497,7 @@ namespace Autodesk.AutoCAD.Colors
     public enum ColorMethod
     {
         ByAci = 195,
+        ByBlock = 193,
         ByLayer = 192
     }
 
