@@ -7,6 +7,7 @@ using System.Windows.Input;
 using Autodesk.AutoCAD.DatabaseServices;
 using GradingDesign.Models;
 using GradingDesign.Services.Interfaces;
+using RelayCommandNoParam = SurfaceCav.ViewModels.RelayCommand;
 
 namespace GradingDesign.ViewModels
 {
@@ -50,6 +51,8 @@ namespace GradingDesign.ViewModels
             _fillMaxHeight = 4.0;
             _fillBenchWidth = 2.0;
             _fillBenchSlopePercent = -2.0;
+            _currentParams.CutBenchSlopePercent = _cutBenchSlopePercent;
+            _currentParams.FillBenchSlopePercent = _fillBenchSlopePercent;
 
             StatusMessage = "Plugin carregado. Selecione a base e a superfície alvo.";
             

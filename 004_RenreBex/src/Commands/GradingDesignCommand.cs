@@ -13,8 +13,6 @@ using GradingDesign.Services.Interfaces;
 using GradingDesign.ViewModels;
 using GradingDesign.Views;
 
-[assembly: CommandClass(typeof(GradingDesignCommand))]
-
 namespace RenreBex.Commands
 {
     /// <summary>
