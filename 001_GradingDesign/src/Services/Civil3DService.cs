@@ -45,9 +45,9 @@ namespace GradingDesign.Services
 
             using (Transaction tr = Doc.Database.TransactionManager.StartTransaction())
             {
-                var curve = (Curve)tr.GetObject(polylineId, OpenMode.ForRead);
-                startDist = curve.GetDistAtPoint(curve.GetClosestPointTo(start.Value, false));
-                endDist = curve.GetDistAtPoint(curve.GetClosestPointTo(end.Value, false));
+                var polyline = (Polyline)tr.GetObject(polylineId, OpenMode.ForRead);
+                startDist = polyline.GetDistAtPoint(polyline.GetClosestPointTo(start.Value, false));
+                endDist = polyline.GetDistAtPoint(polyline.GetClosestPointTo(end.Value, false));
             }
             return true;
         }
@@ -65,15 +65,10 @@ namespace GradingDesign.Services
                 .OfType<TinSurface>().FirstOrDefault(s => s.Name == surfaceName)
             ?? throw new ArgumentException("Superfície não encontrada: " + surfaceName);
 
-        /// <summary>The surface's elevation at the point, NaN outside it.</summary>
         public double GetSurfaceElevationAt(string surfaceName, double x, double y)
         {
             using (Transaction tr = Doc.Database.TransactionManager.StartTransaction())
-            {
-                TinSurface surface = FindSurface(tr, surfaceName);
-                try { return surface.FindElevationAtXY(x, y); }
-                catch (Autodesk.Civil.PointNotOnEntityException) { return double.NaN; }
-            }
+                return FindSurface(tr, surfaceName).FindElevationAtXY(x, y);
         }
 
         public SurfaceCache GetSurfaceCache(string surfaceName, double minX, double minY, double maxX, double maxY)
@@ -81,7 +76,7 @@ namespace GradingDesign.Services
             var cache = new SurfaceCache();
             using (Transaction tr = Doc.Database.TransactionManager.StartTransaction())
             {
-                foreach (TinSurfaceTriangle t in FindSurface(tr, surfaceName).Triangles)
+                foreach (TinSurfaceTriangle t in FindSurface(tr, surfaceName).GetTriangles(false))
                 {
                     Point3d a = t.Vertex1.Location, b = t.Vertex2.Location, c = t.Vertex3.Location;
                     if (Math.Max(a.X, Math.Max(b.X, c.X)) < minX || Math.Min(a.X, Math.Min(b.X, c.X)) > maxX
