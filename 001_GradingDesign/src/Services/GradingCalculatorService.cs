@@ -225,7 +225,7 @@ namespace GradingDesign.Services
                 double a = _along[i], b = _along[i + 1];
                 int count = (int)Math.Ceiling((b - a) / step);
                 var alongs = Enumerable.Range(1, Math.Max(0, count - 1)).Select(k => a + (b - a) * k / count).ToList();
-                if (RegionOnly) alongs.AddRange(new[] { _lo, _hi }.Where(d => d > a + Eps && d < b - Eps));
+                if (RegionOnly) alongs.AddRange(new[] { _lo, _hi }.Where(d => d > a + Eps && d < b - Eps && !alongs.Any(s => Math.Abs(s - d) < Eps)).ToList());
                 var normal = Normal(i);
                 foreach (double d in alongs.Where(InRegion).OrderBy(d => d))
                     yield return (EdgePoint(i, (d - a) / (b - a)), normal.X, normal.Y, false);
