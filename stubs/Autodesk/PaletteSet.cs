@@ -1,6 +1,6 @@
 // Stand-in for AutoCAD's palette sets (Autodesk.AutoCAD.Windows.PaletteSet): a plain object that
-// holds the WinForms controls put in it and tells when it is shown or hidden. Not the real API:
-// only what the add-in calls.
+// holds the WinForms controls and WPF visuals put in it and tells when it is shown or hidden. Not
+// the real API: only what the add-in calls.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -49,10 +49,12 @@ namespace Autodesk.AutoCAD.Windows
         public Size Size { get; set; }
         public Size MinimumSize { get; set; }
         public DockSides DockEnabled { get; set; }
+        public DockSides Dock { get; set; }
+        public bool KeepFocus { get; set; }
         public PaletteSetStyles Style { get; set; }
 
         /// <summary>The palettes, one tab each, in the order added.</summary>
-        public List<(string Name, System.Windows.Forms.Control Control)> Palettes { get; } = new List<(string, System.Windows.Forms.Control)>();
+        public List<(string Name, object Control)> Palettes { get; } = new List<(string, object)>();
 
         public bool Visible
         {
@@ -68,5 +70,7 @@ namespace Autodesk.AutoCAD.Windows
         public event PaletteSetStateEventHandler StateChanged;
 
         public void Add(string name, System.Windows.Forms.Control control) => Palettes.Add((name, control));
+
+        public void AddVisual(string name, System.Windows.Media.Visual control) => Palettes.Add((name, control));
     }
 }
