@@ -17,11 +17,12 @@ namespace RenreBex.Tests.Reporting
 
         internal RoadDrawing()
         {
-            Alignment = new Alignment { Name = "Eixo 1" };
-            Alignment.Entities.AddLine(new Point2d(0, 0), new Point2d(100, 0));
-            Alignment.Entities.AddArc(new Point2d(100, 0), new Point2d(150, 50), System.Math.Tan(System.Math.PI / 8));
-            Alignment.Entities.AddLine(new Point2d(150, 50), new Point2d(150, 150));
-            Drawing.Add(Alignment);
+            var path = new Polyline();
+            path.AddVertexAt(0, new Point2d(0, 0), 0, 0, 0);
+            path.AddVertexAt(1, new Point2d(100, 0), System.Math.Tan(System.Math.PI / 8), 0, 0);
+            path.AddVertexAt(2, new Point2d(150, 50), 0, 0, 0);
+            path.AddVertexAt(3, new Point2d(150, 150), 0, 0, 0);
+            Alignment = Drawing.Add(new Alignment { Name = "Eixo 1", Path = path });
 
             var design = new Profile { Name = "Projeto", AlignmentId = Alignment.ObjectId, ProfileType = ProfileType.FG };
             design.PVIs.AddPVI(0, 100);
