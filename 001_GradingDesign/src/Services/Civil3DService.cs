@@ -150,7 +150,7 @@ namespace GradingDesign.Services
                 breaklines.AddRange(result.AllBreaklines.Where(l => l.Count > 1).Select(l => AddPolyline3d(tr, space, l, 8)));
 
                 var surface = (TinSurface)tr.GetObject(TinSurface.Create(Doc.Database, surfaceName), OpenMode.ForWrite);
-                surface.BreaklinesDefinition.AddStandardBreaklines(new ObjectIdCollection(breaklines), 0.01, 0, 0, 0);
+                surface.BreaklinesDefinition.AddStandardBreaklines(new ObjectIdCollection(breaklines.ToArray()), 0.01, 0, 0, 0);
                 Point3dCollection boundary = Boundary(result);
                 if (boundary.Count > 2) surface.BoundariesDefinition.AddBoundaries(boundary, 1.0, SurfaceBoundaryType.Outer, true);
                 surface.Rebuild();
@@ -167,7 +167,7 @@ namespace GradingDesign.Services
         {
             Point3dCollection daylight = result.DaylightLine;
             if (daylight.Count > 3 && daylight[0] == daylight[daylight.Count - 1]) return daylight;
-            return new Point3dCollection(result.BaseRegionLine.Concat(daylight.Reverse()));
+            return new Point3dCollection(result.BaseRegionLine.Cast<Point3d>().Concat(daylight.Cast<Point3d>().Reverse()).ToArray());
         }
 
         /// <summary>Forgets the preview, so the lines drawn last stay in the drawing.</summary>

@@ -48,9 +48,6 @@ namespace RenreBex.Tests.GradingDesign
             return new GradingViewModel(civil3DService, calculatorService);
         }
 
-        private static GradingParameters Parameters(Polyline pad) =>
-            new GradingParameters { BasePolylineId = pad.ObjectId, TargetSurfaceName = "Terreno", CutBenchSlopePercent = -2, FillBenchSlopePercent = -2 };
-
         [Fact]
         public void TheHostFindsTheGradingCommand()
         {
@@ -149,21 +146,23 @@ namespace RenreBex.Tests.GradingDesign
         }
 
         [Fact]
-        public void Benches_BreakTheSlopeAfterEachMaxHeight_WithTheirCrossSlope()
+        public void Benches_BreakTheSlopeAfterEachMaxHeight_WithTheCrossSlopeShown()
         {
             var (drawing, pad) = PadOver((x, y) => 0, -6);
-            GradingParameters parameters = Parameters(pad);
-            parameters.CutSlopePercent = 100;
-            parameters.UseCutBenches = true;
+            GradingViewModel viewModel = ViewModel(out _, out _);
+            viewModel.CutSlope = 100;
+            viewModel.UseCutBenches = true;
 
-            GradingResult result = new GradingCalculatorService(new Civil3DService()).CalculateGrading(parameters);
+            drawing.Run(() => viewModel.SelectBaseCommand.Execute(null), pad.Handle.ToString());
 
-            // Up 4 m on the face, a 2 m bench falling 2 % back to the slope, up the last 2.04 m.
-            Point3dCollection rib = result.CutLines.First(l => l[0] == new Point3d(10, 0, -6));
+            // Up 4 m on the face, a 2 m bench falling 2 % (the palette's -2) back to the slope, up the last 2.04 m.
+            Polyline3d[] preview = drawing.All<Polyline3d>();
+            Point3d[] rib = preview.Where(p => p.Color.ColorIndex == 1).Select(p => Vertices(drawing, p)).First(v => v[0] == new Point3d(10, 0, -6));
             Assert.Equal(new[] { 0, 4, 6, 8.04 }, rib.Select(pt => Math.Round(-pt.Y, 9)));
             Assert.Equal(new[] { -6, -2, -2.04, 0 }, rib.Select(pt => Math.Round(pt.Z, 9)));
-            Assert.Equal(2, result.FeatureLines.Count);
-            Assert.All(result.FeatureLines[0], pt => Assert.Equal(4, DistanceToSquare(pt), 6));
+            Polyline3d[] benchEdges = preview.Where(p => p.Color.ColorIndex == 6).ToArray();
+            Assert.Equal(2, benchEdges.Length);
+            Assert.All(Vertices(drawing, benchEdges[0]), pt => Assert.Equal(4, DistanceToSquare(pt), 6));
         }
 
         [Fact]
@@ -171,7 +170,7 @@ namespace RenreBex.Tests.GradingDesign
         {
             var (drawing, pad) = PadOver((x, y) => 0, -100, size: 10);
 
-            GradingResult result = new GradingCalculatorService(new Civil3DService()).CalculateGrading(Parameters(pad));
+            GradingResult result = new GradingCalculatorService(new Civil3DService()).CalculateGrading(new GradingParameters { BasePolylineId = pad.ObjectId, TargetSurfaceName = "Terreno" });
 
             Assert.Empty(result.DaylightLine);
             Assert.Empty(result.CutLines);
