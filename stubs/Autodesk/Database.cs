@@ -128,6 +128,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Handle = database.NextHandle();
             database.Objects.Add(ObjectId);
             OnAddedToDatabase();
+            database.RaiseObjectAppended(this);
             return ObjectId;
         }
 
@@ -344,8 +345,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId LayerZero { get; }
         public ObjectId Tablestyle { get; set; }
 
+        public event ObjectEventHandler ObjectAppended;
+        /// <summary>Raised when the outermost transaction commits, for each object it opened for write.</summary>
+        public event ObjectEventHandler ObjectModified;
         public event ObjectErasedEventHandler ObjectErased;
 
+        internal void RaiseObjectAppended(DBObject dbObject) => ObjectAppended?.Invoke(this, new ObjectEventArgs(dbObject));
+        internal void RaiseObjectModified(DBObject dbObject) => ObjectModified?.Invoke(this, new ObjectEventArgs(dbObject));
         internal void RaiseObjectErased(DBObject dbObject, bool erased) => ObjectErased?.Invoke(this, new ObjectErasedEventArgs(dbObject, erased));
 
         internal Handle NextHandle() => new Handle(++_lastHandle);
@@ -451,6 +457,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 _outer._created.AddRange(_created);
             }
             Close();
+            if (_outer == null)
+                foreach (DBObject obj in _snapshots.Keys.Where(o => !o.IsErased)) obj.Database?.RaiseObjectModified(obj);
         }
 
         public void Abort()

@@ -3,6 +3,15 @@ using System;
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
+    public delegate void ObjectEventHandler(object sender, ObjectEventArgs e);
+
+    public class ObjectEventArgs : EventArgs
+    {
+        internal ObjectEventArgs(DBObject dbObject) { DBObject = dbObject; }
+
+        public DBObject DBObject { get; }
+    }
+
     public delegate void ObjectErasedEventHandler(object sender, ObjectErasedEventArgs e);
 
     public class ObjectErasedEventArgs : EventArgs
