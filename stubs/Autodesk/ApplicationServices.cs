@@ -23,6 +23,8 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
         public static void ShowModelessWindow(System.Windows.Window window) => Core.Application.ShowModelessWindow(window);
 
+        public static bool? ShowModalWindow(System.Windows.Window window) => Core.Application.ShowModalWindow(window);
+
     }
 
     public class DocumentCollection
