@@ -27,12 +27,15 @@ namespace Autodesk.Civil.ApplicationServices
 
         internal CivilDocument(Database database) { _database = database; }
 
+        public static CivilDocument GetCivilDocument(Database database) => new CivilDocument(database);
+
         public ObjectIdCollection GetAlignmentIds() => Drawing.Find<Alignment>(_database);
         public ObjectIdCollection GetSurfaceIds() => Drawing.Find<Surface>(_database);
         public ObjectIdCollection GetPipeNetworkIds() => Drawing.Find<Network>(_database);
         public PointGroupCollection PointGroups => new PointGroupCollection(_database);
         public CorridorCollection CorridorCollection => new CorridorCollection(_database);
         public CogoPointCollection CogoPoints => new CogoPointCollection(_database);
+        public DatabaseServices.Styles.StylesRoot Styles => new DatabaseServices.Styles.StylesRoot(_database);
     }
 }
 
@@ -79,6 +82,16 @@ namespace Autodesk.Civil.DatabaseServices
             ObjectId id = Drawing.Find<CogoPoint>(_database, p => p.PointNumber == pointNumber).FirstOrDefault();
             return id.IsNull ? throw new ArgumentException("No point numbered " + pointNumber) : id;
         }
+
+        /// <summary>A new point in model space, numbered one past the drawing's highest number.</summary>
+        public ObjectId Add(Point3d location, bool useNextPointNumberSetting)
+        {
+            uint number = Drawing.Find<CogoPoint>(_database).Select(id => ((CogoPoint)id.GetObject()).PointNumber).DefaultIfEmpty(0u).Max() + 1;
+            var point = new CogoPoint { PointNumber = number, Location = location };
+            ObjectId pointId = ((BlockTableRecord)_database.ModelSpaceId.GetObject()).AppendEntity(point);
+            _database.TransactionManager.TopTransaction?.AddNewlyCreatedDBObject(point, true);
+            return pointId;
+        }
     }
 
     public class CogoPoint : Entity
@@ -86,6 +99,12 @@ namespace Autodesk.Civil.DatabaseServices
         internal override string ClassName => "AeccDbCogoPoint";
         internal override string DxfName => "AECC_COGO_POINT";
         public uint PointNumber { get; set; }
+        public string RawDescription { get; set; } = "";
+        public Point3d Location { get; set; }
+        public ObjectId StyleId { get; set; }
+        public ObjectId LabelStyleId { get; set; }
+
+        protected override IEnumerable<Point3d> ExtentPoints() => new[] { Location };
     }
 
     /// <summary>A point group not held in model space; it takes in the drawing's points whose numbers it includes.</summary>
@@ -100,11 +119,51 @@ namespace Autodesk.Civil.DatabaseServices
             .Select(id => ((CogoPoint)id.GetObject()).PointNumber).OrderBy(n => n).ToArray();
     }
 
-    public class Alignment : Entity
+    /// <summary>
+    /// An alignment: a path in plan (Civil 3D builds it from its entities; here it is given as a
+    /// polyline) stationed from StartingStation. Its parameter is the distance along the path;
+    /// offsets are positive to the right.
+    /// </summary>
+    public partial class Alignment : Curve
     {
         internal override string ClassName => "AeccDbAlignment";
         internal override string DxfName => "AECC_ALIGNMENT";
         public string Name { get; set; }
+        public Polyline Path { get; set; }
+        public double StartingStation { get; set; }
+        public double EndingStation => StartingStation + Length;
+        public override double Length => Path?.Length ?? 0;
+        public override double Area => 0;
+
+        internal override List<CurveSegment> Pieces() => Path?.Pieces() ?? throw new AutoCAD.Runtime.Exception(AutoCAD.Runtime.ErrorStatus.InvalidInput, "The alignment has no geometry.");
+        internal override double ParamAt(int piece, double fraction) => Pieces().Take(piece).Sum(p => p.Length) + Pieces()[piece].Length * fraction;
+        internal override (int Piece, double Fraction) PieceAt(double param) => PieceAtDistance(param);
+
+        /// <summary>The point at the station and offset; a station off the alignment is a range error.</summary>
+        public void PointLocation(double station, double offset, ref double easting, ref double northing)
+        {
+            if (station < StartingStation - 1e-8 || station > EndingStation + 1e-8)
+                throw new AutoCAD.Runtime.Exception(AutoCAD.Runtime.ErrorStatus.OutOfRange, "The station is off the alignment.");
+            var (piece, fraction) = PieceAtDistance(Math.Max(0, Math.Min(Length, station - StartingStation)));
+            CurveSegment segment = Pieces()[piece];
+            Point3d point = segment.At(fraction);
+            Vector3d direction = segment.Direction(fraction);
+            easting = point.X + direction.Y * offset;
+            northing = point.Y - direction.X * offset;
+        }
+
+        /// <summary>The station and offset (right positive) of the point's closest point on the alignment.</summary>
+        public void StationOffset(double easting, double northing, ref double station, ref double offset)
+        {
+            var point = new Point3d(easting, northing, 0);
+            Point3d onPath = GetClosestPointTo(point, false);
+            double distance = GetDistAtPoint(onPath);
+            Vector3d direction = GetFirstDerivative(distance).GetNormal();
+            station = StartingStation + distance;
+            offset = (point.X - onPath.X) * direction.Y - (point.Y - onPath.Y) * direction.X;
+        }
+
+        public override void Explode(DBObjectCollection entitySet) => ExplodePieces(entitySet);
 
         public ObjectIdCollection GetSampleLineGroupIds() => Drawing.Find<SampleLineGroup>(Database, g => g.ParentAlignmentId == ObjectId);
         public ObjectIdCollection GetProfileViewIds() => Drawing.Find<ProfileView>(Database, v => v.AlignmentId == ObjectId);
@@ -165,7 +224,7 @@ namespace Autodesk.Civil.DatabaseServices
         public ObjectId FeatureId { get; set; }
     }
 
-    public class Surface : Entity
+    public partial class Surface : Entity
     {
         internal override string ClassName => "AeccDbSurface";
         internal override string DxfName => "AECC_SURFACE";
@@ -180,14 +239,14 @@ namespace Autodesk.Civil.DatabaseServices
         public ObjectId AlignmentId { get; set; }
     }
 
-    public class Network : Entity
+    public partial class Network : Entity
     {
         internal override string ClassName => "AeccDbPipeNetwork";
         internal override string DxfName => "AECC_PIPE_NETWORK";
         public string Name { get; set; }
     }
 
-    public class Corridor : Entity
+    public partial class Corridor : Entity
     {
         internal override string ClassName => "AeccDbCorridor";
         internal override string DxfName => "AECC_CORRIDOR";
