@@ -87,17 +87,19 @@ namespace RoadMarking.Infrastructure.Civil3D
                     {
                         var tipoUpper = qItem.Tipo.ToUpper();
                         // Types starting with L are longitudinal, except LRE, LOMBADA and LDP,
-                        // which fall through to the later checks. This test runs first, so an
-                        // L-type containing ZEBRA is still longitudinal.
-                        if (tipoUpper.StartsWith("L") && !tipoUpper.StartsWith("LRE") && !tipoUpper.StartsWith("LOMBADA") && !tipoUpper.StartsWith("LDP"))
+                        // which fall through to the later checks; so are MCI and MFR. This test
+                        // runs first, so an L-type containing ZEBRA is still longitudinal. MAC is
+                        // the zebra-hatched area, and the arrows are symbols.
+                        if ((tipoUpper.StartsWith("L") && !tipoUpper.StartsWith("LRE") && !tipoUpper.StartsWith("LOMBADA") && !tipoUpper.StartsWith("LDP")) || tipoUpper == "MCI" || tipoUpper == "MFR")
                         {
                             qItem.Category = QuantityCategory.Longitudinal;
                         }
-                        else if (tipoUpper.Contains("ZEBRA"))
+                        else if (tipoUpper.Contains("ZEBRA") || tipoUpper == "MAC")
                         {
                             qItem.Category = QuantityCategory.Zebra;
                         }
-                        else if (tipoUpper.Contains("R-2") || tipoUpper.Contains("SIMBOLO") || tipoUpper.Contains("SIP"))
+                        else if (tipoUpper.Contains("R-2") || tipoUpper.Contains("SIMBOLO") || tipoUpper.Contains("SÍMBOLO") || tipoUpper.Contains("SIP")
+                            || tipoUpper.StartsWith("SETA") || tipoUpper.StartsWith("SIGA EM FRENTE") || tipoUpper.StartsWith("RETORNE"))
                         {
                             qItem.Category = QuantityCategory.Symbol;
                         }

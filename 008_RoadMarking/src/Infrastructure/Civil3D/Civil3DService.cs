@@ -459,12 +459,19 @@ namespace RoadMarking.Infrastructure.Civil3D
         private static void CreateBlocksForStrategy(Transaction tr, Database db, IMarkingStrategy strategy, ObjectIdCollection ids, MarkingConfig config, ObjectId alignmentId, string psdName, string suffix)
         {
             // Retention-line blocks always carry the colour name "Branca", the LRE material and
-            // the retention colour index. Width, surface and mode come from the calling config.
+            // the retention colour index; their width is the retention width. Points, stations,
+            // surface and mode come from the calling config.
             var retentionConfig = new MarkingConfig {
                 ColorName = "Branca",
                 ColorIndex = config.RetentionColorIndex,
                 Material = MarkingMaterialManager.Load().GetMaterialForStrategy("LRE", "Tinta Acrílica"),
-                Width = config.Width,
+                Width = config.RetentionWidth,
+                RetentionWidth = config.RetentionWidth,
+                Point1 = config.Point1,
+                Point2 = config.Point2,
+                StartStation = config.StartStation,
+                EndStation = config.EndStation,
+                LateralOffset = config.LateralOffset,
                 ProjectToSurface = config.ProjectToSurface,
                 TargetSurfaceId = config.TargetSurfaceId,
                 Mode = config.Mode,

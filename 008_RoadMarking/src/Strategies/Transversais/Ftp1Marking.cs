@@ -272,7 +272,6 @@ namespace RoadMarking.Strategies.Transversais
 
                         if (segment != null)
                         {
-                            _lastCalculatedArea += segment.Area;
                             btr.AppendEntity(segment);
                             tr.AddNewlyCreatedDBObject(segment, true);
                             createdPolylineIds.Add(segment.ObjectId);
@@ -446,7 +445,6 @@ namespace RoadMarking.Strategies.Transversais
 
                         if (stripeSegment != null)
                         {
-                            _lastCalculatedArea += stripeSegment.Area;
                             btr.AppendEntity(stripeSegment);
                             tr.AddNewlyCreatedDBObject(stripeSegment, true);
                             createdPolylineIds.Add(stripeSegment.ObjectId);

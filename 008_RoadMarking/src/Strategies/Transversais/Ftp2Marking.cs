@@ -223,8 +223,6 @@ namespace RoadMarking.Strategies.Transversais
                         polyLine2 = Core.Utils.GeometryUtils.ClipPolylineByBoundaries(polyLine2, boundaries, polyLine2.StartPoint, config.BoundaryOffset, midPoint2);
                     }
 
-                    _lastCalculatedArea += polyLine1.Area + polyLine2.Area;
-
                     btr.AppendEntity(polyLine1);
                     tr.AddNewlyCreatedDBObject(polyLine1, true);
                     btr.AppendEntity(polyLine2);
@@ -379,8 +377,6 @@ namespace RoadMarking.Strategies.Transversais
                     polyLine2.Closed = true;
 
                     if (boundaries.Count > 0) polyLine2 = Core.Utils.GeometryUtils.ClipPolylineByBoundaries(polyLine2, boundaries, polyLine2.StartPoint, config.BoundaryOffset, null);
-
-                    _lastCalculatedArea += polyLine1.Area + polyLine2.Area;
 
                     btr.AppendEntity(polyLine1);
                     tr.AddNewlyCreatedDBObject(polyLine1, true);

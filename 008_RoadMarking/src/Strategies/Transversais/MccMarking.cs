@@ -673,8 +673,11 @@ namespace RoadMarking.Strategies.Transversais
                     }
                     hFinal.EvaluateHatch(true);
                     generatedObjects.Add(hFinal.ObjectId);
-                    foreach (ObjectId pid in mccPolys) 
+                    foreach (ObjectId pid in mccPolys)
+                    {
                         generatedObjects.Add(pid);
+                        _lastCalculatedArea += ((Polyline)tr.GetObject(pid, OpenMode.ForRead)).Area;
+                    }
                 }
 
                 // Process LREs
