@@ -316,7 +316,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         private readonly Dictionary<string, ObjectId> _records = new Dictionary<string, ObjectId>(StringComparer.OrdinalIgnoreCase);
 
-        public bool Has(string name) => _records.ContainsKey(name);
+        public bool Has(string name) => _records.TryGetValue(name, out ObjectId id) && !id.IsErased;
         public ObjectId this[string name] => _records.TryGetValue(name, out ObjectId id)
             ? id : throw new Runtime.Exception(ErrorStatus.InvalidInput, "No record named " + name);
 
