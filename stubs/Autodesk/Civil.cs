@@ -124,7 +124,7 @@ namespace Autodesk.Civil.DatabaseServices
     /// polyline) stationed from StartingStation. Its parameter is the distance along the path;
     /// offsets are positive to the right.
     /// </summary>
-    public class Alignment : Curve
+    public partial class Alignment : Curve
     {
         internal override string ClassName => "AeccDbAlignment";
         internal override string DxfName => "AECC_ALIGNMENT";
@@ -239,14 +239,14 @@ namespace Autodesk.Civil.DatabaseServices
         public ObjectId AlignmentId { get; set; }
     }
 
-    public class Network : Entity
+    public partial class Network : Entity
     {
         internal override string ClassName => "AeccDbPipeNetwork";
         internal override string DxfName => "AECC_PIPE_NETWORK";
         public string Name { get; set; }
     }
 
-    public class Corridor : Entity
+    public partial class Corridor : Entity
     {
         internal override string ClassName => "AeccDbCorridor";
         internal override string DxfName => "AECC_CORRIDOR";
