@@ -65,8 +65,30 @@ namespace RenreBex.Tests.Reporting
             Assert.Equal("100.730", rows[2]["{{Ponto.Esq.Z.ETW}}"]);
             Assert.Equal("-", rows[16]["{{Ponto.Esq.Z.ETW}}"]);
             Assert.Equal("FINAL", rows[16]["{{Estaca.Notavel}}"]);
+            // Past its end a profile gives its last elevation.
+            Assert.Equal("99.000", rows[16]["{{Perfil.Terreno.Z}}"]);
             Assert.Equal("150.0000", rows[16]["{{Centro.X}}"]);
             Assert.Equal("150.0000", rows[16]["{{Centro.Y}}"]);
+        }
+
+        [Fact]
+        public void TheSettingsChooseTheRangeTheMinorStationsAndHowStationsAndCoordinatesAreWritten()
+        {
+            new RoadDrawing();
+            var settings = new ReportFormatSettings
+            {
+                StartStation = 50, EndStation = 150, IncludeMinorStations = true, IncludeGeometryPoints = false,
+                IncludeVerticalGeometryPoints = false, StationSeparator = " + ", StationDecimals = 1, CoordinateDecimals = 2
+            };
+
+            var rows = Rows(settings, out _);
+
+            Assert.Equal(new[] { "2 + 10.0", "3 + 00.0", "3 + 10.0", "4 + 00.0", "4 + 10.0", "5 + 00.0", "5 + 10.0", "6 + 00.0",
+                "6 + 10.0", "7 + 00.0", "7 + 10.0" }, rows.Select(r => r["{{Estaca}}"]));
+            Assert.All(rows, r => Assert.Equal("", r["{{Estaca.Notavel}}"]));
+            Assert.Equal("50.00", rows[0]["{{Centro.X}}"]);
+            // A station a hair short of a major one is written as that major station.
+            Assert.Equal("2+00.000", FormatterHelper.FormatStation(39.99999, new ReportFormatSettings()));
         }
     }
 }

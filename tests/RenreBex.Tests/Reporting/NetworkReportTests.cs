@@ -41,6 +41,8 @@ namespace RenreBex.Tests.Reporting
             Assert.Equal("99.000", page["{{Pipe.EndZ}}"]);
             Assert.Equal("3.300", page["{{Structure.Depth}}"]);
             Assert.Equal("20.0000", page["{{Structure.Northing}}"]);
+            // A page with more pipes than structures: what it lacks prints "-".
+            Assert.Equal("-", new NetworkTokenProvider().ResolveAll(new List<object> { pipe, network }, new ReportFormatSettings())["{{Structure.Name}}"]);
         }
     }
 }

@@ -7,7 +7,7 @@ namespace RenreBex.Tests.Reporting
     /// <summary>
     /// A drawing with one road: an alignment running east 100 m, turning left on a 50 m radius
     /// quarter circle, then north 100 m; a design profile rising 2 % to a PVI at 100 m (40 m
-    /// curve) then falling 2 %; a ground profile; a corridor from 0 to 200 every 25 m with a crown
+    /// curve) then falling 2 %; a ground profile to 200 m; a corridor from 0 to 200 every 25 m with a crown
     /// and two edges 3.5 m out, 7 cm below it.
     /// </summary>
     internal sealed class RoadDrawing
@@ -31,7 +31,7 @@ namespace RenreBex.Tests.Reporting
             Drawing.Add(design);
             var ground = new Profile { Name = "Terreno", AlignmentId = Alignment.ObjectId, ProfileType = ProfileType.EG };
             ground.PVIs.AddPVI(0, 95);
-            ground.PVIs.AddPVI(300, 101);
+            ground.PVIs.AddPVI(200, 99);
             Drawing.Add(ground);
 
             var corridor = new Corridor { Name = "Corredor 1" };
