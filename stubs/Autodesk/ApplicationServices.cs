@@ -105,9 +105,11 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
 
 namespace Autodesk.AutoCAD.Windows
 {
-    /// <summary>AutoCAD's main frame: only its native handle.</summary>
+    /// <summary>AutoCAD's main frame: its native handle; focusing it does nothing here.</summary>
     public class Window
     {
         public IntPtr Handle { get; } = IntPtr.Zero;
+
+        public void Focus() { }
     }
 }

@@ -9,7 +9,7 @@ using Autodesk.AutoCAD.Geometry;
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
-    public abstract class Curve : Entity
+    public abstract partial class Curve : Entity
     {
         public virtual bool Closed { get; set; }
         public abstract double Length { get; }
@@ -50,6 +50,18 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             CheckIndex(index);
             return _vertices[index].Bulge;
+        }
+
+        public Point2d GetPoint2dAt(int index)
+        {
+            CheckIndex(index);
+            return _vertices[index].Point;
+        }
+
+        public SegmentType GetSegmentType(int index)
+        {
+            CheckIndex(index);
+            return _vertices[index].Bulge != 0 ? SegmentType.Arc : SegmentType.Line;
         }
 
         private void CheckIndex(int index)
@@ -96,6 +108,54 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         protected override IEnumerable<Point3d> ExtentPoints() => _vertices.Select(v => new Point3d(v.Point.X, v.Point.Y, Elevation));
+
+        /// <summary>One segment per vertex that starts one; the parameter is the vertex index.</summary>
+        internal override List<CurveSegment> Pieces() => Segments()
+            .Select(s => new CurveSegment(new Point3d(s.Start.X, s.Start.Y, Elevation), new Point3d(s.End.X, s.End.Y, Elevation), s.Bulge)).ToList();
+
+        /// <summary>
+        /// One polyline, each segment moved sideways (arcs keep their centre and bulge), the
+        /// vertices where the moved segments' tangents meet.
+        /// </summary>
+        public override DBObjectCollection GetOffsetCurves(double offsetDist)
+        {
+            List<CurveSegment> moved = Pieces().Select(s => Offset(s, offsetDist)).ToList();
+            var offset = new Polyline { Elevation = Elevation, Normal = Normal, Closed = Closed };
+            for (int i = 0; i < _vertices.Count; i++)
+            {
+                Point3d point = i == moved.Count ? moved[i - 1].End
+                    : i == 0 && !Closed ? moved[0].Start
+                    : Join(moved[(i + moved.Count - 1) % moved.Count], moved[i]);
+                offset.AddVertexAt(i, new Point2d(point.X, point.Y), _vertices[i].Bulge, 0, 0);
+            }
+            var curves = new DBObjectCollection();
+            curves.Add(offset);
+            return curves;
+        }
+
+        private static CurveSegment Offset(CurveSegment segment, double distance)
+        {
+            if (!segment.IsArc)
+            {
+                Vector3d along = segment.End - segment.Start;
+                var right = new Vector3d(along.Y, -along.X, 0) / Math.Sqrt(along.X * along.X + along.Y * along.Y) * distance;
+                return new CurveSegment(segment.Start + right, segment.End + right, 0);
+            }
+            Point2d c = segment.Center;
+            double scale = (segment.Radius + (segment.Angle > 0 ? distance : -distance)) / segment.Radius;
+            Point3d Scale(Point3d p) => new Point3d(c.X + (p.X - c.X) * scale, c.Y + (p.Y - c.Y) * scale, p.Z);
+            return new CurveSegment(Scale(segment.Start), Scale(segment.End), segment.Bulge);
+        }
+
+        private static Point3d Join(CurveSegment incoming, CurveSegment outgoing)
+        {
+            Point3d a = incoming.End, b = outgoing.Start;
+            Vector3d u = incoming.DerivativeAt(1), v = outgoing.DerivativeAt(0);
+            double cross = u.X * v.Y - u.Y * v.X;
+            if (a.DistanceTo(b) < 1e-9 || Math.Abs(cross) < 1e-12) return b;
+            double t = ((b.X - a.X) * v.Y - (b.Y - a.Y) * v.X) / cross;
+            return a + u * t;
+        }
     }
 
     public enum Poly3dType
@@ -121,6 +181,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         private readonly List<PolylineVertex3d> _vertices = new List<PolylineVertex3d>();
 
+        public Polyline3d() { }
+
         public Polyline3d(Poly3dType type, Point3dCollection vertices, bool closed)
         {
             Closed = closed;
@@ -136,7 +198,23 @@ namespace Autodesk.AutoCAD.DatabaseServices
             foreach (PolylineVertex3d vertex in _vertices) vertex.AddToDatabase(Database, ObjectId);
         }
 
+        /// <summary>Adds a vertex at the end; the polyline must be in a drawing first, as in AutoCAD.</summary>
+        public ObjectId AppendVertex(PolylineVertex3d vertex)
+        {
+            if (Database == null) throw new Runtime.Exception(Runtime.ErrorStatus.InvalidInput, "Append the polyline to the database first.");
+            _vertices.Add(vertex);
+            return vertex.AddToDatabase(Database, ObjectId);
+        }
+
         private List<Point3d> Points() => _vertices.Where(v => !v.IsErased).Select(v => v.Position).ToList();
+
+        /// <summary>Straight segments between the vertices; the parameter is the vertex index.</summary>
+        internal override List<CurveSegment> Pieces()
+        {
+            List<Point3d> points = Points();
+            int count = Closed && points.Count > 2 ? points.Count : points.Count - 1;
+            return Enumerable.Range(0, Math.Max(0, count)).Select(i => new CurveSegment(points[i], points[(i + 1) % points.Count], 0)).ToList();
+        }
 
         public override double Length
         {

@@ -172,7 +172,21 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     yield return field;
         }
 
-        public void Dispose() { }
+        /// <summary>A copy outside any drawing.</summary>
+        public virtual object Clone()
+        {
+            DBObject copy = Snapshot();
+            copy.ObjectId = ObjectId.Null;
+            copy.OwnerId = ObjectId.Null;
+            copy.Database = null;
+            copy.Handle = default;
+            copy.IsDisposed = false;
+            return copy;
+        }
+
+        public bool IsDisposed { get; private set; }
+
+        public void Dispose() { IsDisposed = true; }
     }
 
     public abstract class Entity : DBObject
@@ -181,6 +195,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private string _layer = "0";
 
         public Color Color { get; set; } = Color.FromColorIndex(ColorMethod.ByLayer, 256);
+        public short ColorIndex
+        {
+            get => Color.ColorIndex;
+            set => Color = Color.FromColorIndex(ColorMethod.ByAci, value);
+        }
         public ObjectId LinetypeId { get; set; }
         public bool Visible { get; set; } = true;
 

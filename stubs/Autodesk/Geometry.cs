@@ -19,6 +19,8 @@ namespace Autodesk.AutoCAD.Geometry
     {
         public Point2d(double x, double y) { X = x; Y = y; }
 
+        public static Point2d Origin => new Point2d(0, 0);
+
         public double X { get; }
         public double Y { get; }
 
@@ -43,12 +45,25 @@ namespace Autodesk.AutoCAD.Geometry
         public double Y { get; }
         public double Length => Math.Sqrt(X * X + Y * Y);
 
+        public Vector2d GetNormal() => this / Length;
+        public Vector2d Negate() => new Vector2d(-X, -Y);
+        /// <summary>This vector turned a quarter turn counter-clockwise.</summary>
+        public Vector2d GetPerpendicularVector() => new Vector2d(-Y, X);
+
+        /// <summary>This vector turned counter-clockwise by the angle, in radians.</summary>
+        public Vector2d RotateBy(double angle) =>
+            new Vector2d(X * Math.Cos(angle) - Y * Math.Sin(angle), X * Math.Sin(angle) + Y * Math.Cos(angle));
+
+        public static Vector2d operator +(Vector2d a, Vector2d b) => new Vector2d(a.X + b.X, a.Y + b.Y);
+        public static Vector2d operator *(Vector2d v, double d) => new Vector2d(v.X * d, v.Y * d);
         public static Vector2d operator /(Vector2d v, double d) => new Vector2d(v.X / d, v.Y / d);
     }
 
     public struct Point3d : IEquatable<Point3d>
     {
         public Point3d(double x, double y, double z) { X = x; Y = y; Z = z; }
+
+        public static Point3d Origin => new Point3d(0, 0, 0);
 
         public double X { get; }
         public double Y { get; }
@@ -81,6 +96,13 @@ namespace Autodesk.AutoCAD.Geometry
         public static Vector3d XAxis => new Vector3d(1, 0, 0);
         public static Vector3d ZAxis => new Vector3d(0, 0, 1);
 
+        public Vector3d GetNormal() => this / Length;
+        public Vector3d Negate() => new Vector3d(-X, -Y, -Z);
+        public double DotProduct(Vector3d other) => X * other.X + Y * other.Y + Z * other.Z;
+
+        public static Vector3d operator +(Vector3d a, Vector3d b) => new Vector3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
+        public static Vector3d operator *(Vector3d v, double d) => new Vector3d(v.X * d, v.Y * d, v.Z * d);
+        public static Vector3d operator /(Vector3d v, double d) => new Vector3d(v.X / d, v.Y / d, v.Z / d);
     }
 
     public class Point3dCollection : IEnumerable<Point3d>

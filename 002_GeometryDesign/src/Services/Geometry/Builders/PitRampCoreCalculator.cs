@@ -120,6 +120,7 @@ namespace GeometryDesign.Services.Geometry.Builders
             {
                 ctx.EndInner = ctx.PitInternalPoints.Last();
                 ctx.EndOuter = ctx.PitExternalPoints.Last();
+                ctx.StartOuter = ctx.PitExternalPoints.First();
             }
             ctx.DeltaZ = deltaZ;
             // GeometryResult is assumed not null here, unlike the guarded block above.
@@ -182,11 +183,11 @@ namespace GeometryDesign.Services.Geometry.Builders
                 Vector2d bisector = GetBisectorAtDistance(ctx.BaseCurve, vertDist);
                 // The modulo wraps distances beyond one lap of a closed outline back onto the
                 // curve.
-                Point3d pVert3d = ctx.BaseCurve.GetPointAtDist(System.Math.Abs(vertDist % totalDist));
+                Point3d pVert3d = ctx.BaseCurve.GetPointAtDist(((vertDist % totalDist) + totalDist) % totalDist);
                 Point2d pVert2d = new Point2d(pVert3d.X, pVert3d.Y);
 
                 // Parallel lines give no intersection and that vertex is skipped.
-                if (GeometryMathUtils.IntersectionPoint(pStart, deviatedDir, pVert2d, bisector, out Point2d intPt, 1e-12))
+                if (PitModeler.Utils.IntersectionPoint(pStart, deviatedDir, pVert2d, bisector, out Point2d intPt, 1e-12))
                 {
                     bool isFinal = false;
 
@@ -234,7 +235,7 @@ namespace GeometryDesign.Services.Geometry.Builders
 
                     // The direction for the next leg is taken slightly past the vertex, so it
                     // follows the edge after the corner, not before it.
-                    double currentParam = ctx.BaseCurve.GetParameterAtDistance(System.Math.Abs(vertDist % totalDist));
+                    double currentParam = ctx.BaseCurve.GetParameterAtDistance(((vertDist % totalDist) + totalDist) % totalDist);
                     double dParam = ctx.Parameters.InvertDirection ? -0.001 : 0.001;
                     double nextParam = currentParam + dParam;
 
@@ -292,7 +293,7 @@ namespace GeometryDesign.Services.Geometry.Builders
         private Vector2d GetBisectorAtDistance(Curve curve, double dist)
         {
             double total = curve.GetDistanceAtParameter(curve.EndParam);
-            double param = curve.GetParameterAtDistance(System.Math.Abs(dist % total));
+            double param = curve.GetParameterAtDistance(((dist % total) + total) % total);
             // Tangents just before and after the vertex; at the curve ends they are clamped to the
             // end parameters.
             double pBefore = System.Math.Max(curve.StartParam, param - 0.0001);
