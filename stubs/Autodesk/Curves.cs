@@ -46,16 +46,16 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return new Point3d(point.X, point.Y, Elevation);
         }
 
-        public double GetBulgeAt(int index)
-        {
-            CheckIndex(index);
-            return _vertices[index].Bulge;
-        }
-
         public Point2d GetPoint2dAt(int index)
         {
             CheckIndex(index);
             return _vertices[index].Point;
+        }
+
+        public double GetBulgeAt(int index)
+        {
+            CheckIndex(index);
+            return _vertices[index].Bulge;
         }
 
         public SegmentType GetSegmentType(int index)
@@ -198,12 +198,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
             foreach (PolylineVertex3d vertex in _vertices) vertex.AddToDatabase(Database, ObjectId);
         }
 
-        /// <summary>Adds a vertex at the end; the polyline must be in a drawing first, as in AutoCAD.</summary>
+        /// <summary>Adds the vertex at the end; once the polyline is in a drawing, the vertex joins it too.</summary>
         public ObjectId AppendVertex(PolylineVertex3d vertex)
         {
-            if (Database == null) throw new Runtime.Exception(Runtime.ErrorStatus.InvalidInput, "Append the polyline to the database first.");
             _vertices.Add(vertex);
-            return vertex.AddToDatabase(Database, ObjectId);
+            return Database == null ? ObjectId.Null : vertex.AddToDatabase(Database, ObjectId);
         }
 
         private List<Point3d> Points() => _vertices.Where(v => !v.IsErased).Select(v => v.Position).ToList();
