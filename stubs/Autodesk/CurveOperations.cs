@@ -174,7 +174,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             double before = 0;
             for (int i = 0; ; i++)
             {
-                if (param <= pieces[i].ParamLength || i == pieces.Count - 1)
+                // A vertex's parameter belongs to the segment it starts, the end parameter to the last one.
+                if (param < pieces[i].ParamLength || i == pieces.Count - 1)
                     return (pieces[i], Math.Max(0, Math.Min(1, param / pieces[i].ParamLength)), before);
                 param -= pieces[i].ParamLength;
                 before += pieces[i].Length;
