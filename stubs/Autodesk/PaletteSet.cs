@@ -1,5 +1,5 @@
-// Stand-in for AutoCAD's palette set (Autodesk.AutoCAD.Windows.PaletteSet): a plain object holding
-// the palettes and settings the add-in gives it; nothing is shown. Not the real API: only what the
+// Stand-in for AutoCAD's palette sets (Autodesk.AutoCAD.Windows): a plain object holding the
+// controls and settings the add-in puts in it; nothing is shown. Not the real API: only what the
 // add-in calls.
 using System;
 using System.Collections.Generic;
@@ -8,6 +8,14 @@ using System.Windows.Media;
 
 namespace Autodesk.AutoCAD.Windows
 {
+    [Flags]
+    public enum DockSides
+    {
+        None = 0,
+        Left = 0x2000,
+        Right = 0x4000
+    }
+
     [Flags]
     public enum PaletteSetStyles
     {
@@ -18,17 +26,25 @@ namespace Autodesk.AutoCAD.Windows
 
     public class PaletteSet
     {
-        public PaletteSet(string name, Guid toolId) { Name = name; Id = toolId; }
+        public PaletteSet(string name, Guid toolId)
+        {
+            Name = name;
+            Id = toolId;
+        }
 
         public string Name { get; }
         public Guid Id { get; }
-        public PaletteSetStyles Style { get; set; }
-        public Size MinimumSize { get; set; }
-        public bool KeepFocus { get; set; }
         public bool Visible { get; set; }
+        public Size Size { get; set; }
+        public Size MinimumSize { get; set; }
+        public DockSides DockEnabled { get; set; }
+        public PaletteSetStyles Style { get; set; }
+        public bool KeepFocus { get; set; }
 
-        /// <summary>The palettes added, by name, in order.</summary>
-        public List<(string Name, Visual Control)> Palettes { get; } = new List<(string, Visual)>();
+        /// <summary>The palettes (WinForms controls or WPF visuals), one tab each, in the order added.</summary>
+        public List<(string Name, object Control)> Palettes { get; } = new List<(string, object)>();
+
+        public void Add(string name, System.Windows.Forms.Control control) => Palettes.Add((name, control));
 
         public void AddVisual(string name, Visual control) => Palettes.Add((name, control));
     }
