@@ -16,7 +16,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public abstract double Area { get; }
     }
 
-    public class Polyline : Curve
+    public partial class Polyline : Curve
     {
         private readonly List<(Point2d Point, double Bulge, double StartWidth, double EndWidth)> _vertices =
             new List<(Point2d, double, double, double)>();

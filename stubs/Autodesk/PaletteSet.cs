@@ -1,10 +1,9 @@
 // Stand-in for AutoCAD's palette sets (Autodesk.AutoCAD.Windows.PaletteSet): a plain object that
-// holds the WinForms controls and WPF visuals put in it and tells when it is shown or hidden. Not the real API:
-// only what the add-in calls.
+// holds the WinForms controls and WPF visuals put in it and tells when it is shown or hidden. Not
+// the real API: only what the add-in calls.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Windows.Media;
 
 namespace Autodesk.AutoCAD.Windows
 {
@@ -50,10 +49,11 @@ namespace Autodesk.AutoCAD.Windows
         public Size Size { get; set; }
         public Size MinimumSize { get; set; }
         public DockSides DockEnabled { get; set; }
-        public PaletteSetStyles Style { get; set; }
+        public DockSides Dock { get; set; }
         public bool KeepFocus { get; set; }
+        public PaletteSetStyles Style { get; set; }
 
-        /// <summary>The palettes (WinForms controls or WPF visuals), one tab each, in the order added.</summary>
+        /// <summary>The palettes, one tab each, in the order added.</summary>
         public List<(string Name, object Control)> Palettes { get; } = new List<(string, object)>();
 
         public bool Visible
@@ -71,6 +71,6 @@ namespace Autodesk.AutoCAD.Windows
 
         public void Add(string name, System.Windows.Forms.Control control) => Palettes.Add((name, control));
 
-        public void AddVisual(string name, Visual control) => Palettes.Add((name, control));
+        public void AddVisual(string name, System.Windows.Media.Visual control) => Palettes.Add((name, control));
     }
 }
