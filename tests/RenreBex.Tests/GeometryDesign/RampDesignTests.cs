@@ -11,7 +11,7 @@ using Xunit;
 namespace RenreBex.Tests.GeometryDesign
 {
     /// <summary>
-    /// The ramp pipeline as RENREBEX_RAMP_DESIGN builds it, on a pit: a closed 300 m square floor
+    /// The rules of the ramp pipeline as RENREBEX_RAMP_DESIGN builds it, on a pit: a closed 300 m square floor
     /// at Z 0 with its corner at (1000,1000), and the bench 30 m inside it at Z 15. With the default
     /// 10% grade on a 2:1 side slope the ramp moves 0.2 m inwards per metre, so it meets the bench
     /// after 150 m.
@@ -31,7 +31,7 @@ namespace RenreBex.Tests.GeometryDesign
             return new RampParameters { BasePolylineId = floor.ObjectId, TargetPolylineId = bench.ObjectId, StartVertex = new Point3d(X0 + startX, Y0, 0) };
         }
 
-        private static RampParameters SquarePit(TestDrawing drawing, double startX) => Pit(drawing, startX, 0, 0, 300, 0, 300, 300, 0, 300);
+        internal static RampParameters SquarePit(TestDrawing drawing, double startX) => Pit(drawing, startX, 0, 0, 300, 0, 300, 300, 0, 300);
 
         private static GeometryResult Calculate(RampParameters parameters) =>
             new GeometryDesignService(new CurvePreparationService(), new PitRampCoreCalculator(), new LaneCalculator(),
@@ -43,24 +43,6 @@ namespace RenreBex.Tests.GeometryDesign
         }
 
         private static bool InsidePit(Point3d p) => p.X > X0 - 1e-6 && p.X < X0 + 300 + 1e-6 && p.Y > Y0 - 1e-6 && p.Y < Y0 + 300 + 1e-6;
-
-        [Fact]
-        public void CalculateRamp_ClimbsFromTheFloorToTheBenchAtTheGrade()
-        {
-            var drawing = new TestDrawing();
-
-            GeometryResult result = Calculate(SquarePit(drawing, 100));
-
-            Assert.Equal(10.0, result.RampSlopePercent, 6);
-            Assert.Equal(150.0, result.RampLength2D, 6);
-            Assert.Equal(Math.Sqrt(150 * 150 + 15 * 15), result.RampLength3D, 6);
-            Assert.Equal(15.0, result.DeltaZ, 6);
-            // Ramp face, pit slope, lane L and lane T, each a loop back to its start.
-            Assert.Equal(4, result.RampBreaklines.Count);
-            Point3dCollection ramp = result.RampBreaklines[0];
-            AssertNear(100, 0, 0, ramp[0]);
-            AssertNear(100 + 150 * Math.Sqrt(1 - 0.04), 30, 15, ramp.OrderByDescending(p => p.Z).First());
-        }
 
         [Fact]
         public void Lanes_RunAlongTheFloorBeforeTheStart_TheTaperWideningToTheRampWidth()
