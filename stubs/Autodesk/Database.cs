@@ -67,6 +67,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Handle Handle => IsValid ? GetObject().Handle : default;
         public RXClass ObjectClass => IsValid ? new RXClass(GetObject().ClassName, GetObject().DxfName) : null;
 
+        /// <summary>Opens the object outside any transaction.</summary>
+        public DBObject Open(OpenMode mode) => GetObject();
+
         internal DBObject GetObject()
         {
             if (IsNull) throw new Runtime.Exception(ErrorStatus.NullObjectId);
@@ -319,7 +322,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         private readonly Dictionary<string, ObjectId> _records = new Dictionary<string, ObjectId>(StringComparer.OrdinalIgnoreCase);
 
-        public bool Has(string name) => _records.ContainsKey(name);
+        public bool Has(string name) => _records.TryGetValue(name, out ObjectId id) && !id.IsErased;
         public ObjectId this[string name] => _records.TryGetValue(name, out ObjectId id)
             ? id : throw new Runtime.Exception(ErrorStatus.InvalidInput, "No record named " + name);
 
