@@ -196,7 +196,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return copy;
         }
 
-        public void Dispose() { }
+        public bool IsDisposed { get; private set; }
+
+        public void Dispose() { IsDisposed = true; }
     }
 
     public abstract class Entity : DBObject
