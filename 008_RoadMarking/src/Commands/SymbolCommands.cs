@@ -78,6 +78,7 @@ namespace RoadMarking.Commands
                             Point1 = p1,
                             InsertionAngle = rotation,
                             ColorIndex = vm.SelectedStrategy.DefaultColorIndex,
+                            ColorName = vm.SelectedStrategy.DefaultColorName,
                             ArrowModel = vm.ArrowModel,
                             SipSpeedLimit = vm.SipSpeedLimit,
                             ProjectToSurface = vm.ProjectToSurface,

@@ -16,7 +16,7 @@ namespace RenreBex.Tests.RoadMarking
     [Collection("Drawing")]
     public class SymbolTests
     {
-        /// <summary>What ShowSymbolPalette does for one symbol once the window is confirmed, with the point and angle answered.</summary>
+        /// <summary>What ShowSymbolPalette does for one symbol once the window is confirmed, with the point and angle answered: its config holds the strategy's defaults, as the longitudinal one.</summary>
         internal static void Insert(IMarkingStrategy strategy, string arrowModel, string sipSpeedLimit, string point, string degrees)
         {
             Editor ed = Application.DocumentManager.MdiActiveDocument.Editor;
@@ -25,18 +25,12 @@ namespace RenreBex.Tests.RoadMarking
             PromptPointResult ppr = ed.GetPoint(new PromptPointOptions("\nSelecione o ponto de inserção do símbolo (ou ESC para sair): "));
             var jig = new SymbolJig(ppr.Value, strategy.DisplayName, arrowModel, sipSpeedLimit);
             Assert.Equal(PromptStatus.OK, ed.Drag(jig).Status);
-            var config = new MarkingConfig
-            {
-                Mode = InsertionMode.ByPointAndAngle,
-                Point1 = ppr.Value,
-                InsertionAngle = jig.Rotation,
-                ColorIndex = strategy.DefaultColorIndex,
-                ArrowModel = arrowModel,
-                SipSpeedLimit = sipSpeedLimit,
-                Material = MarkingMaterialManager.Load().GetMaterialForStrategy(strategy.DisplayName, strategy.DefaultMaterial),
-                Width = strategy.DefaultWidth,
-                DashLength = strategy.DefaultDashLength
-            };
+            MarkingConfig config = MarkingDrawing.Config(strategy, 0, 0);
+            config.Mode = InsertionMode.ByPointAndAngle;
+            config.Point1 = ppr.Value;
+            config.InsertionAngle = jig.Rotation;
+            config.ArrowModel = arrowModel;
+            config.SipSpeedLimit = sipSpeedLimit;
             Civil3DService.ApplyMarking(strategy, ObjectId.Null, config);
         }
 

@@ -14,26 +14,21 @@ namespace RenreBex.Tests.RoadMarking
     [Collection("Drawing")]
     public class TransversalTests
     {
-        /// <summary>The config TransversalViewModel builds in two-points mode: the strategy's defaults and the window's own.</summary>
-        internal static MarkingConfig TwoPoints(IMarkingStrategy strategy, double x1, double y1, double x2, double y2) => new MarkingConfig
+        /// <summary>The config TransversalViewModel builds in two-points mode: the strategy's defaults, as the longitudinal one, and the window's own.</summary>
+        internal static MarkingConfig TwoPoints(IMarkingStrategy strategy, double x1, double y1, double x2, double y2)
         {
-            Mode = InsertionMode.ByTwoPoints,
-            Width = strategy.DefaultWidth,
-            DashLength = strategy.DefaultDashLength,
-            Spacing = strategy.DefaultSpacing,
-            LineSpacing = strategy.DefaultLineSpacing,
-            BoundaryOffset = 0.5,
-            Material = MarkingMaterialManager.Load().GetMaterialForStrategy(strategy.DisplayName, strategy.DefaultMaterial),
-            ColorName = strategy.DefaultColorName,
-            ColorIndex = strategy.DefaultColorIndex,
-            Point1 = new Point3d(x1, y1, 0),
-            Point2 = new Point3d(x2, y2, 0),
-            CustomDirection = Vector2d.XAxis,
-            IsBothWaysFull = true,
-            RetentionTwoWay = true,
-            SeparationLineWidth = 0.5,
-            TriangleSpacing = 1.0
-        };
+            MarkingConfig config = MarkingDrawing.Config(strategy, 0, 0);
+            config.Mode = InsertionMode.ByTwoPoints;
+            config.BoundaryOffset = 0.5;
+            config.Point1 = new Point3d(x1, y1, 0);
+            config.Point2 = new Point3d(x2, y2, 0);
+            config.CustomDirection = Vector2d.XAxis;
+            config.IsBothWaysFull = true;
+            config.RetentionTwoWay = true;
+            config.SeparationLineWidth = 0.5;
+            config.TriangleSpacing = 1.0;
+            return config;
+        }
 
         private static double Area(IEnumerable<Polyline> polylines) => polylines.Sum(p => p.Area);
 
