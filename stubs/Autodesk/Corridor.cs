@@ -63,18 +63,16 @@ namespace Autodesk.Civil.DatabaseServices
     public class BaselineRegion
     {
         private readonly Baseline _baseline;
+        private readonly double _startStation, _endStation, _frequency;
 
         public BaselineRegion(Baseline baseline, double startStation, double endStation, double frequency)
         {
             _baseline = baseline;
-            StartStation = startStation;
-            EndStation = endStation;
-            Frequency = frequency;
+            _startStation = startStation;
+            _endStation = endStation;
+            _frequency = frequency;
         }
 
-        public double StartStation { get; }
-        public double EndStation { get; }
-        public double Frequency { get; }
         public List<(double Offset, double Rise, string Code)> AssemblyPoints { get; } = new List<(double, double, string)>();
         public List<(int From, int To, string Code)> AssemblyLinks { get; } = new List<(int, int, string)>();
 
@@ -85,8 +83,8 @@ namespace Autodesk.Civil.DatabaseServices
                 var alignment = (Alignment)_baseline.AlignmentId.GetObject();
                 var profile = (Profile)_baseline.ProfileId.GetObject();
                 var stations = new List<double>();
-                for (double s = StartStation; s < EndStation - 1e-6; s += Frequency) stations.Add(s);
-                stations.Add(EndStation);
+                for (double s = _startStation; s < _endStation - 1e-6; s += _frequency) stations.Add(s);
+                stations.Add(_endStation);
                 return stations.Select(s => new AppliedAssembly(this, alignment, s, profile.ElevationAt(s))).ToList();
             }
         }
