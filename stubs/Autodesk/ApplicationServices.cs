@@ -32,6 +32,8 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public Document MdiActiveDocument { get; set; }
 
         public event DocumentCollectionEventHandler DocumentActivated;
+        /// <summary>Raised for the active drawing when another one is opened in its place.</summary>
+        public event DocumentCollectionEventHandler DocumentToBeDeactivated;
         /// <summary>Never raised here: the stand-in closes no drawing.</summary>
         public event DocumentCollectionEventHandler DocumentToBeDestroyed;
 
@@ -39,6 +41,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public Document Add(string templateFileName)
         {
             var document = new Document(new Database(true, false), templateFileName);
+            if (MdiActiveDocument != null) DocumentToBeDeactivated?.Invoke(this, new DocumentCollectionEventArgs(MdiActiveDocument));
             MdiActiveDocument = document;
             DocumentActivated?.Invoke(this, new DocumentCollectionEventArgs(document));
             return document;

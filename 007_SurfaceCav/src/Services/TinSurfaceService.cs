@@ -108,9 +108,9 @@ namespace SurfaceCav.Services
                 TinSurface tin = tr.GetObject(surfaceId, OpenMode.ForRead) as TinSurface
                     ?? throw new InvalidOperationException("O objeto selecionado não é uma superfície TIN.");
                 SurfaceGeneralProperties properties = tin.GetGeneralProperties();
-                // A step that is zero, negative or not below the maximum elevation yields an empty
+                // A step that is zero, negative or not below the surface's relief yields an empty
                 // list instead of an error.
-                if (deltaElevation > 0 && deltaElevation < properties.MaximumElevation)
+                if (deltaElevation > 0 && deltaElevation < properties.MaximumElevation - properties.MinimumElevation)
                 {
                     // Etapa 1: área em cada cota.
                     areas = CavCalculator.VolumeByArea(
