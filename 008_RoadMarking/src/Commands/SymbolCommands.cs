@@ -76,6 +76,7 @@ namespace RoadMarking.Commands
                         {
                             Mode = InsertionMode.ByPointAndAngle,
                             Point1 = p1,
+                            Point2 = p1,
                             InsertionAngle = rotation,
                             ColorIndex = vm.SelectedStrategy.DefaultColorIndex,
                             ColorName = vm.SelectedStrategy.DefaultColorName,

@@ -82,7 +82,7 @@ namespace RenreBex.Tests.RoadMarking
             Assert.Equal(new[] { "LFO-1", "100.00", "0.15", "", "15.00", "Amarela", "Tinta Acrílica", "1", "", "Não" }, cells[3].Skip(1));
             Assert.Equal(new[] { "LRE", "7.00", "0.40", "", "2.80", "Branca", "Tinta Acrílica", "2", "", "Não" }, cells[4].Skip(1));
             Assert.Equal("14.40", cells[2][5]);
-            Assert.Equal(new[] { "1.79", "Branca" }, cells[6].Skip(5).Take(2));
+            Assert.Equal(new[] { "Seta Direcional à Direita", "0.00", "1.50", "", "1.79", "Branca" }, cells[6].Skip(1).Take(6));
         }
 
         [Fact]

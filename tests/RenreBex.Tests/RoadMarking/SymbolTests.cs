@@ -28,6 +28,7 @@ namespace RenreBex.Tests.RoadMarking
             MarkingConfig config = MarkingDrawing.Config(strategy, 0, 0);
             config.Mode = InsertionMode.ByPointAndAngle;
             config.Point1 = ppr.Value;
+            config.Point2 = ppr.Value;
             config.InsertionAngle = jig.Rotation;
             config.ArrowModel = arrowModel;
             config.SipSpeedLimit = sipSpeedLimit;
@@ -57,6 +58,8 @@ namespace RenreBex.Tests.RoadMarking
             var properties = drawing.Properties(block);
             Assert.Equal("Seta Direcional à Direita", properties["01 - Tipo (MBST)"]);
             Assert.Equal(1.79, (double)properties["12 - Area (m2)"], 6);
+            Assert.Equal(0.0, properties["10 - Comprimento (m)"]);
+            Assert.Equal(new object[] { 20.0, 30.0, 20.0, 30.0 }, new[] { "05 - Coord X Inicial", "06 - Coord Y Inicial", "08 - Coord X Final", "09 - Coord Y Final" }.Select(k => properties[k]));
         }
 
         [Theory]

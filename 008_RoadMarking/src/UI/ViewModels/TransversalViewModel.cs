@@ -344,6 +344,7 @@ namespace RoadMarking.UI.ViewModels
                 DashLength = SelectedMarking.DefaultDashLength.ToString("F2");
                 Spacing = SelectedMarking.DefaultSpacing.ToString("F2");
                 LineSpacing = SelectedMarking.DefaultLineSpacing.ToString("F2");
+                ColorIndex = SelectedMarking.DefaultColorIndex.ToString();
 
                 string name = SelectedMarking.DisplayName;
                 bool isL = name.StartsWith("Lombada");
@@ -611,8 +612,8 @@ namespace RoadMarking.UI.ViewModels
                     SelectedMarking?.DisplayName ?? "", 
                     SelectedMarking?.DefaultMaterial ?? "Tinta Acrílica"),
                 ColorName = SelectedMarking?.DefaultColorName ?? "Branca",
-                ColorIndex = SelectedMarking?.DefaultColorIndex ?? 7,
-                BackgroundColorIndex = 250, // Default Gray for background
+                ColorIndex = (int)ParseInput(ColorIndex, SelectedMarking?.DefaultColorIndex ?? 7),
+                BackgroundColorIndex = (int)ParseInput(LombadaBgColorIndex, 250),
                 ProjectToSurface = ProjectToSurface,
                 TargetSurfaceId = SelectedSurface?.Id ?? ObjectId.Null,
                 BoundaryIds = BoundaryIds,
