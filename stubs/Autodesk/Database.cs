@@ -208,6 +208,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public virtual Extents3d GeometricExtents => Extents3d.FromPoints(ExtentPoints());
 
+        /// <summary>Adds the simpler entities this one is made of; one that is made of nothing simpler can't be exploded.</summary>
+        public virtual void Explode(DBObjectCollection entitySet) => throw new Runtime.Exception(ErrorStatus.NotApplicable);
+
         /// <summary>The points whose bounding box gives the extents.</summary>
         protected virtual IEnumerable<Point3d> ExtentPoints() => Enumerable.Empty<Point3d>();
 
@@ -343,6 +346,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId Clayer { get; set; }
         public ObjectId LayerZero { get; }
         public ObjectId Tablestyle { get; set; }
+
+        /// <summary>The file the drawing was opened from or saved to; empty for a new drawing. The host sets it.</summary>
+        public string Filename { get; set; } = "";
 
         public event ObjectErasedEventHandler ObjectErased;
 

@@ -133,6 +133,9 @@ namespace Autodesk.AutoCAD.EditorInput
 
     public class KeywordCollection : IEnumerable<string>
     {
+        /// <summary>The keyword an empty answer takes.</summary>
+        public string Default { get; set; }
+
         internal readonly List<(string Global, string Local)> Items = new List<(string, string)>();
 
         public void Add(string globalName) => Add(globalName, globalName);
@@ -212,6 +215,8 @@ namespace Autodesk.AutoCAD.EditorInput
 
     public class PromptKeywordOptions : PromptOptions
     {
+        public PromptKeywordOptions(string message) : base(message) { }
+
         /// <summary>The local keywords are read from the message's "[A/B]" list, the global ones from the second string.</summary>
         public PromptKeywordOptions(string messageAndKeywords, string globalKeywords) : base(messageAndKeywords)
         {
@@ -226,6 +231,12 @@ namespace Autodesk.AutoCAD.EditorInput
         }
 
         public bool AllowNone { get; set; }
+    }
+
+    public class PromptStringOptions : PromptOptions
+    {
+        public PromptStringOptions(string message) : base(message) { }
+        public bool AllowSpaces { get; set; }
     }
 
     public class PromptSelectionOptions
@@ -344,11 +355,20 @@ namespace Autodesk.AutoCAD.EditorInput
             {
                 string answer = Next(options.Text);
                 if (answer == null) return new PromptResult(PromptStatus.Cancel);
+                if (answer.Trim().Length == 0 && options.Keywords.Default != null) return new PromptResult(PromptStatus.OK, options.Keywords.Default);
                 if (answer.Trim().Length == 0) return new PromptResult(options.AllowNone ? PromptStatus.None : PromptStatus.Cancel);
                 string keyword = options.Keywords.Match(answer);
                 if (keyword != null) return new PromptResult(PromptStatus.OK, keyword);
                 WriteMessage("\nInvalid option keyword.");
             }
+        }
+
+        /// <summary>The line as typed; without AllowSpaces only its first word.</summary>
+        public PromptResult GetString(PromptStringOptions options)
+        {
+            string answer = Next(options.Text);
+            if (answer == null) return new PromptResult(PromptStatus.Cancel);
+            return new PromptResult(PromptStatus.OK, options.AllowSpaces ? answer : answer.Trim().Split(' ')[0]);
         }
 
         /// <summary>Handles on one line, separated by spaces or commas; objects the filter refuses are left out.</summary>

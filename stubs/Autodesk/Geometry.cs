@@ -66,6 +66,7 @@ namespace Autodesk.AutoCAD.Geometry
         public double Z { get; }
 
         public double DistanceTo(Point3d other) => (other - this).Length;
+        public Vector3d GetVectorTo(Point3d other) => other - this;
 
         public bool IsEqualTo(Point3d other) => DistanceTo(other) <= Tolerance.Global.EqualPoint;
 

@@ -2,6 +2,7 @@
 // lines with their vertices and a dogleg, and the text they carry, kept as given. Not the real
 // API: only what the add-in and the tests call.
 using System.Collections.Generic;
+using System.Text.RegularExpressions;
 using Autodesk.AutoCAD.Geometry;
 
 namespace Autodesk.AutoCAD.DatabaseServices
@@ -16,8 +17,17 @@ namespace Autodesk.AutoCAD.DatabaseServices
         /// <summary>The contents as given, field codes included.</summary>
         public string Contents { get; set; } = "";
         public double Width { get; set; }
+        public double Height { get; set; }
         public double TextHeight { get; set; }
         public bool BackgroundFill { get; set; }
+        public Point3d Location { get; set; }
+
+        /// <summary>The contents without their formatting codes, paragraph breaks as new lines.</summary>
+        public string Text => Regex.Replace(Regex.Replace(Contents, @"\\P", "\n"), @"\\[A-Za-z][^;\\]*;|[{}]", "");
+
+        /// <summary>The text's box, hanging from its top-left location.</summary>
+        protected override IEnumerable<Point3d> ExtentPoints() =>
+            new[] { Location, Location + new Vector3d(Width, -System.Math.Max(Height, TextHeight), 0) };
 
         /// <summary>Plain text is taken as it is; RTF markup is not converted here.</summary>
         public void SetContentsRtf(string text) => Contents = text;

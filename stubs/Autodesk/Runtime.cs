@@ -55,7 +55,8 @@ namespace Autodesk.AutoCAD.Runtime
         InvalidInput = 5,
         NullObjectId = 45,
         WasErased = 86,
-        InvalidIndex = 110
+        InvalidIndex = 110,
+        NotApplicable = 3
     }
 
     public class Exception : System.Exception

@@ -62,6 +62,16 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Resize(Widths, columns);
         }
 
+        public void SetRowHeight(double height)
+        {
+            for (int r = 0; r < Heights.Count; r++) Heights[r] = height;
+        }
+
+        public void SetColumnWidth(double width)
+        {
+            for (int c = 0; c < Widths.Count; c++) Widths[c] = width;
+        }
+
         private static void Resize(List<double> sizes, int count)
         {
             if (sizes.Count > count) sizes.RemoveRange(count, sizes.Count - count);

@@ -46,7 +46,7 @@ namespace RenreBex.Commands
                 string caminhoFinal = TableExportService.ProcessExport(doc, per.ObjectId, formatoEscolhido);
                 ed.WriteMessage($"\nExportação ({formatoEscolhido.ToUpper()}) concluída com sucesso em: {caminhoFinal}");
             }
-            catch (Autodesk.AutoCAD.Runtime.Exception ex)
+            catch (System.Exception ex)
             {
                 ed.WriteMessage($"\nErro ao exportar tabela: {ex.Message}");
             }

@@ -31,6 +31,7 @@ namespace FenlaTix.Tools.AnotationSurfaces
                 peo.SetRejectMessage("\nSelected entity is not a Surface.");
                 // Passing true accepts the listed class only, not classes derived from it.
                 peo.AddAllowedClass(typeof(TinSurface), true);
+                peo.AddAllowedClass(typeof(TinVolumeSurface), true);
                 PromptEntityResult per = ed.GetEntity(peo);
 
                 // Obtém o espaço do modelo
@@ -213,6 +214,7 @@ namespace FenlaTix.Tools.AnotationSurfaces
                 PromptEntityOptions peo = new PromptEntityOptions("\nSelect a Surface:");
                 peo.SetRejectMessage("\nSelected entity is not a Surface.");
                 peo.AddAllowedClass(typeof(TinSurface), true);
+                peo.AddAllowedClass(typeof(TinVolumeSurface), true);
                 PromptEntityResult per = ed.GetEntity(peo);
 
                 // Obtém o espaço do modelo

@@ -26,7 +26,7 @@ namespace FenlaTix.Tools.TableExport
                 // título opcional
                 if (!string.IsNullOrWhiteSpace(model.Title))
                 {
-                    var f = FontFactory.GetFont("Arial", 14, Font.BOLD, BaseColor.BLACK);
+                    var f = FontFactory.GetFont("Arial", 14, Font.BOLD, BaseColor.Black);
                     var p = new Paragraph(model.Title, f)
                     {
                         Alignment = Element.ALIGN_CENTER,
@@ -44,13 +44,13 @@ namespace FenlaTix.Tools.TableExport
                         WidthPercentage = 100
                     };
 
-                    var headerFont = FontFactory.GetFont("Arial", 11, Font.BOLD, BaseColor.BLACK);
-                    var cellFont = FontFactory.GetFont("Arial", 10, Font.NORMAL, BaseColor.BLACK);
+                    var headerFont = FontFactory.GetFont("Arial", 11, Font.BOLD, BaseColor.Black);
+                    var cellFont = FontFactory.GetFont("Arial", 10, Font.NORMAL, BaseColor.Black);
 
                     var headerBg = new BaseColor(210, 210, 210);
                     var altRowBg = new BaseColor(245, 245, 245);
-                    var whiteBg = BaseColor.WHITE;
-                    var darkBorder = BaseColor.DARK_GRAY;
+                    var whiteBg = BaseColor.White;
+                    var darkBorder = BaseColor.DarkGray;
 
                     // Header
                     foreach (var h in model.Headers)

@@ -6,6 +6,7 @@ using System.Windows.Media;
 using FenlaTix.Helpers;
 using FenlaTix.Tools.SurfaceReport.Model;
 using FenlaTix.Tools.SurfaceReport.Strategies.Attributes;
+using RelayCommand = RenreBex.Tools.Core.UI.RelayCommand;
 
 namespace FenlaTix.Tools.SurfaceReport.ViewModel
 {
