@@ -1,10 +1,9 @@
-// Stand-in for Civil 3D's tables (Autodesk.Civil.DatabaseServices.Table and its TableStyle) and for
-// DBObjectCollection: a table of a title, column headers and data rows laid out from its top-left
-// position, drawn as its style's visible display components. Exploded, it gives one anonymous block,
-// which explodes into the visible pieces: the title text, the header texts (shown with the
-// header/data separator), the data texts, one horizontal border line along the top of each column,
-// and the vertical borders as one frame around each data cell. Not the real API: only what the
-// add-in and its tests call.
+// Stand-in for Civil 3D's tables (Autodesk.Civil.DatabaseServices.Table and its TableStyle): a
+// table of a title, column headers and data rows laid out from its top-left position, drawn as its
+// style's visible display components. Exploded, it gives one anonymous block, which explodes into
+// the visible pieces: the title text, the header texts (shown with the header/data separator), the
+// data texts, one horizontal border line along the top of each column, and the vertical borders as
+// one frame around each data cell. Not the real API: only what the add-in and its tests call.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -13,20 +12,6 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.Civil.DatabaseServices.Styles;
 using TableStyle = Autodesk.Civil.DatabaseServices.Styles.TableStyle;
-
-namespace Autodesk.AutoCAD.DatabaseServices
-{
-    public class DBObjectCollection : IEnumerable
-    {
-        private readonly List<DBObject> _items = new List<DBObject>();
-
-        public int Count => _items.Count;
-        public DBObject this[int index] => _items[index];
-        public void Add(DBObject value) => _items.Add(value);
-
-        public IEnumerator GetEnumerator() => _items.GetEnumerator();
-    }
-}
 
 namespace Autodesk.Civil.DatabaseServices.Styles
 {
@@ -123,7 +108,10 @@ namespace Autodesk.Civil.DatabaseServices
             private readonly List<Entity> _pieces;
             internal ExplodedTable(IEnumerable<Entity> pieces) { _pieces = pieces.ToList(); }
             internal override string DxfName => "INSERT";
-            public override void Explode(DBObjectCollection entitySet) => _pieces.ForEach(entitySet.Add);
+            public override void Explode(DBObjectCollection entitySet)
+            {
+                foreach (Entity piece in _pieces) entitySet.Add(piece);
+            }
         }
     }
 }

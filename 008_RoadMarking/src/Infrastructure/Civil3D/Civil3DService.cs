@@ -459,12 +459,19 @@ namespace RoadMarking.Infrastructure.Civil3D
         private static void CreateBlocksForStrategy(Transaction tr, Database db, IMarkingStrategy strategy, ObjectIdCollection ids, MarkingConfig config, ObjectId alignmentId, string psdName, string suffix)
         {
             // Retention-line blocks always carry the colour name "Branca", the LRE material and
-            // the retention colour index. Width, surface and mode come from the calling config.
+            // the retention colour index; their width is the retention width. Points, stations,
+            // surface and mode come from the calling config.
             var retentionConfig = new MarkingConfig {
                 ColorName = "Branca",
                 ColorIndex = config.RetentionColorIndex,
                 Material = MarkingMaterialManager.Load().GetMaterialForStrategy("LRE", "Tinta Acrílica"),
-                Width = config.Width,
+                Width = config.RetentionWidth,
+                RetentionWidth = config.RetentionWidth,
+                Point1 = config.Point1,
+                Point2 = config.Point2,
+                StartStation = config.StartStation,
+                EndStation = config.EndStation,
+                LateralOffset = config.LateralOffset,
                 ProjectToSurface = config.ProjectToSurface,
                 TargetSurfaceId = config.TargetSurfaceId,
                 Mode = config.Mode,
@@ -1184,10 +1191,10 @@ namespace RoadMarking.Infrastructure.Civil3D
                         double startX = 0, startY = 0, endX = 0, endY = 0;
                         double startStation = 0, endStation = 0, length = 0;
 
-                        // Stations and end coordinates only come from the axis in ByAxis mode with
+                        // Stations and end coordinates only come from the axis in ByAlignment mode with
                         // a valid axis. In every other case the two picked points are used and
                         // both stations stay 0.
-                        if (axisId != ObjectId.Null && config.Mode == InsertionMode.ByAxis)
+                        if (axisId != ObjectId.Null && config.Mode == InsertionMode.ByAlignment)
                         {
                             var axis = RoadMarking.Core.Adapters.AxisFactory.Create(tr, axisId);
                             if (axis != null)
