@@ -393,6 +393,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private ObjectId _namedObjectsDictionaryId;
         private ObjectId _textStyleTableId;
 
+        /// <summary>The file the drawing was opened from or saved to; empty for a new drawing. The host sets it.</summary>
+        public string Filename { get; set; } = "";
+
         // Made on first use, so a new drawing's handles stay as they were.
         public ObjectId NamedObjectsDictionaryId => _namedObjectsDictionaryId.IsNull
             ? _namedObjectsDictionaryId = new DBDictionary().AddToDatabase(this, ObjectId.Null) : _namedObjectsDictionaryId;

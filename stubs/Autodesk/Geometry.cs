@@ -97,6 +97,7 @@ namespace Autodesk.AutoCAD.Geometry
         public static Point3d Origin => new Point3d(0, 0, 0);
 
         public double DistanceTo(Point3d other) => (other - this).Length;
+        public Vector3d GetVectorTo(Point3d other) => other - this;
         public Point3d TransformBy(Matrix3d matrix) => matrix.Apply(this);
 
         public Vector3d GetAsVector() => new Vector3d(X, Y, Z);
