@@ -1,5 +1,6 @@
 using System.Linq;
 using Autodesk.AutoCAD.Geometry;
+using FenlaTix.Settings;
 using Xunit;
 using static RenreBex.Tests.FenlaTix.PointsDrawing;
 
@@ -47,6 +48,38 @@ namespace RenreBex.Tests.FenlaTix
             d.ViewModel.ConnectCheckedCommand.Execute(null);
 
             Assert.Equal(new[] { P(3, 0, 0, 2, 0, 0, 1, 0, 0, 0, 0, 0), P(20, 0, 0, 21, 0, 0, 22, 0, 0) }, d.Lines().Select(l => l.Vertices));
+        }
+
+        [Fact]
+        public void Proximity_TakesItsMaximumJumpFromTheAlgorithmSettings()
+        {
+            var d = new PointsDrawing().Points("BORDO", 0, 0, 0, 1, 0, 0, 2, 0, 0, 20, 0, 0);
+            d.Select();
+            d.ViewModel.CheckAllGroupsCommand.Execute(null);
+            double kept = Algorithms.Default.Nearest_PairMaxFactor;
+            Algorithms.Default.Nearest_PairMaxFactor = 50;
+            try { d.ViewModel.ConnectCheckedCommand.Execute(null); }
+            finally { Algorithms.Default.Nearest_PairMaxFactor = kept; }
+
+            Assert.Equal(P(0, 0, 0, 1, 0, 0, 2, 0, 0, 20, 0, 0), Assert.Single(d.Lines()).Vertices);
+        }
+
+        [Fact]
+        public void AlgorithmSettings_OutOfRange_CannotBeSaved()
+        {
+            var settings = new AlgorithmsSettingsViewModel();
+            bool closed = false;
+            settings.RequestCloseAfterSave += () => closed = true;
+
+            settings.StairsTolZ = 0;
+            settings.SaveCommand.Execute(null);
+
+            Assert.Equal("TolZ deve ser > 0", settings[nameof(settings.StairsTolZ)]);
+            Assert.False(settings.SaveCommand.CanExecute(null));
+            Assert.False(closed);
+            Assert.Equal(0.1, Algorithms.Default.Stairs_TolZ);
+            settings.StairsTolZ = 10000;
+            Assert.True(settings.SaveCommand.CanExecute(null));
         }
 
         [Fact]
