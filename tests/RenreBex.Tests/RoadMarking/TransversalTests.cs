@@ -127,6 +127,31 @@ namespace RenreBex.Tests.RoadMarking
         }
 
         [Fact]
+        public void Ftp1_ProjectedOnTheSurface_EachPartGetsAFlatBlockAndADrapedOne()
+        {
+            var drawing = new MarkingDrawing();
+            var terrain = (Autodesk.Civil.DatabaseServices.TinSurface)Autodesk.Civil.DatabaseServices.TinSurface.Create(drawing.Drawing.Database, "Terreno").Open(OpenMode.ForWrite);
+            terrain.AddVertices(TestDrawing.Points(-10, -10, 4, 30, -10, 4, 30, 20, 7, -10, 20, 7));
+            var strategy = new Ftp1Marking();
+            MarkingConfig config = TwoPoints(strategy, 10, 0, 10, 7);
+            config.HasRetention = true;
+            config.ProjectToSurface = true;
+            config.TargetSurfaceId = terrain.ObjectId;
+
+            Civil3DService.ApplyMarking(strategy, ObjectId.Null, config);
+
+            var blocks = drawing.Blocks().ToDictionary(b => b.Name);
+            Assert.Equal(new[] { "FTP-1_2D", "FTP-1_3D", "LRE_2D", "LRE_2D_1", "LRE_3D", "LRE_3D_1" }, blocks.Keys.OrderBy(n => n));
+            Assert.Equal(9, drawing.Content<Polyline>(blocks["FTP-1_2D"]).Length);
+            SubDMesh[] stripes = drawing.Content<SubDMesh>(blocks["FTP-1_3D"]);
+            Assert.Equal(9, stripes.Length);
+            // The terrain rises 0.1 a metre northwards from 5 at y 0; the paint sits 0.02 above it.
+            Assert.All(stripes.SelectMany(m => m.Vertices.Cast<Point3d>()), v => Assert.Equal(5 + 0.1 * v.Y + 0.02, v.Z, 6));
+            Assert.Single(drawing.Content<SubDMesh>(blocks["LRE_3D_1"]));
+            Assert.Equal(14.4, (double)drawing.Properties(blocks["FTP-1_3D"])["12 - Area (m2)"], 6);
+        }
+
+        [Fact]
         public void Ftp2_DrawsTwoFullBandsAcrossTheRoad()
         {
             var drawing = new MarkingDrawing();
