@@ -457,8 +457,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
         }
 
-        public double GetStartWidthAt(int index) { CheckIndex(index); return _vertices[index].StartWidth; }
-        public double GetEndWidthAt(int index) { CheckIndex(index); return _vertices[index].EndWidth; }
 
 
         public void SetPointAt(int index, Point2d point)

@@ -9,7 +9,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal IdPair(ObjectId key, ObjectId value) { Key = key; Value = value; }
         public ObjectId Key { get; }
         public ObjectId Value { get; }
-        public bool IsCloned => !Value.IsNull;
     }
 
     public class IdMapping

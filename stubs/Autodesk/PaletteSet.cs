@@ -23,16 +23,8 @@ namespace Autodesk.AutoCAD.Windows
         ShowPropertiesMenu = 0x10
     }
 
-    public enum StateEventIndex
-    {
-        Hide = 0,
-        Show = 1
-    }
-
     public class PaletteSetStateEventArgs : EventArgs
     {
-        internal PaletteSetStateEventArgs(StateEventIndex newState) { NewState = newState; }
-        public StateEventIndex NewState { get; }
     }
 
     public delegate void PaletteSetStateEventHandler(object sender, PaletteSetStateEventArgs e);
@@ -63,7 +55,7 @@ namespace Autodesk.AutoCAD.Windows
             {
                 if (_visible == value) return;
                 _visible = value;
-                StateChanged?.Invoke(this, new PaletteSetStateEventArgs(value ? StateEventIndex.Show : StateEventIndex.Hide));
+                StateChanged?.Invoke(this, new PaletteSetStateEventArgs());
             }
         }
 
