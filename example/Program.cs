@@ -78,7 +78,6 @@ namespace RenreBex.Example
             });
         }
 
-        /// <summary>A failure prints its exception, as AutoCAD does, and the host goes on.</summary>
         /// <summary>False for a type Mono can't lay out because a virtual method's signature names WPF; no command class is one.</summary>
         private static bool HasLoadableMethods(Type type)
         {
@@ -86,6 +85,7 @@ namespace RenreBex.Example
             catch (TypeLoadException) { return false; }
         }
 
+        /// <summary>A failure prints its exception, as AutoCAD does, and the host goes on.</summary>
         private static void Try(string what, Action action)
         {
             try { action(); }

@@ -263,7 +263,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public class Line : Curve
     {
-        public Line() { }
         public Line(Point3d start, Point3d end) { _start = start; _end = end; }
 
         private Point3d _start;
@@ -292,7 +291,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     /// <summary>A counter-clockwise arc about the Z axis; its parameter is the angle.</summary>
     public class Arc : Curve
     {
-        public Arc() { }
         public Arc(Point3d center, double radius, double startAngle, double endAngle)
         {
             Center = center;
@@ -300,8 +298,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             StartAngle = startAngle;
             EndAngle = endAngle;
         }
-        public Arc(Point3d center, Vector3d normal, double radius, double startAngle, double endAngle)
-            : this(center, radius, startAngle, endAngle) { Normal = normal; }
 
         internal static Arc FromPiece(CurveSegment piece)
         {
@@ -358,7 +354,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     /// <summary>A circle about the Z axis, travelled counter-clockwise from angle 0; its parameter is the angle.</summary>
     public class Circle : Curve
     {
-        public Circle() { }
         public Circle(Point3d center, Vector3d normal, double radius) { Center = center; Normal = normal; Radius = radius; }
 
         public Point3d Center { get; set; }
@@ -390,29 +385,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         protected override IEnumerable<Point3d> ExtentPoints() => new[] { Center - new Vector3d(Radius, Radius, 0), Center + new Vector3d(Radius, Radius, 0) };
     }
 
-    /// <summary>An ellipse in plan: centre, major axis (its length is the semi-major radius) and radius ratio; its pieces are 72 chords.</summary>
-    public class Ellipse : Curve
-    {
-        public Ellipse() { }
-        public Ellipse(Point3d center, Vector3d unitNormal, Vector3d majorAxis, double radiusRatio, double startAngle, double endAngle)
-        {
-            Center = center; MajorAxis = majorAxis; RadiusRatio = radiusRatio;
-        }
-
-        public Point3d Center { get; set; }
-        public Vector3d MajorAxis { get; set; }
-        public double RadiusRatio { get; set; }
-        public override bool Closed => true;
-        public override double Area => Math.PI * MajorAxis.Length * MajorAxis.Length * RadiusRatio;
-        public override double Length => Pieces().Sum(p => p.Length);
-
-        internal override List<CurveSegment> Pieces()
-        {
-            var minor = new Vector3d(-MajorAxis.Y, MajorAxis.X, 0) * RadiusRatio;
-            Point3d At(int i) => Center + MajorAxis * Math.Cos(i * Math.PI / 36) + minor * Math.Sin(i * Math.PI / 36);
-            return Enumerable.Range(0, 72).Select(i => new CurveSegment(At(i), At(i + 1))).ToList();
-        }
-    }
+    /// <summary>An ellipse: the add-in only asks whether a curve is one and reads its area; nothing here draws one.</summary>
+    public abstract class Ellipse : Curve { }
 
     public partial class Polyline : Curve
     {

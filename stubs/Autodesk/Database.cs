@@ -103,8 +103,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public int Count => _ids.Count;
         public ObjectId this[int index] { get => _ids[index]; set => _ids[index] = value; }
         public int Add(ObjectId id) { _ids.Add(id); return _ids.Count - 1; }
-        public bool Contains(ObjectId id) => _ids.Contains(id);
-        public void Remove(ObjectId id) => _ids.Remove(id);
         public void Clear() => _ids.Clear();
 
         public IEnumerator<ObjectId> GetEnumerator() => _ids.GetEnumerator();

@@ -219,17 +219,9 @@ namespace Autodesk.AutoCAD.Geometry
         }
     }
 
-    public class DoubleCollection : List<double>
-    {
-        public DoubleCollection() { }
-        public DoubleCollection(IEnumerable<double> values) : base(values) { }
-    }
+    public class DoubleCollection : List<double> { }
 
-    public class Int32Collection : List<int>
-    {
-        public Int32Collection() { }
-        public Int32Collection(IEnumerable<int> values) : base(values) { }
-    }
+    public class Int32Collection : List<int> { }
 
     public class Point3dCollection : IEnumerable<Point3d>
     {

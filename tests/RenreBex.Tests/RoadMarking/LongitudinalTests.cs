@@ -232,12 +232,14 @@ namespace RenreBex.Tests.RoadMarking
         }
 
         [Fact]
-        public void TheHostFindsBothLongitudinalCommands()
+        public void TheHostFindsEveryRoadMarkingCommand()
         {
             Assembly addIn = typeof(Civil3DService).Assembly;
             Assert.Empty(addIn.GetCustomAttributes<CommandClassAttribute>());
             foreach (var (type, command) in new[] { ("RenreBex.Commands.RoadMarkingCommand", "RENREBEX_LONGITUDINAIS"),
-                ("RoadMarking.Commands.LongitudinalCommands", "CALDEBEX_LONGITUDINAIS") })
+                ("RoadMarking.Commands.LongitudinalCommands", "CALDEBEX_LONGITUDINAIS"), ("RoadMarking.Commands.TransversalCommands", "SINAL_TRANSVERSAL"),
+                ("RoadMarking.Commands.SymbolCommands", "ABIM_SIMBOLOS"), ("RoadMarking.Commands.SpecialAreaCommands", "SINAL_AREA"),
+                ("RoadMarking.Commands.QuantitativosCommand", "RMB_QUANTITATIVOS"), ("RoadMarking.Commands.MaterialCommands", "CALDEBEX_MATERIAIS") })
                 Assert.Contains(addIn.GetType(type, true).GetMethods().SelectMany(m => m.GetCustomAttributes<CommandMethodAttribute>()),
                     a => a.GlobalName == command);
         }

@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
-using Autodesk.AutoCAD.Runtime;
 using RoadMarking.Commands;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
@@ -254,16 +252,6 @@ namespace RenreBex.Tests.RoadMarking
                     p => Assert.InRange(p.X, box.MinPoint.X - 1e-9, box.MaxPoint.X + 1e-9)));
                 Assert.Equal(Area(shapes), (double)drawing.Properties(block)["12 - Area (m2)"], 6);
             }
-        }
-
-        [Fact]
-        public void TheHostFindsTheTransversalSymbolQuantityMaterialAndAreaCommands()
-        {
-            Assembly addIn = typeof(Civil3DService).Assembly;
-            foreach (var (type, command) in new[] { ("TransversalCommands", "SINAL_TRANSVERSAL"), ("SymbolCommands", "ABIM_SIMBOLOS"),
-                ("SpecialAreaCommands", "SINAL_AREA"), ("QuantitativosCommand", "RMB_QUANTITATIVOS"), ("MaterialCommands", "CALDEBEX_MATERIAIS") })
-                Assert.Contains(addIn.GetType("RoadMarking.Commands." + type, true).GetMethods().SelectMany(m => m.GetCustomAttributes<CommandMethodAttribute>()),
-                    a => a.GlobalName == command);
         }
 
         [Fact]

@@ -48,7 +48,6 @@ namespace RenreBex.Tests.SignReport
 
             Assert.Equal(new[] { "hide", "show" }, window);
             Assert.Equal(new[] { ("R-1", 2), ("R-2", 1) }, viewModel.Signs.Select(s => (s.Name, s.Quantity)));
-            Assert.Equal(3, viewModel.Total);
         }
 
         [Fact]

@@ -24,8 +24,6 @@ namespace QuantifyTrafficSigns.ViewModels
     {
         public ObservableCollection<TrafficSignItem> Signs { get; } = new ObservableCollection<TrafficSignItem>();
 
-        public int Total => Signs.Sum(s => s.Quantity);
-
         public Action HideWindowAction { get; set; }
         public Action ShowWindowAction { get; set; }
 
@@ -62,7 +60,6 @@ namespace QuantifyTrafficSigns.ViewModels
                         Signs.Add(new TrafficSignItem { Name = group.Key, Quantity = group.Count() });
                     tr.Commit();
                 }
-                OnPropertyChanged(nameof(Total));
             }
             finally
             {
