@@ -10,7 +10,6 @@ namespace Autodesk.AutoCAD.Windows
     [Flags]
     public enum DockSides
     {
-        None = 0,
         Left = 0x2000,
         Right = 0x4000
     }

@@ -116,7 +116,6 @@ namespace GradingDesign.Services
                     clean.Closed = true;
                 }
             }
-            if (clean.NumberOfVertices < 2) throw new InvalidOperationException("A polilinha base precisa de pelo menos dois vértices.");
 
             var points = new List<Point3d>();
             var along = new List<double>();

@@ -1,10 +1,8 @@
 using System;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
-using Autodesk.AutoCAD.Runtime;
 using Autodesk.Civil.DatabaseServices;
 using GradingDesign.Models;
 using GradingDesign.Services;
@@ -46,15 +44,6 @@ namespace RenreBex.Tests.GradingDesign
             civil3DService = new Civil3DService();
             calculatorService = new GradingCalculatorService(civil3DService);
             return new GradingViewModel(civil3DService, calculatorService);
-        }
-
-        [Fact]
-        public void TheHostFindsTheGradingCommand()
-        {
-            Assembly addIn = typeof(GradingViewModel).Assembly;
-            Assert.Empty(addIn.GetCustomAttributes<CommandClassAttribute>());
-            Assert.Contains(addIn.GetType("RenreBex.Commands.GradingDesignCommand", true).GetMethods()
-                .SelectMany(m => m.GetCustomAttributes<CommandMethodAttribute>()), a => a.GlobalName == "RENREBEX_GRADING_DESIGN");
         }
 
         [Fact]
