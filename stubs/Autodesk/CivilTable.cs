@@ -44,9 +44,7 @@ namespace Autodesk.Civil.DatabaseServices
         public string Title { get; set; } = "";
         public List<string> Headers { get; } = new List<string>();
         public List<string[]> Rows { get; } = new List<string[]>();
-        public double ColumnWidth { get; set; } = 30;
-        public double RowHeight { get; set; } = 6;
-        public double TextHeight { get; set; } = 2.5;
+        private const double ColumnWidth = 30, RowHeight = 6, TextHeight = 2.5;
 
         /// <summary>A table joins the drawing with a "Standard" style of its own unless it names one.</summary>
         protected override void OnAddedToDatabase()

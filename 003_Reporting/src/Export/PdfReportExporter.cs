@@ -65,7 +65,7 @@ namespace Reporting.Export
                 {
                     // A 1-point gray rule across 100% of the width. The -5 offset moves it 5
                     // points relative to the text baseline.
-                    var line = new iTextSharp.text.pdf.draw.LineSeparator(1f, 100f, new BaseColor(128, 128, 128), Element.ALIGN_CENTER, -5);
+                    var line = new iTextSharp.text.pdf.draw.LineSeparator(1f, 100f, BaseColor.Gray, Element.ALIGN_CENTER, -5);
                     pdfDoc.Add(new Chunk(line));
                 }
             }
@@ -172,7 +172,7 @@ namespace Reporting.Export
             // points.
             if (double.IsNaN(element.FontSize) || fontSize <= 0) fontSize = 12f; 
 
-            BaseColor color = new BaseColor(0, 0, 0);
+            BaseColor color = BaseColor.Black;
             if (element.Foreground is SolidColorBrush brush)
             {
                 // The alpha channel is passed through to the PDF colour along with R, G and B.
@@ -251,7 +251,7 @@ namespace Reporting.Export
             pdfTable.SpacingBefore = 10f;
             pdfTable.SpacingAfter = 10f;
 
-            BaseColor borderColor = new BaseColor(0, 0, 0);
+            BaseColor borderColor = BaseColor.Black;
             if (wpfTable.BorderBrush is SolidColorBrush brush)
             {
                  borderColor = new BaseColor(brush.Color.R, brush.Color.G, brush.Color.B, brush.Color.A);

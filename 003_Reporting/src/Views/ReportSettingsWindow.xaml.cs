@@ -1,5 +1,4 @@
 using System.Windows;
-using Reporting.Models;
 
 namespace Reporting.Views
 {
@@ -15,12 +14,6 @@ namespace Reporting.Views
 
         private void OnOk(object sender, RoutedEventArgs e)
         {
-            // The station grid steps by these intervals, so they must be positive.
-            if (DataContext is ReportFormatSettings s && (s.MinorStationInterval <= 0 || s.MajorStationInterval <= 0))
-            {
-                MessageBox.Show("Os intervalos das estacas devem ser maiores que zero.", "Configurações", MessageBoxButton.OK, MessageBoxImage.Warning);
-                return;
-            }
             DialogResult = true;
         }
     }

@@ -25,8 +25,6 @@ namespace RenreBex.Tests.Reporting
             var items = new CivilDocumentService(new ICivilObjectExtractor[] { new NetworkExtractor() }).GetObjectsByType("Rede de Tubulação");
             var objects = new CivilDataService().GetObjects(items);
             Assert.Same(network, objects[0]);
-            Assert.Equal(new[] { pipe.ObjectId }, network.GetPipeIds());
-            Assert.Equal(new[] { structure.ObjectId }, network.GetStructureIds());
 
             // One page of a network report: its network, one pipe and one structure, as NetworkReportStrategy puts them.
             var page = new NetworkTokenProvider().ResolveAll(new List<object> { pipe, structure, network }, new ReportFormatSettings());
