@@ -111,8 +111,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return segment.Direction(fraction) * (span == 0 ? 0 : segment.Length / span);
         }
 
-        public Vector3d GetFirstDerivative(Point3d point) => GetFirstDerivative(GetParameterAtPoint(point));
-
         private (int Piece, double Fraction, Point3d Point) Closest(Point3d point, bool extend)
         {
             List<CurveSegment> pieces = Pieces();
@@ -256,7 +254,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public int Count => _items.Count;
         public DBObject this[int index] => _items[index];
         public int Add(DBObject value) { _items.Add(value); return _items.Count - 1; }
-        public void Dispose() { }
 
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
     }
@@ -556,7 +553,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         Line = 0,
         Arc = 1,
         Coincident = 2,
-        Point = 3,
         Empty = 4
     }
 

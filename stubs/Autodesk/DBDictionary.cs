@@ -9,9 +9,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
 {
     public struct DBDictionaryEntry
     {
-        internal DBDictionaryEntry(string key, ObjectId value) { Key = key; Value = value; }
+        internal DBDictionaryEntry(string key) { Key = key; }
         public string Key { get; }
-        public ObjectId Value { get; }
     }
 
     public class DBDictionary : DBObject, IEnumerable<DBDictionaryEntry>
@@ -32,7 +31,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         public IEnumerator<DBDictionaryEntry> GetEnumerator() =>
-            _entries.Where(e => !e.Value.IsErased).Select(e => new DBDictionaryEntry(e.Key, e.Value)).ToList().GetEnumerator();
+            _entries.Where(e => !e.Value.IsErased).Select(e => new DBDictionaryEntry(e.Key)).ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 }

@@ -67,7 +67,6 @@ namespace Autodesk.AutoCAD.Geometry
 
         public static Vector2d operator /(Vector2d v, double d) => new Vector2d(v.X / d, v.Y / d);
         public static Vector2d operator *(Vector2d v, double d) => new Vector2d(v.X * d, v.Y * d);
-        public static Vector2d operator *(double d, Vector2d v) => v * d;
         public static Vector2d operator +(Vector2d a, Vector2d b) => new Vector2d(a.X + b.X, a.Y + b.Y);
         public static Vector2d operator -(Vector2d a, Vector2d b) => new Vector2d(a.X - b.X, a.Y - b.Y);
         public static Vector2d operator -(Vector2d v) => v.Negate();
@@ -98,7 +97,6 @@ namespace Autodesk.AutoCAD.Geometry
 
         public double DistanceTo(Point3d other) => (other - this).Length;
         public Vector3d GetVectorTo(Point3d other) => other - this;
-        public Point3d TransformBy(Matrix3d matrix) => matrix.Apply(this);
 
         public Vector3d GetAsVector() => new Vector3d(X, Y, Z);
 
@@ -135,10 +133,8 @@ namespace Autodesk.AutoCAD.Geometry
 
         public static Vector3d operator *(Vector3d v, double d) => new Vector3d(v.X * d, v.Y * d, v.Z * d);
         public static Vector3d operator /(Vector3d v, double d) => new Vector3d(v.X / d, v.Y / d, v.Z / d);
-        public static Vector3d operator *(double d, Vector3d v) => v * d;
         public static Vector3d operator +(Vector3d a, Vector3d b) => new Vector3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
         public static Vector3d operator -(Vector3d a, Vector3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
-        public static Vector3d operator -(Vector3d v) => v.Negate();
 
         /// <summary>By the arbitrary axis rule: Z × v, or Y × v when v is near the Z axis.</summary>
         public Vector3d GetPerpendicularVector() => Math.Abs(X) < 1.0 / 64 && Math.Abs(Y) < 1.0 / 64

@@ -1,20 +1,13 @@
-// Stand-in for AutoCAD's Autodesk.AutoCAD.GraphicsInterface as a drawing jig uses it: the world
-// draw context keeps what it is asked to draw, since there is no screen. Not the real API: only
-// what the add-in calls.
-using System.Collections.Generic;
+// Stand-in for AutoCAD's Autodesk.AutoCAD.GraphicsInterface as a drawing jig uses it: there is no
+// screen, so the world draw context takes what it is asked to draw and shows nothing. Not the real
+// API: only what the add-in calls.
 using Autodesk.AutoCAD.DatabaseServices;
 
 namespace Autodesk.AutoCAD.GraphicsInterface
 {
     public class WorldGeometry
     {
-        internal List<Entity> Drawn { get; } = new List<Entity>();
-
-        public bool Draw(Entity value)
-        {
-            Drawn.Add(value);
-            return true;
-        }
+        public bool Draw(Entity value) => true;
     }
 
     public class WorldDraw

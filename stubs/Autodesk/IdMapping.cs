@@ -6,8 +6,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 {
     public struct IdPair
     {
-        internal IdPair(ObjectId key, ObjectId value) { Key = key; Value = value; }
-        public ObjectId Key { get; }
+        internal IdPair(ObjectId value) { Value = value; }
         public ObjectId Value { get; }
     }
 
@@ -18,6 +17,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool Contains(ObjectId key) => _pairs.ContainsKey(key);
         public IdPair this[ObjectId key] => _pairs.TryGetValue(key, out IdPair pair)
             ? pair : throw new Runtime.Exception(Runtime.ErrorStatus.KeyNotFound, "Not cloned: " + key);
-        internal void Add(ObjectId key, ObjectId value) => _pairs[key] = new IdPair(key, value);
+        internal void Add(ObjectId key, ObjectId value) => _pairs[key] = new IdPair(value);
     }
 }

@@ -16,8 +16,6 @@ namespace Autodesk.AutoCAD.LayerManager
     {
         private readonly List<LayerFilter> _filters = new List<LayerFilter>();
 
-        public int Count => _filters.Count;
-        public LayerFilter this[int index] => _filters[index];
         public void Add(LayerFilter filter) => _filters.Add(filter);
         public IEnumerator GetEnumerator() => _filters.GetEnumerator();
     }

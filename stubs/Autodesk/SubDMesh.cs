@@ -12,8 +12,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         internal override string DxfName => "MESH";
 
-        public Point3dCollection Vertices => new Point3dCollection(_vertices);
-
         public void SetSubDMesh(Point3dCollection vertexArray, Int32Collection indexArray, int smoothLevel)
         {
             for (int i = 0; i < indexArray.Count; i += indexArray[i] + 1)

@@ -216,7 +216,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public CellAlignment Alignment { get => Data.Alignment; set => Data = Data with { Alignment = value }; }
         public Color BackgroundColor { get => Data.BackgroundColor; set => Data = Data with { BackgroundColor = value }; }
         public Color ContentColor { get => Data.ContentColor; set => Data = Data with { ContentColor = value }; }
-        public ObjectId TextStyleId => Data.TextStyleId;
     }
 
     /// <summary>A field: text whose object-property codes are replaced by the named object's property, read now.</summary>

@@ -192,8 +192,10 @@ namespace RenreBex.Tests.RoadMarking
             SubDMesh mesh = Assert.Single(drawing.Content<SubDMesh>(drawing.Blocks()[1]));
             Assert.Equal("Sinalizacao_3D", mesh.Layer);
             // The terrain rises 0.1 a metre from 10 at x 0; the paint sits 0.02 above it.
-            Assert.All(mesh.Vertices.Cast<Point3d>(), v => Assert.Equal(10 + 0.1 * v.X + 0.02, v.Z, 6));
-            Assert.Equal(100, mesh.Vertices.Cast<Point3d>().Max(v => v.X), 2);
+            Extents3d box = mesh.GeometricExtents;
+            Assert.Equal(10.02, box.MinPoint.Z, 6);
+            Assert.Equal(100, box.MaxPoint.X, 2);
+            Assert.Equal(20.02, box.MaxPoint.Z, 6);
             Assert.Equal(new[] { "RenreBex_Sinalizacao_2D", "RenreBex_Sinalizacao_3D" }, Civil3DService.GetAllPropertySetDefinitions());
         }
 

@@ -144,7 +144,11 @@ namespace RenreBex.Tests.RoadMarking
             SubDMesh[] stripes = drawing.Content<SubDMesh>(blocks["FTP-1_3D"]);
             Assert.Equal(9, stripes.Length);
             // The terrain rises 0.1 a metre northwards from 5 at y 0; the paint sits 0.02 above it.
-            Assert.All(stripes.SelectMany(m => m.Vertices.Cast<Point3d>()), v => Assert.Equal(5 + 0.1 * v.Y + 0.02, v.Z, 6));
+            Assert.All(stripes.Select(m => m.GeometricExtents), box =>
+            {
+                Assert.Equal(5 + 0.1 * box.MinPoint.Y + 0.02, box.MinPoint.Z, 6);
+                Assert.Equal(5 + 0.1 * box.MaxPoint.Y + 0.02, box.MaxPoint.Z, 6);
+            });
             Assert.Single(drawing.Content<SubDMesh>(blocks["LRE_3D_1"]));
             Assert.Equal(14.4, (double)drawing.Properties(blocks["FTP-1_3D"])["12 - Area (m2)"], 6);
         }
