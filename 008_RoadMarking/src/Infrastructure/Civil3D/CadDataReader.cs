@@ -98,7 +98,7 @@ namespace RoadMarking.Infrastructure.Civil3D
                         {
                             qItem.Category = QuantityCategory.Zebra;
                         }
-                        else if (tipoUpper.Contains("R-2") || tipoUpper.Contains("SIMBOLO") || tipoUpper.Contains("SÍMBOLO") || tipoUpper.Contains("SIP")
+                        else if (tipoUpper.Contains("R-2") || tipoUpper.Contains("SIMBOLO") || tipoUpper.Contains("SIP")
                             || tipoUpper.StartsWith("SETA") || tipoUpper.StartsWith("SIGA EM FRENTE") || tipoUpper.StartsWith("RETORNE"))
                         {
                             qItem.Category = QuantityCategory.Symbol;
