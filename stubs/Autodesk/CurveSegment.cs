@@ -89,8 +89,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal CurveSegment Part(double f0, double f1) =>
             new CurveSegment(At(f0), At(f1), IsArc ? Math.Tan(Sweep * (f1 - f0) / 4) : 0);
 
-        internal CurveSegment Reversed() => new CurveSegment(End, Start, -Bulge);
-
         /// <summary>The piece moved sideways by the distance, positive to the right of travel; null when it vanishes.</summary>
         internal CurveSegment Offset(double distance)
         {

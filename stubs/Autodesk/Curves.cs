@@ -1,6 +1,7 @@
-// Stand-in for AutoCAD's curve entities (lightweight polyline with arcs, 3D polyline with its
-// vertex objects): geometry computed from the vertices. Not the real API: only what the add-in
-// and the host call.
+// Stand-in for AutoCAD's curve entities (the curve base with its points, distances, offsets,
+// splits and crossings; line, arc, circle, lightweight polyline with arcs, 3D polyline with its
+// vertex objects; the ellipse only as a type): geometry computed from the vertices. Not the real
+// API: only what the add-in and the host call.
 using System;
 using System.Collections;
 using System.Collections.Generic;
