@@ -75,7 +75,7 @@ namespace GradingDesign.Services
             {
                 cache = _civilService.GetSurfaceCache(parameters.TargetSurfaceName, minX - margin, minY - margin, maxX + margin, maxY + margin);
                 geometry.ZSensor = pt => cache.GetElevationAt(pt.X, pt.Y);
-                traces = Stations().Select(s => TraceRib(s.Base, s.DirX, s.DirY, s.IsCorner, step, margin, geometry.ZSensor))
+                traces = Stations(step).Select(s => TraceRib(s.Base, s.DirX, s.DirY, s.IsCorner, step, margin, geometry.ZSensor))
                     .Where(t => t != null).ToList();
                 if (margin >= 800 || traces.All(t => t.End != RibEnd.RunOut)) break;
             }
@@ -189,9 +189,8 @@ namespace GradingDesign.Services
             new Point3d(_x[segment] + (_x[(segment + 1) % _count] - _x[segment]) * t, _y[segment] + (_y[(segment + 1) % _count] - _y[segment]) * t, _padZ);
 
         /// <summary>Where the ribs start: each vertex (a fan at a convex corner, the bisector at a concave one) and points along each segment at most a step apart.</summary>
-        private IEnumerable<(Point3d Base, double DirX, double DirY, bool IsCorner)> Stations()
+        private IEnumerable<(Point3d Base, double DirX, double DirY, bool IsCorner)> Stations(double step)
         {
-            double step = Math.Max(_p.ResolutionStep, 0.1);
             for (int i = 0; i < _count; i++)
             {
                 bool hasIn = _closed || i > 0, hasOut = i < Segments;
