@@ -80,6 +80,18 @@ namespace RenreBex.Tests.GeometryDesign
         }
 
         [Fact]
+        public void FloorDrawnFromTheCornerAhead_GivesTheRampOfAFloorDrawnFromAnotherCorner()
+        {
+            var drawing = new TestDrawing();
+
+            // The floor's first vertex is the corner at (300,0) the ramp walks towards.
+            GeometryResult result = Calculate(Pit(drawing, 100, 300, 0, 300, 300, 0, 300, 0, 0));
+
+            Assert.Equal(10.0, result.RampSlopePercent, 6);
+            Assert.Equal(150.0, result.RampLength2D, 6);
+        }
+
+        [Fact]
         public void InvertedDirection_OnAClosedFloor_KeepsItsCornersPastTheSeam()
         {
             var drawing = new TestDrawing();

@@ -294,9 +294,11 @@ namespace GeometryDesign.Services.Geometry.Builders
         {
             double total = curve.GetDistanceAtParameter(curve.EndParam);
             double param = curve.GetParameterAtDistance(((dist % total) + total) % total);
-            // Tangents just before and after the vertex; at the curve ends they are clamped to the
-            // end parameters.
+            // Tangents just before and after the vertex; at the ends of an open curve they are
+            // clamped to the end parameters, while on a closed one the tangent before the start is
+            // the one before the end.
             double pBefore = System.Math.Max(curve.StartParam, param - 0.0001);
+            if (curve.Closed && param - 0.0001 < curve.StartParam) pBefore = curve.EndParam - 0.0001;
             double pAfter = System.Math.Min(curve.EndParam, param + 0.0001);
 
             Vector3d d1 = curve.GetFirstDerivative(pBefore).GetNormal();
