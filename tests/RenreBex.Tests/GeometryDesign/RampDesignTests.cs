@@ -92,6 +92,21 @@ namespace RenreBex.Tests.GeometryDesign
         }
 
         [Fact]
+        public void InvertedDirection_TurningTheFloorsFirstCorner_FollowsTheEdgeBeforeIt()
+        {
+            var drawing = new TestDrawing();
+            RampParameters parameters = SquarePit(drawing, 100);
+            parameters.InvertDirection = true;
+            parameters.InvertSide = true;
+
+            // Walking back from x 100 the ramp turns the corner at (0,0) and climbs along the west side.
+            GeometryResult result = Calculate(parameters);
+
+            Assert.Equal(10.0, result.RampSlopePercent, 6);
+            Assert.Equal(150.0, result.RampLength2D, 6);
+        }
+
+        [Fact]
         public void InvertedDirection_OnAClosedFloor_KeepsItsCornersPastTheSeam()
         {
             var drawing = new TestDrawing();

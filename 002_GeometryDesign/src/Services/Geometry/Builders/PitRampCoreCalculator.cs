@@ -239,7 +239,8 @@ namespace GeometryDesign.Services.Geometry.Builders
                     double dParam = ctx.Parameters.InvertDirection ? -0.001 : 0.001;
                     double nextParam = currentParam + dParam;
 
-                    if (nextParam < ctx.BaseCurve.StartParam) nextParam = ctx.BaseCurve.StartParam;
+                    // On a closed outline the edge before its start is the one before its end.
+                    if (nextParam < ctx.BaseCurve.StartParam) nextParam = ctx.BaseCurve.Closed ? ctx.BaseCurve.EndParam + dParam : ctx.BaseCurve.StartParam;
                     if (nextParam > ctx.BaseCurve.EndParam) nextParam = ctx.BaseCurve.EndParam;
 
                     var newDeriv = ctx.BaseCurve.GetFirstDerivative(nextParam).GetNormal();
