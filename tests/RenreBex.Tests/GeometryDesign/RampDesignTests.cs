@@ -107,6 +107,28 @@ namespace RenreBex.Tests.GeometryDesign
         }
 
         [Fact]
+        public void FilletRadius_RoundsTheCornerWhereLaneLMeetsTheRampsOuterEdge()
+        {
+            var drawing = new TestDrawing();
+            RampParameters parameters = SquarePit(drawing, 100);
+            parameters.FilletRadius = 0;
+            GeometryResult sharp = Calculate(parameters);
+            parameters.FilletRadius = 15;
+            GeometryResult round = Calculate(parameters);
+
+            // At radius 0 the pit slope's outline is its inner edge, end and outer edge (4 + 1 + 4
+            // points) and the boundary keeps the corner at (100,5); above 0 an arc takes its place.
+            Predicate<Point3d> atCorner = p => p.DistanceTo(new Point3d(X0 + 100, Y0 + 5, 0)) < 1e-6;
+            Assert.Equal(9, sharp.RampBreaklines[1].Count);
+            Assert.Contains(sharp.Boundary, atCorner);
+            Assert.DoesNotContain(round.RampBreaklines[1], atCorner);
+            Assert.DoesNotContain(round.Boundary, atCorner);
+            Point3d[] arc = round.Boundary.Except(sharp.Boundary).ToArray();
+            Assert.True(arc.Length > 2);
+            Assert.Equal(arc, round.RampBreaklines[1].Except(sharp.RampBreaklines[1]));
+        }
+
+        [Fact]
         public void InvertedDirection_OnAClosedFloor_KeepsItsCornersPastTheSeam()
         {
             var drawing = new TestDrawing();

@@ -20,6 +20,9 @@ namespace GeometryDesign.Services.Builders
         {
             // Clearing first keeps repeated calls on the same result from stacking old breaklines.
             result.RampBreaklines.Clear();
+            // Radii of 0.01 or less are treated as no fillet. A fillet rounds the outer start corner,
+            // where lane L's outer edge meets the ramp's, and its arc takes that corner's place.
+            bool fillet = ctx.HasValidL && ctx.Parameters.FilletRadius > 0.01;
 
             // Rampa
             if (ctx.BaseToePoints.Count > 1 && ctx.PitInternalPoints.Count > 1)
@@ -46,15 +49,14 @@ namespace GeometryDesign.Services.Builders
                 // EndOuter bridges the internal edge to the reversed external edge at the far end.
                 rampFillet.Add(ctx.EndOuter);
 
-                for (int i = ctx.PitExternalPoints.Count - 1; i >= 0; i--)
+                for (int i = ctx.PitExternalPoints.Count - 1; i >= (fillet ? 1 : 0); i--)
                     rampFillet.Add(ctx.PitExternalPoints[i]);
 
-                // Radii of 0.01 or less are treated as no fillet; the arc closes the loop from the
-                // lane L outer point back toward the start.
-                if (ctx.HasValidL && ctx.Parameters.FilletRadius > 0.01)
+                // The arc runs from the ramp's outer edge to lane L's and the loop closes from it.
+                if (fillet)
                 {
                     var filletPts = GeometryMathUtils.CreateFillet(
-                        ctx.PtLOuter, ctx.StartOuter, ctx.PitExternalPoints.First(), ctx.Parameters.FilletRadius);
+                        ctx.PtLOuter, ctx.StartOuter, ctx.PitExternalPoints.Take(2).Last(), ctx.Parameters.FilletRadius);
 
                     // Fillet points are reversed to keep the same traversal direction as the rest
                     // of the loop.
@@ -123,7 +125,7 @@ namespace GeometryDesign.Services.Builders
             bound.Add(ctx.EndOuter);
 
             // External edge
-            for (int i = ctx.PitExternalPoints.Count - 2; i >= 0; i--)
+            for (int i = ctx.PitExternalPoints.Count - 2; i >= (fillet ? 1 : 0); i--)
                 bound.Add(ctx.PitExternalPoints[i]);
 
             if (ctx.HasValidL)
@@ -133,12 +135,12 @@ namespace GeometryDesign.Services.Builders
                 if (ctx.Parameters.FilletRadius > 0.01)
                 {
                     var filletPts = GeometryMathUtils.CreateFillet(
-                        ctx.PtLOuter, ctx.StartOuter, ctx.PitExternalPoints.First(), ctx.Parameters.FilletRadius);
+                        ctx.PtLOuter, ctx.StartOuter, ctx.PitExternalPoints.Take(2).Last(), ctx.Parameters.FilletRadius);
 
                     for (int i = filletPts.Count - 1; i >= 0; i--)
                         bound.Add(filletPts[i]);
                 }
-                for (int i = ctx.LaneLExternalPoints.Count - 1; i >= 0; i--)
+                for (int i = ctx.LaneLExternalPoints.Count - (fillet ? 2 : 1); i >= 0; i--)
                     bound.Add(ctx.LaneLExternalPoints[i]);
             }
 
