@@ -157,7 +157,7 @@ namespace RenreBex.Tests.RoadMarking
         }
 
         /// <summary>The strategies MarkingFactory.LoadStrategies finds on Windows: under Mono the assembly's WPF types don't load, so its GetTypes throws.</summary>
-        private static void LoadStrategies()
+        internal static void LoadStrategies()
         {
             Type[] types;
             try { types = typeof(MarkingFactory).Assembly.GetTypes(); }

@@ -1,12 +1,12 @@
 using System.Collections.Generic;
 using System.Linq;
-using RoadMarking.Commands;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using RoadMarking.Core.Interfaces;
 using RoadMarking.Core.Models;
 using RoadMarking.Infrastructure.Civil3D;
 using RoadMarking.Strategies.Transversais;
+using RoadMarking.UI.ViewModels;
 using Xunit;
 
 namespace RenreBex.Tests.RoadMarking
@@ -198,11 +198,16 @@ namespace RenreBex.Tests.RoadMarking
             var drawing = new MarkingDrawing();
             var strategy = new LreMarking();
 
-            Civil3DService.ApplyMarking(strategy, ObjectId.Null, TwoPoints(strategy, 10, 0, 10, 7));
+            MarkingConfig config = TwoPoints(strategy, 10, 0, 10, 7);
+            config.Width = 0.3;
+
+            Civil3DService.ApplyMarking(strategy, ObjectId.Null, config);
 
             BlockReference block = Assert.Single(drawing.Blocks());
-            Assert.Equal(2.8, Assert.Single(drawing.Content<Polyline>(block)).Area, 6);
-            Assert.Equal(2.8, (double)drawing.Properties(block)["12 - Area (m2)"], 6);
+            Assert.Equal(2.1, Assert.Single(drawing.Content<Polyline>(block)).Area, 6);
+            var properties = drawing.Properties(block);
+            Assert.Equal(2.1, (double)properties["12 - Area (m2)"], 6);
+            Assert.Equal(7.0, (double)properties["10 - Comprimento (m)"], 6);
         }
 
         [Fact]
@@ -259,14 +264,21 @@ namespace RenreBex.Tests.RoadMarking
         }
 
         [Fact]
-        public void SpecialAreas_PrintsItsBannerAndDrawsNothing()
+        public void SpecialAreas_ThePanelOpensOnMacAndAppliesItAlongTheAlignment()
         {
             var drawing = new MarkingDrawing();
+            drawing.Alignment(0, 0, 0, 0, 100, 0, 0);
+            QuantityTests.LoadStrategies();
+            var vm = new MainViewModel { SelectedCategory = "Áreas Especiais" };
 
-            string output = drawing.Drawing.Run(new SpecialAreaCommands().ShowSpecialAreaPanel);
+            vm.SelectedAlignment = vm.AvailableAlignments.Single();
+            vm.EndStation = "20";
+            vm.ApplyMarkingCommand.Execute(null);
 
-            Assert.Equal("\n--- Iniciando Painel de Áreas Especiais (Zebrados) ---\n", output);
-            Assert.Empty(drawing.Drawing.All<Entity>());
+            Assert.Equal("MAC", vm.SelectedMarking.DisplayName);
+            var properties = drawing.Properties(Assert.Single(drawing.Blocks()));
+            Assert.Equal("MAC", properties["01 - Tipo (MBST)"]);
+            Assert.Equal(20.0, properties["10 - Comprimento (m)"]);
         }
     }
 }

@@ -1224,9 +1224,9 @@ namespace RoadMarking.Infrastructure.Civil3D
                         // Prevenir que marcações de LRE com múltiplos trechos tenham comprimentos totais multiplicados do total porque o bloco é apenas um
                         if (tipo.IndexOf("LRE", StringComparison.OrdinalIgnoreCase) >= 0 || tipo.IndexOf("Reten", StringComparison.OrdinalIgnoreCase) >= 0)
                         {
-                            if (config.RetentionWidth > 0)
+                            if (config.Width > 0)
                             {
-                                length = area / config.RetentionWidth;
+                                length = area / config.Width;
                             }
                         }
 
