@@ -1,10 +1,13 @@
 using System.Linq;
+using System.Reflection;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.Civil.DatabaseServices;
 using FenlaTix.Tools.AnotationSurfaces;
+using FenlaTix.Tools.SurfaceReport.Commands;
 using FenlaTix.Tools.SurfaceReport.Services;
 using FenlaTix.Tools.SurfaceReport.Strategies.Attributes;
+using FenlaTix.Tools.SurfaceReport.Strategies.Export;
 using Xunit;
 using Table = Autodesk.AutoCAD.DatabaseServices.Table;
 
@@ -80,6 +83,22 @@ namespace RenreBex.Tests.FenlaTix
             }
             Assert.Equal("7.50", service.ExtractValues(ground)["MaximumElevation"]);
             Assert.Equal("[[NetVolume]]", factory.Get("TinVolumeSurface").GetAttributes().Last().Macro);
+        }
+
+        [Fact]
+        public void SurfaceReport_EachFormatAskedForReachesItsExporter()
+        {
+            var drawing = new TestDrawing();
+            MethodInfo askFormat = typeof(SurfaceReportCommands).GetMethod("AskFormat", BindingFlags.NonPublic | BindingFlags.Static);
+            // As GerarRelatorioSuperficie registers them.
+            var factory = new ExporterFactory(new IReportExporterStrategy[] { new PdfExporter(), new WordExporter() });
+
+            foreach (string answer in new[] { "PDF", "WORD" })
+            {
+                drawing.Document.Editor.Answers.Enqueue(answer);
+                var format = (string)askFormat.Invoke(null, new object[] { drawing.Document.Editor });
+                Assert.Equal(format, factory.Get(format).Format);
+            }
         }
     }
 }

@@ -145,10 +145,9 @@ namespace FenlaTix.Tools.SurfaceReport.Commands
                 var exportFactory = new ExporterFactory(new IReportExporterStrategy[]
                 {
                    new PdfExporter(),
+                   new WordExporter(),
                 });
 
-                // Only a PdfExporter is registered, so choosing WORD reaches Get with no matching
-                // exporter.
                 IReportExporterStrategy exporter = exportFactory.Get(format);
 
                 var reloaded = storage.LoadOrCreate(surfaceType);

@@ -1,12 +1,12 @@
 using System.Collections.Generic;
-using System.IO;
 using FenlaTix.Tools.SurfaceReport.Model;
 using FenlaTix.Tools.SurfaceReport.Services;
+using Reporting.Export;
 
 namespace FenlaTix.Tools.SurfaceReport.Strategies.Export
 {
     /// <summary>
-    /// Resolves macros in the template and writes the result as plain text to outputPath.
+    /// Resolves macros in the template and writes the document as a PDF to outputPath.
     /// </summary>
     public sealed class PdfExporter : IReportExporterStrategy
     {
@@ -14,11 +14,7 @@ namespace FenlaTix.Tools.SurfaceReport.Strategies.Export
 
         public void Export(ReportTemplate template, string outputPath, IDictionary<string, string> resolvedValues)
         {
-            // Formatting is lost here because only the document's plain text is extracted before
-            // the macros are replaced.
-            var text = TemplateMacroResolver.ToPlainTextAndResolve(template.Document, resolvedValues);
-
-            File.WriteAllText(outputPath, text);
+            new PdfReportExporter().Export(TemplateMacroResolver.Resolve(template.Document, resolvedValues), outputPath);
         }
     }
 }
