@@ -67,9 +67,10 @@ namespace FenlaTix.Tools.SurfaceReport.Commands
                 TemplateDocument = doc1
             };
 
-            var win = new TemplateEditorWindow
+            var win = new Window
             {
                 DataContext = vm,
+                Content = new TemplateEditorView(),
                 Title = $"Editor de Template - {surfaceType}",
                 Width = 1100,
                 Height = 700
