@@ -51,6 +51,20 @@ namespace RenreBex.Tests.SignReport
         }
 
         [Fact]
+        public void SignReport_DynamicSign_CountsUnderItsBlocksName()
+        {
+            var drawing = new TestDrawing();
+            ObjectId stop = Block(drawing, "R-1");
+            BlockReference plain = drawing.Add(new BlockReference(new Point3d(0, 0, 0), stop));
+            BlockReference changed = drawing.Add(new BlockReference(new Point3d(5, 0, 0), Block(drawing, "*U7")) { DynamicBlockTableRecord = stop });
+            var (viewModel, _) = ViewModel();
+
+            drawing.Run(() => viewModel.SelectSignsCommand.Execute(null), plain.Handle + " " + changed.Handle);
+
+            Assert.Equal(("R-1", 2), viewModel.Signs.Select(s => (s.Name, s.Quantity)).Single());
+        }
+
+        [Fact]
         public void SignReport_CancelledSelection_ShowsTheWindowAgainAndKeepsTheList()
         {
             var drawing = new TestDrawing();

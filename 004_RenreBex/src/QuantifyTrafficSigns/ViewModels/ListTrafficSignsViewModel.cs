@@ -17,7 +17,7 @@ namespace QuantifyTrafficSigns.ViewModels
     }
 
     /// <summary>
-    /// Lists the traffic signs (block references, by name) among the objects the user selects in the
+    /// Lists the traffic signs (block references, by their block's name, a dynamic block's own) among the objects the user selects in the
     /// drawing, with their quantities. The window is hidden while the user selects and shown again after.
     /// </summary>
     public class ListTrafficSignsViewModel : ViewModelBase
@@ -52,7 +52,9 @@ namespace QuantifyTrafficSigns.ViewModels
                     var signs = result.Value
                         .Select(selected => tr.GetObject(selected.ObjectId, OpenMode.ForRead))
                         .OfType<BlockReference>()
-                        .GroupBy(block => block.Name)
+                        .GroupBy(block => block.IsDynamicBlock
+                            ? ((BlockTableRecord)tr.GetObject(block.DynamicBlockTableRecord, OpenMode.ForRead)).Name
+                            : block.Name)
                         .OrderBy(group => group.Key);
 
                     Signs.Clear();
