@@ -67,9 +67,10 @@ namespace FenlaTix.Tools.SurfaceReport.Commands
                 TemplateDocument = doc1
             };
 
-            var win = new TemplateEditorWindow
+            var win = new Window
             {
                 DataContext = vm,
+                Content = new TemplateEditorView(),
                 Title = $"Editor de Template - {surfaceType}",
                 Width = 1100,
                 Height = 700
@@ -145,10 +146,9 @@ namespace FenlaTix.Tools.SurfaceReport.Commands
                 var exportFactory = new ExporterFactory(new IReportExporterStrategy[]
                 {
                    new PdfExporter(),
+                   new WordExporter(),
                 });
 
-                // Only a PdfExporter is registered, so choosing WORD reaches Get with no matching
-                // exporter.
                 IReportExporterStrategy exporter = exportFactory.Get(format);
 
                 var reloaded = storage.LoadOrCreate(surfaceType);
