@@ -72,8 +72,8 @@ namespace FenlaTix.Tools.SurfaceReport.Commands
                 DataContext = vm,
                 Content = new TemplateEditorView(),
                 Title = $"Editor de Template - {surfaceType}",
-                Width = 1100,
-                Height = 700
+                Width = 1320,
+                Height = 740
             };
 
             // Saving on close writes whatever TemplateDocument holds at that moment; any error
