@@ -152,7 +152,7 @@ namespace GeometryDesign.Services.Builders
                 var sum = (p1 + p2).GetNormal();
                 if (sum.DotProduct(reference) < 0) sum = sum.Negate();
 
-                double dot = p1.DotProduct(sum);
+                double dot = System.Math.Abs(p1.DotProduct(sum));
                 // Dividing by the cosine of half the turn angle (a miter) keeps the edge parallel
                 // at the full width through a corner. For a 90° turn that is 1/0.707, or about
                 // 1.41 × width. At turns sharper than about 168° (dot ≤ 0.1) this scaling is
