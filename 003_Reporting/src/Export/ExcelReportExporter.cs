@@ -133,7 +133,7 @@ namespace Reporting.Export
             if (table.RowGroups.Count == 0) return startRow;
 
             var cellMap = BuildTableMap(table);
-            int maxRowUsed = 0;
+            int maxRowUsed = startRow - 1;
 
             foreach (var info in cellMap)
             {
@@ -184,8 +184,7 @@ namespace Reporting.Export
                     borderRange.Style.Border.InsideBorderColor = borderColor;
                 }
             }
-            // The next free row. A table with row groups but no rows gives 1 whatever startRow
-            // was.
+            // The next free row. A table with row groups but no rows gives startRow.
             return maxRowUsed + 1;
         }
 
