@@ -60,7 +60,7 @@ namespace Reporting.Export
                 // Extrai a margem inferior diretamente para que o espaçamento de linha no HTML 
                 // seja idêntico ao espaçamento de parágrafo/linha utilizado no AutoCAD
                 double marginBottom = !double.IsNaN(para.Margin.Bottom) ? para.Margin.Bottom : 10.0;
-                html.Append($"<p style=\"text-align: {textAlign}; margin-bottom: {marginBottom}px;\">");
+                html.Append($"<p style=\"text-align: {textAlign}; margin-bottom: {marginBottom.ToString(System.Globalization.CultureInfo.InvariantCulture)}px;\">");
                 foreach (var inline in para.Inlines)
                 {
                     ProcessInline(inline, html);
@@ -129,7 +129,7 @@ namespace Reporting.Export
                 // WPF FontSize is in device-independent units (1/96 inch), the same size as a CSS
                 // px.
                 if (!double.IsNaN(run.FontSize) && run.FontSize > 0)
-                    styles.Append($"font-size: {run.FontSize}px; ");
+                    styles.Append($"font-size: {run.FontSize.ToString(System.Globalization.CultureInfo.InvariantCulture)}px; ");
 
                 html.Append($"<span style=\"{styles}\">{encodedText}</span>");
             }
@@ -162,8 +162,8 @@ namespace Reporting.Export
                             // Written as image/jpeg so .jpg files get a valid MIME subtype.
                             if (ext == "jpg") ext = "jpeg";
                             string stylesImg = "";
-                            if (!double.IsNaN(img.Width) && img.Width > 0) stylesImg += $"width: {img.Width}px; ";
-                            if (!double.IsNaN(img.Height) && img.Height > 0) stylesImg += $"height: {img.Height}px; ";
+                            if (!double.IsNaN(img.Width) && img.Width > 0) stylesImg += $"width: {img.Width.ToString(System.Globalization.CultureInfo.InvariantCulture)}px; ";
+                            if (!double.IsNaN(img.Height) && img.Height > 0) stylesImg += $"height: {img.Height.ToString(System.Globalization.CultureInfo.InvariantCulture)}px; ";
                             html.Append($"<img src=\"data:image/{ext};base64,{base64}\" style=\"{stylesImg}\" />");
                         }
                         catch { }
