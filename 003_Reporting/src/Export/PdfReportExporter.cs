@@ -145,10 +145,10 @@ namespace Reporting.Export
                             
                             float w = (float)(wpfImage.Width * 0.75); 
                             // An unset WPF Width or Height is NaN, so the scaled size is NaN too.
-                            // If that makes iTextSharp throw, the catch below drops the image.
+                            // In that case the image is added at its own size without scaling.
                             float h = (float)(wpfImage.Height * 0.75);
                             
-                            img.ScaleAbsolute(w, h);
+                            if (!float.IsNaN(w) && !float.IsNaN(h)) img.ScaleAbsolute(w, h);
                             // Passing true lets the line height grow to fit the image, so the
                             // image does not overlap the text above it.
                             pdfParagraph.Add(new Chunk(img, 0, 0, true));

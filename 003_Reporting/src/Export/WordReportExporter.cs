@@ -190,9 +190,9 @@ namespace Reporting.Export
                         string relId = _mainPart.GetIdOfPart(imagePart);
 
                         // At 96 DPI one pixel is 914400 / 96 = 9525 EMU. For example, a width of
-                        // 100 gives 952500 EMU.
-                        long emuWidth = (long)(wpfImage.Width * 9525);
-                        long emuHeight = (long)(wpfImage.Height * 9525);
+                        // 100 gives 952500 EMU. An unset (NaN) size takes the image's own.
+                        long emuWidth = (long)((double.IsNaN(wpfImage.Width) ? wpfImage.Source.Width : wpfImage.Width) * 9525);
+                        long emuHeight = (long)((double.IsNaN(wpfImage.Height) ? wpfImage.Source.Height : wpfImage.Height) * 9525);
 
                         var r = new Word.Run();
                         SafeAppend(r, CreateWordImage(relId, emuWidth, emuHeight));
