@@ -12,7 +12,7 @@ namespace Reporting.Providers
         public static string FormatStation(double station, ReportFormatSettings settings)
         {
             int major = (int)Math.Floor(station / settings.MajorStationInterval);
-            double remainder = station % settings.MajorStationInterval;
+            double remainder = station - major * settings.MajorStationInterval;
 
             // A floating-point remainder just under the interval is rolled into the next major, so
             // the text never shows a remainder equal to the full interval.
