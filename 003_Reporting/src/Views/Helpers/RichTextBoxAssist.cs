@@ -672,7 +672,7 @@ namespace Reporting.Views.Helpers
                     Tag = "HorizontalLine"
                 });
 
-                rtb.Document.Blocks.InsertAfter(currentParagraph, lineContainer);
+                currentParagraph.SiblingBlocks.InsertAfter(currentParagraph, lineContainer);
 
                 var newParagraph = new Paragraph(new Run(""));
                 var family = GetSelectedFontFamily(rtb);
@@ -682,7 +682,7 @@ namespace Reporting.Views.Helpers
                 if (size > 0) newParagraph.FontSize = size;
                 if (fg != null) newParagraph.Foreground = fg;
 
-                rtb.Document.Blocks.InsertAfter(lineContainer, newParagraph);
+                lineContainer.SiblingBlocks.InsertAfter(lineContainer, newParagraph);
                 rtb.CaretPosition = newParagraph.ContentStart;
                 if (!rtb.IsKeyboardFocused) rtb.Focus();
             }
@@ -725,14 +725,14 @@ namespace Reporting.Views.Helpers
             var current = rtb.CaretPosition.Paragraph;
             if (current != null)
             {
-                rtb.Document.Blocks.InsertBefore(current, table);
+                current.SiblingBlocks.InsertBefore(current, table);
                 if (string.IsNullOrWhiteSpace(new TextRange(current.ContentStart, current.ContentEnd).Text))
-                    rtb.Document.Blocks.Remove(current);
+                    current.SiblingBlocks.Remove(current);
             }
             else rtb.Document.Blocks.Add(table);
 
             var after = new Paragraph(new Run(""));
-            rtb.Document.Blocks.InsertAfter(table, after);
+            table.SiblingBlocks.InsertAfter(table, after);
 
             var firstCell = group.Rows[0].Cells[0];
             rtb.CaretPosition = ((Paragraph)firstCell.Blocks.FirstBlock).ContentStart;
@@ -850,7 +850,9 @@ namespace Reporting.Views.Helpers
                         if (info.RowIndex == rowIdx)
                         {
                             row.Cells.Remove(info.Cell);
-                            group.Rows[rowIdx + 1].Cells.Insert(0, info.Cell);
+                            var nextRow = group.Rows[rowIdx + 1];
+                            int pos = nextRow.Cells.Count(nc => map.Find(m => m.Cell == nc).VisualColIndex < info.VisualColIndex);
+                            nextRow.Cells.Insert(pos, info.Cell);
                         }
                     }
                 }
@@ -904,7 +906,8 @@ namespace Reporting.Views.Helpers
                         }
                     }
 
-                    if (!affected.Any(c => map.Find(m => m.Cell == c).RowIndex == table.RowGroups[0].Rows.IndexOf(row)))
+                    int rowPos = table.RowGroups[0].Rows.IndexOf(row);
+                    if (!affected.Any(c => { var mi = map.Find(m => m.Cell == c); return rowPos >= mi.RowIndex && rowPos <= mi.RowIndex + mi.RowSpan - 1; }))
                         row.Cells.Insert(targetPhysicalIdx, new TableCell(new Paragraph(new Run("")))
                         {
                             BorderThickness = new Thickness(1),
@@ -932,6 +935,7 @@ namespace Reporting.Views.Helpers
                 if (info == null) return;
 
                 int visIdx = info.VisualColIndex;
+                var originalSpans = map.ToDictionary(x => x.Cell, x => x.ColSpan);
 
                 foreach (var i in map)
                 {
@@ -941,7 +945,7 @@ namespace Reporting.Views.Helpers
 
                 foreach (var i in map)
                 {
-                    if (i.VisualColIndex == visIdx && i.ColSpan == 1)
+                    if (i.VisualColIndex == visIdx && originalSpans[i.Cell] == 1)
                     {
                         if (i.Cell.Parent is TableRow r) r.Cells.Remove(i.Cell);
                     }
