@@ -19,10 +19,13 @@ namespace RenreBex
     {
         public void Initialize()
         {
-            // The ribbon may not exist yet at load time, so tab creation waits for the first
+            // The ribbon may not exist yet at load time; if so, tab creation waits for the first
             // ComponentManager item to initialise.
-            ComponentManager.ItemInitialized +=
-                ComponentManager_ItemInitialized;
+            if (ComponentManager.Ribbon != null)
+                RibbonCreate.CreateRibbon();
+            else
+                ComponentManager.ItemInitialized +=
+                    ComponentManager_ItemInitialized;
 
             // Must run before the hook below, which dereferences Application.Current and would
             // throw if no WPF Application existed.
