@@ -104,6 +104,13 @@ namespace RenreBex.Commands
         {
             // Importante: Para de ouvir eventos ANTES que o documento seja destruído
             StackManager.StopListening();
+
+            // O documento ativo continua aberto: retoma a escuta nele
+            Document active = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+            if (paletteSet != null && active != null && active != e.Document)
+            {
+                StackManager.StartListening(active);
+            }
         }
 
         // Comando de configurações do projeto de cava
