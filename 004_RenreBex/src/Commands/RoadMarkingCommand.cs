@@ -58,10 +58,9 @@ namespace RenreBex.Commands
                     _longitudinalView.Focus();
                 }
             }
-            catch (Autodesk.AutoCAD.Runtime.Exception ex)
+            catch (System.Exception ex)
             {
-                // Only AutoCAD runtime exceptions are caught here; other exception types propagate
-                // out of the command.
+                // All exceptions are caught here so that none propagates out of the command.
                 Logger.Error("Falha ao abrir tela de longitudinais", ex);
             }
         }

@@ -42,7 +42,7 @@ namespace RoadMarking.Commands
                     _longitudinalView.Focus();
                 }
             }
-            catch (Autodesk.AutoCAD.Runtime.Exception ex)
+            catch (System.Exception ex)
             {
                 Logger.Error("Falha ao abrir tela de longitudinais", ex);
             }
