@@ -26,8 +26,10 @@ namespace RenreBex.UI
 
         public void Execute(object parameter)
         {
-            // The trailing space submits the command; it throws if no document is active.
-            Application.DocumentManager.MdiActiveDocument.SendStringToExecute(_command + " ", true, false, true);
+            // The trailing space submits the command; nothing is sent if no document is active.
+            Document doc = Application.DocumentManager.MdiActiveDocument;
+            if (doc == null) return;
+            doc.SendStringToExecute(_command + " ", true, false, true);
         }
     }
 }
