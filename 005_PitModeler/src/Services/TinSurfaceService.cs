@@ -88,13 +88,13 @@ namespace PitModeler.Services
         public List<SurfaceModel> GetAllTinSurfaces()
         {
             var surfaces = new List<SurfaceModel>();
-            if(_civilDoc == null || Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument == null)
+            if(_civilDoc == null || _db == null || Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument == null)
             {
                 return surfaces;
             }
 
-            // Reads the document that is active now, which may differ from the one behind _db.
-            using (var tr = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Database.TransactionManager.StartTransaction())
+            // Reads the document that was active at construction, the one behind _db.
+            using (var tr = _db.TransactionManager.StartTransaction())
             {
                 ObjectIdCollection surfaceIds = _civilDoc.GetSurfaceIds();
 
