@@ -236,7 +236,13 @@ namespace PitModeler
             Editor ed = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Editor;
             PromptPointOptions ppo = new PromptPointOptions("\nClique no vértice desejado da polyline: ");
 
-            return ed.GetPoint(ppo).Value;
+            PromptPointResult ppr = ed.GetPoint(ppo);
+            if (ppr.Status != PromptStatus.OK)
+            {
+                throw new OperationCanceledException("Point selection was cancelled.");
+            }
+
+            return ppr.Value;
         }
 
         /// <summary>

@@ -87,14 +87,16 @@ namespace PitModeler.Forms
 
         /// <summary>
         /// The picked point takes the polyline's elevation, so the vertex is found whatever Z the
-        /// pick gave.
+        /// pick gave. Cancelling either prompt makes no ramp.
         /// </summary>
         internal static void MakeRamp(RampMaker make, RampParameters parameters)
         {
             PromptEntityResult polyline = Utils.SelectPolyline(out double elevation);
             if (polyline == null) return;
 
-            Point3d point = Utils.SelectPoint();
+            Point3d point;
+            try { point = Utils.SelectPoint(); }
+            catch (System.OperationCanceledException) { return; }
             make(polyline, new Point3d(point.X, point.Y, elevation), out List<Point3d> borderFinal, parameters);
         }
     }
