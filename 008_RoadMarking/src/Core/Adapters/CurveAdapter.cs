@@ -20,8 +20,8 @@ namespace RoadMarking.Core.Adapters
             // Civil 3D FeatureLines and AutoCAD Curves have different length calculations
             if (curve is Autodesk.Civil.DatabaseServices.FeatureLine fl)
             {
-                // Feature lines use their planar length as the station range.
-                _length = fl.Length2D;
+                // Feature lines use their 3D length as the station range, matching distance lookups.
+                _length = fl.Length3D;
                 return;
             }
 
@@ -41,8 +41,7 @@ namespace RoadMarking.Core.Adapters
 
         public void GetPointAndOffset(double station, double offset, out double x, out double y)
         {
-            // The clamp uses the live curve length, which can differ from _length for feature
-            // lines.
+            // The clamp uses the live curve length.
             double maxDist = _curve.GetDistanceAtParameter(_curve.EndParam);
             if (station < 0) station = 0;
             if (station > maxDist) station = maxDist;
