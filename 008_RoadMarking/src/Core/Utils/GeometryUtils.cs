@@ -260,7 +260,7 @@ namespace RoadMarking.Core.Utils
                         {
                             Point3d pt1 = kept.GetPoint3dAt(i);
                             Point3d pt2 = kept.GetPoint3dAt((i + 1) % kept.NumberOfVertices);
-                            closed.AddVertexAt(idx++, new Point2d(pt1.X, pt1.Y), 0, 0, 0);
+                            closed.AddVertexAt(idx++, new Point2d(pt1.X, pt1.Y), kept.GetBulgeAt(i), 0, 0);
                             
                             // Where an edge joins the two cut points (within 0.05), five points
                             // sampled along the boundary replace the chord so the cut follows a
@@ -268,6 +268,7 @@ namespace RoadMarking.Core.Utils
                             if ((pt1.DistanceTo(p1) < 0.05 && pt2.DistanceTo(p2) < 0.05) ||
                                 (pt1.DistanceTo(p2) < 0.05 && pt2.DistanceTo(p1) < 0.05))
                             {
+                                closed.SetBulgeAt(idx - 1, 0);
                                 try
                                 {
                                     Point3d cStart = extended.GetClosestPointTo(pt1, false);
