@@ -172,7 +172,11 @@ namespace RoadMarking.Strategies
                     foreach (ObjectId id in polyIds) { tr.GetObject(id, OpenMode.ForWrite).Erase(); }
                 }
             }
-            catch (Exception) { }
+            catch (Exception)
+            {
+                _lastCalculatedArea = 0.0;
+                throw;
+            }
 
             return finalCollection;
         }

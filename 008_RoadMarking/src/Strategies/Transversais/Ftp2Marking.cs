@@ -419,7 +419,11 @@ namespace RoadMarking.Strategies.Transversais
                     }
                 }
             }
-            catch (Exception) { }
+            catch (Exception)
+            {
+                _lastCalculatedArea = 0.0;
+                throw;
+            }
 
             return generatedObjects;
         }
