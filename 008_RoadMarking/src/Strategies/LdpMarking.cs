@@ -127,11 +127,14 @@ namespace RoadMarking.Strategies
                     Alignment align = tr.GetObject(alignmentId, OpenMode.ForRead) as Alignment;
                     if (align == null) return result;
 
-                    // The station is clamped into the alignment's range so that PointLocation is
-                    // always asked for a station that exists.
+                    // The station is clamped so that both it and the station plus the thickness l
+                    // stay in the alignment's range, so PointLocation is always asked for a
+                    // station that exists.
                     double initialStation = config.StartStation + config.InitialOffset;
-                    if (initialStation < align.StartingStation) initialStation = align.StartingStation;
-                    if (initialStation > align.EndingStation) initialStation = align.EndingStation;
+                    double minStation = align.StartingStation + (config.InvertSides ? lineWidth : 0);
+                    double maxStation = align.EndingStation - (config.InvertSides ? 0 : lineWidth);
+                    if (initialStation < minStation) initialStation = minStation;
+                    if (initialStation > maxStation) initialStation = maxStation;
 
                     // A Largura da Via (d) representa a "Largura Total" de marcação transversal
                     double totalWidth = Math.Max(config.LineSpacing, 1.0);
