@@ -98,7 +98,11 @@ namespace RoadMarking.Strategies.Longitudinal
                     {
                         // Preserve closed flag from original curve
                         if (ent is Curve origCurve && origCurve.Closed)
+                        {
                             poly.Closed = true;
+                            if (poly.NumberOfVertices > 2 && poly.GetPoint2dAt(0).GetDistanceTo(poly.GetPoint2dAt(poly.NumberOfVertices - 1)) < 0.05)
+                                poly.RemoveVertexAt(poly.NumberOfVertices - 1);
+                        }
                         // Secondary: detect closure by endpoint proximity
                         else if (!poly.Closed && poly.GetPoint2dAt(0).GetDistanceTo(poly.GetPoint2dAt(poly.NumberOfVertices - 1)) < 0.05)
                         {
@@ -181,8 +185,10 @@ namespace RoadMarking.Strategies.Longitudinal
                 return curve.Clone() as Curve;
 
             DoubleCollection parameters = new DoubleCollection();
-            // Split parameters are added only for interior cuts, so a range that touches one end
-            // splits the curve in two pieces and a fully interior range splits it in three.
+            // Split parameters are added for interior cuts (and at the start of a closed curve), so
+            // a range that touches one end splits the curve in two pieces and a fully interior
+            // range splits it in three.
+            if (curve.Closed && (startDist <= 0.01 || endDist >= totalLen - 0.01)) parameters.Add(curve.StartParam);
             if (startDist > 0.01) parameters.Add(curve.GetParameterAtDistance(startDist));
             if (endDist < totalLen - 0.01) parameters.Add(curve.GetParameterAtDistance(endDist));
 
