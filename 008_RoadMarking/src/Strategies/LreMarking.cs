@@ -89,6 +89,7 @@ namespace RoadMarking.Strategies
                     // out-of-range start still yields a line at the nearest end.
                     if (station < align.StartingStation) station = align.StartingStation;
                     if (station > align.EndingStation) station = align.EndingStation;
+                    if (station + width > align.EndingStation) station = Math.Max(align.StartingStation, align.EndingStation - width);
 
                     double length = Math.Max(config.DashLength, 0.1); // Utiliza dash length como comprimento (L) da Retenção
                     double lateralOffset = config.LateralOffset;

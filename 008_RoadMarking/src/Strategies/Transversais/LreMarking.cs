@@ -122,6 +122,7 @@ namespace RoadMarking.Strategies.Transversais
                     double startStation = config.StartStation + config.InitialOffset;
                     if (startStation < alg.StartingStation) startStation = alg.StartingStation;
                     if (startStation > alg.EndingStation) startStation = alg.EndingStation;
+                    if (startStation + w > alg.EndingStation) startStation = Math.Max(alg.StartingStation, alg.EndingStation - w);
 
                     // O campo Traço (t) define a extensão lateral da linha a partir do
                     // afastamento lateral, para a direita ou, com Inverter Lados, para a esquerda.
@@ -142,8 +143,8 @@ namespace RoadMarking.Strategies.Transversais
                     alg.PointLocation(startStation, endOffset, ref ex2, ref ey2);
                     poly.AddVertexAt(1, new Point2d(ex2, ey2), 0, 0, 0);
 
-                    // The thickness runs along the stationing and is cut at the alignment end. At
-                    // the final station the rectangle can therefore collapse to zero thickness.
+                    // The thickness runs along the stationing and is cut at the alignment end,
+                    // which only an alignment shorter than the thickness reaches.
                     double endStation = Math.Min(startStation + w, alg.EndingStation);
                     alg.PointLocation(endStation, endOffset, ref ex3, ref ey3);
                     poly.AddVertexAt(2, new Point2d(ex3, ey3), 0, 0, 0);
