@@ -47,8 +47,8 @@ namespace RoadMarking.Strategies.Simbolos
             // strategies use the active document instead.
             BlockTableRecord btr = (BlockTableRecord)tr.GetObject(Autodesk.AutoCAD.DatabaseServices.HostApplicationServices.WorkingDatabase.CurrentSpaceId, OpenMode.ForWrite);
 
-            // If anything throws, the ids added so far are returned and the rest of the symbol is
-            // not drawn. This can leave an outline without a hatch.
+            // If anything throws, the exception is passed on to the caller and the rest of the
+            // symbol is not drawn.
             try
             {
                 double originX = 0, originY = 0, rotation = 0;
@@ -163,7 +163,7 @@ namespace RoadMarking.Strategies.Simbolos
             }
             catch (Exception)
             {
-                // Silently skip
+                throw;
             }
             return ids;
         }
