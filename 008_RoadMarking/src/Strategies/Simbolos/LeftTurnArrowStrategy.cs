@@ -101,7 +101,7 @@ namespace RoadMarking.Strategies.Simbolos
                     // sideways from the centreline.
                     alignment.PointLocation(currentStation, lateralOffset, ref startX, ref startY);
 
-                    Vector3d deriv = alignment.GetFirstDerivative(currentStation);
+                    Vector3d deriv = alignment.GetFirstDerivative(alignment.GetParameterAtDistance(currentStation - alignment.StartingStation));
                     // The derivative is the direction of travel at that station. It is normalised,
                     // and its angle becomes the rotation.
                     Vector2d normal = new Vector2d(deriv.X, deriv.Y).GetNormal();

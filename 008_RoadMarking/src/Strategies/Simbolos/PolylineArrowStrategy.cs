@@ -70,7 +70,7 @@ namespace RoadMarking.Strategies.Simbolos
                     alignment.PointLocation(totalStation, offsetVal, ref originX, ref originY);
                     // GetNormal only makes the tangent unit length. The resulting angle is the
                     // direction of travel along the alignment.
-                    Vector3d deriv = alignment.GetFirstDerivative(totalStation);
+                    Vector3d deriv = alignment.GetFirstDerivative(alignment.GetParameterAtDistance(totalStation - alignment.StartingStation));
                     Vector2d normal2d = new Vector2d(deriv.X, deriv.Y).GetNormal();
                     rotation = normal2d.Angle;
                 }

@@ -98,7 +98,7 @@ namespace RoadMarking.Strategies.Simbolos
                     double totalStation = config.StartStation + config.InitialOffset;
                     double offsetVal = config.LateralOffset;
                     alignment.PointLocation(totalStation, offsetVal, ref originX, ref originY);
-                    Vector3d deriv = alignment.GetFirstDerivative(totalStation);
+                    Vector3d deriv = alignment.GetFirstDerivative(alignment.GetParameterAtDistance(totalStation - alignment.StartingStation));
                     // The derivative is normalised only, not rotated, so its angle is the tangent
                     // heading along the alignment.
                     Vector2d normal2d = new Vector2d(deriv.X, deriv.Y).GetNormal();

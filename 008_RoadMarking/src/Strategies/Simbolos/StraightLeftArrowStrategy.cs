@@ -101,7 +101,8 @@ namespace RoadMarking.Strategies.Simbolos
                     // centreline.
                     alignment.PointLocation(currentStation, lateralOffset, ref startX, ref startY);
 
-                    Vector3d deriv = alignment.GetFirstDerivative(currentStation);
+                    double curveParam = alignment.GetParameterAtDistance(currentStation - alignment.StartingStation);
+                    Vector3d deriv = alignment.GetFirstDerivative(curveParam);
                     Vector2d normal = new Vector2d(deriv.X, deriv.Y).GetNormal();
                     rotation = normal.Angle;
                 }
