@@ -106,7 +106,7 @@ namespace RoadMarking.Strategies.Simbolos
                     double totalStation = config.StartStation + config.InitialOffset;
                     double offsetVal = config.LateralOffset;
                     alignment.PointLocation(totalStation, offsetVal, ref originX, ref originY);
-                    Vector3d deriv = alignment.GetFirstDerivative(totalStation);
+                    Vector3d deriv = alignment.GetFirstDerivative(alignment.GetParameterAtDistance(totalStation - alignment.StartingStation));
                     // GetNormal here scales the tangent to unit length; it does not turn it
                     // perpendicular. The angle is therefore the travel direction at the station.
                     Vector2d normal2d = new Vector2d(deriv.X, deriv.Y).GetNormal();
