@@ -238,7 +238,7 @@ namespace RoadMarking.Strategies.Transversais
             double stripeOffset = config.BoundaryOffset + (actualWidth / 2.0);
             // The stripes stay BoundaryOffset clear of both ends. The 0.001 tolerance lets a last
             // stripe that ends exactly at the limit be drawn despite rounding.
-            double maxStripeDist = totalLength - config.BoundaryOffset;
+            double maxStripeDist = totalLength - config.BoundaryOffset - (actualWidth / 2.0);
 
             while (stripeOffset <= maxStripeDist + 0.001)
             {
