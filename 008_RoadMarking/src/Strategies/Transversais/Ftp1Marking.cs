@@ -474,6 +474,10 @@ namespace RoadMarking.Strategies.Transversais
                             // thick.
                             double startDist = isBefore ? (staStart - rDist) : (staEnd + rDist + rWidth);
                             double endDist = isBefore ? (staStart - rDist - rWidth) : (staEnd + rDist);
+                            // Both stations are kept inside the alignment range, so a line near either
+                            // end of the alignment comes out thinner instead of failing.
+                            startDist = Math.Max(alignment.StartingStation, Math.Min(startDist, alignment.EndingStation));
+                            endDist = Math.Max(alignment.StartingStation, Math.Min(endDist, alignment.EndingStation));
 
                             alignment.PointLocation(startDist, off1, ref x1, ref y1);
                             alignment.PointLocation(startDist, off2, ref x2, ref y2);

@@ -577,6 +577,10 @@ namespace RoadMarking.Strategies.Transversais
                             // footprint and extends rWidth further.
                             double startS = isBefore ? staStart - rDist : staStart + footprintLength + rDist + rWidth;
                             double endS = isBefore ? staStart - rDist - rWidth : staStart + footprintLength + rDist;
+                            // Both stations are kept inside the alignment range, so a band near either
+                            // end of the alignment comes out thinner instead of failing.
+                            startS = Math.Max(alignment.StartingStation, Math.Min(startS, alignment.EndingStation));
+                            endS = Math.Max(alignment.StartingStation, Math.Min(endS, alignment.EndingStation));
 
                             alignment.PointLocation(startS, off1, ref x1, ref y1);
                             alignment.PointLocation(startS, off2, ref x2, ref y2);
