@@ -278,8 +278,10 @@ namespace RoadMarking.Strategies.Transversais
                     double currentStartStation = config.StartStation + initialOffset;
                     // The start station is clamped to the alignment range so PointLocation is
                     // never asked for a station outside it.
-                    if (currentStartStation < align.StartingStation) currentStartStation = align.StartingStation;
-                    if (currentStartStation > align.EndingStation) currentStartStation = align.EndingStation;
+                    double minStartStation = align.StartingStation + (config.InvertSides ? lineWidth : 0.0);
+                    double maxStartStation = align.EndingStation - (config.InvertSides ? 0.0 : lineWidth);
+                    if (currentStartStation < minStartStation) currentStartStation = minStartStation;
+                    if (currentStartStation > maxStartStation) currentStartStation = maxStartStation;
 
                     // In station mode the span is the lane width (LineSpacing), with at least 1.0,
                     // not a picked distance.
@@ -353,7 +355,7 @@ namespace RoadMarking.Strategies.Transversais
                         align.PointLocation(currentStartStation, sipLateralOffset, ref sipX, ref sipY);
                         Point2d ptCenter = new Point2d(sipX, sipY);
 
-                        Vector3d tan = align.GetFirstDerivative(currentStartStation);
+                        Vector3d tan = align.GetFirstDerivative(align.GetParameterAtDistance(currentStartStation - align.StartingStation));
                         // The tangent direction is the along-station direction, so SipOffset moves
                         // the symbol back along the road ahead of the line.
                         Vector2d lateralDir = new Vector2d(tan.X, tan.Y).GetNormal();
