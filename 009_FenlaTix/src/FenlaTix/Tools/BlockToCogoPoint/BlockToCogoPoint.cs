@@ -91,7 +91,7 @@ namespace FenlaTix.Tools.BlockToCogoPoint
                             // "A_B". The name is capped at 255 characters. Different descriptions
                             // can map to the same name ("A/B" and "A:B"), and they then share a
                             // layer and styles.
-                            string safeLayerName = Regex.Replace(finalDescription.Trim(), @"[<>/\\"";:?*|='`]", "_");
+                            string safeLayerName = Regex.Replace(finalDescription.Trim(), @"[<>/\\"";:?*|,='`]", "_");
                             if (safeLayerName.Length > 255)
                             {
                                 safeLayerName = safeLayerName.Substring(0, 255);

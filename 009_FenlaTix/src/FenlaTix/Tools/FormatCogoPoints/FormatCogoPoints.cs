@@ -62,7 +62,7 @@ namespace FenlaTix.Tools.FormatCogoPoints
                             // Characters not allowed in layer names become underscores; for
                             // example, "MURO/NORTE" gives layer "MURO_NORTE". Different
                             // descriptions can map to the same layer.
-                            string safeLayerName = Regex.Replace(description.Trim(), @"[<>/\\\"";:\?\*\|='`]", "_");
+                            string safeLayerName = Regex.Replace(description.Trim(), @"[<>/\\\"";:\?\*\|,='`]", "_");
                             // Limits the name to 255 characters, the longest layer name AutoCAD
                             // accepts.
                             if (safeLayerName.Length > 255) safeLayerName = safeLayerName.Substring(0, 255);
