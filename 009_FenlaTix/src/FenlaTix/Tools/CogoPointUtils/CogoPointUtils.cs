@@ -33,7 +33,7 @@ namespace FenlaTix.Tools.CogoPointUtils
                 {
                     try
                     {
-                        using (Autodesk.AutoCAD.DatabaseServices.Transaction acTrans = doc.TransactionManager.TopTransaction)
+                        Autodesk.AutoCAD.DatabaseServices.Transaction acTrans = doc.TransactionManager.TopTransaction;
                         {
                             foreach (Autodesk.AutoCAD.EditorInput.SelectedObject acSSObj in Blocks.Value)
                             {
@@ -146,7 +146,7 @@ namespace FenlaTix.Tools.CogoPointUtils
                 {
                     try
                     {
-                        using (Autodesk.AutoCAD.DatabaseServices.Transaction acTrans = doc.TransactionManager.TopTransaction)
+                        Autodesk.AutoCAD.DatabaseServices.Transaction acTrans = doc.TransactionManager.TopTransaction;
                         {
                             for (int i = 0; i < selectCogoPoints.Value.Count; i++)
                             {
