@@ -42,6 +42,7 @@ namespace FenlaTix.Tools.ConnectBlockPoints
                             {
                                 PolylineVertex3d acVertice = new PolylineVertex3d(point);
                                 acPoly.AppendVertex(acVertice);
+                                tr.AddNewlyCreatedDBObject(acVertice, true);
                             }
                             tr.AddNewlyCreatedDBObject(acPoly, true);
                         }
