@@ -77,10 +77,14 @@ namespace FenlaTix.Tools.SurfaceReport.Commands
             };
 
             // Saving on close writes whatever TemplateDocument holds at that moment; any error
-            // from Save is swallowed and the user gets no message.
+            // from Save is shown to the user in an alert.
             win.Closed += (_, __) =>
             {
-                try { storage.Save(surfaceType, vm.TemplateDocument); } catch { }
+                try { storage.Save(surfaceType, vm.TemplateDocument); }
+                catch (System.Exception ex)
+                {
+                    MessageBox.Show($"Erro ao salvar template {surfaceType}: {ex.Message}");
+                }
             };
 
             Application.ShowModelessWindow(win);
