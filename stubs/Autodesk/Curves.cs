@@ -248,7 +248,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
     }
 
-    public class DBObjectCollection : IEnumerable
+    public class DBObjectCollection : IEnumerable, IDisposable
     {
         private readonly List<DBObject> _items = new List<DBObject>();
 
@@ -257,6 +257,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public int Add(DBObject value) { _items.Add(value); return _items.Count - 1; }
 
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
+
+        public void Dispose() { }
     }
 
     public class Line : Curve

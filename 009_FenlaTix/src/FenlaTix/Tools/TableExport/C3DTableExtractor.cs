@@ -77,8 +77,16 @@ namespace FenlaTix.Tools.TableExport
             {
                 ((Entity)item).Explode(explodeCollDbl);
             }
+            DisposeAll(explodeColl);
 
             return explodeCollDbl;
+        }
+
+        private static void DisposeAll(DBObjectCollection coll)
+        {
+            foreach (DBObject o in coll)
+                o.Dispose();
+            coll.Dispose();
         }
 
         private static int FindColIndex(List<Extents3d> lista, Extents3d extents)
@@ -114,14 +122,19 @@ namespace FenlaTix.Tools.TableExport
                 // If two texts land in the same cell, the later one in explode order wins.
                 var data = new string[listaLinhas.Count, listaCols.Count];
 
-                foreach (Entity ent in DoubleExplode(tabela))
+                DBObjectCollection pecas = DoubleExplode(tabela);
+                try
                 {
-                    int col = FindColIndex(listaCols, ent.GeometricExtents);
-                    int row = FindRowIndex(listaLinhas, ent.GeometricExtents);
+                    foreach (Entity ent in pecas)
+                    {
+                        int col = FindColIndex(listaCols, ent.GeometricExtents);
+                        int row = FindRowIndex(listaLinhas, ent.GeometricExtents);
 
-                    if (row >= 0 && col >= 0)
-                        data[row, col] = GetValueText(ent);
+                        if (row >= 0 && col >= 0)
+                            data[row, col] = GetValueText(ent);
+                    }
                 }
+                finally { DisposeAll(pecas); }
                 return data;
             }
         }
@@ -134,8 +147,13 @@ namespace FenlaTix.Tools.TableExport
                 TableDisplayStyleType.HorizontalBorders))
             {
                 List<Extents3d> list = new List<Extents3d>();
-                foreach (Entity ent in DoubleExplode(tabela))
-                    list.Add(ent.GeometricExtents);
+                DBObjectCollection pecas = DoubleExplode(tabela);
+                try
+                {
+                    foreach (Entity ent in pecas)
+                        list.Add(ent.GeometricExtents);
+                }
+                finally { DisposeAll(pecas); }
 
                 // Sorting by left edge makes index 0 the leftmost column.
                 list.Sort((a, b) => a.MinPoint.X.CompareTo(b.MinPoint.X));
@@ -150,12 +168,17 @@ namespace FenlaTix.Tools.TableExport
                 TableDisplayStyleType.VerticalBorders))
             {
                 List<Extents3d> list = new List<Extents3d>();
-                foreach (Entity ent in DoubleExplode(tabela))
+                DBObjectCollection pecas = DoubleExplode(tabela);
+                try
                 {
-                    int col = FindColIndex(listaCols, ent.GeometricExtents);
-                    if (col == 0)
-                        list.Add(ent.GeometricExtents);
+                    foreach (Entity ent in pecas)
+                    {
+                        int col = FindColIndex(listaCols, ent.GeometricExtents);
+                        if (col == 0)
+                            list.Add(ent.GeometricExtents);
+                    }
                 }
+                finally { DisposeAll(pecas); }
 
                 // Sorted by descending bottom edge, so row 0 is the top row.
                 list.Sort((a, b) => b.MinPoint.Y.CompareTo(a.MinPoint.Y));
@@ -174,12 +197,16 @@ namespace FenlaTix.Tools.TableExport
                 string[] headers = new string[listaCols.Count];
                 DBObjectCollection dbl = DoubleExplode(tabela);
 
-                foreach (Entity ent in dbl)
+                try
                 {
-                    int colIndex = FindColIndex(listaCols, ent.GeometricExtents);
-                    if (colIndex >= 0)
-                        headers[colIndex] = GetValueText(ent);
+                    foreach (Entity ent in dbl)
+                    {
+                        int colIndex = FindColIndex(listaCols, ent.GeometricExtents);
+                        if (colIndex >= 0)
+                            headers[colIndex] = GetValueText(ent);
+                    }
                 }
+                finally { DisposeAll(dbl); }
 
                 return headers;
             }
@@ -191,10 +218,14 @@ namespace FenlaTix.Tools.TableExport
                 TableDisplayStyleType.Title))
             {
                 DBObjectCollection col = DoubleExplode(tabela);
-                if (col.Count == 0) return "";
-                // Only the first exploded entity is read. Anything other than MText or DBText
-                // gives an empty title.
-                return GetValueText((Entity)(DBObject)col[0]);
+                try
+                {
+                    if (col.Count == 0) return "";
+                    // Only the first exploded entity is read. Anything other than MText or DBText
+                    // gives an empty title.
+                    return GetValueText((Entity)(DBObject)col[0]);
+                }
+                finally { DisposeAll(col); }
             }
         }
     }
