@@ -1,6 +1,7 @@
 using System;
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Text.RegularExpressions;
 using RenreBex.Tools.Core.UI;
 using RenreBex.Tools.Core.Utils;
 using RenreBex.Tools.SectionViewer.Models;
@@ -91,9 +92,16 @@ namespace RenreBex.Tools.SectionViewer.UI
             var views = _civilService.GetSectionViews(SelectedSampleLineGroup.ObjectId);
 
             // Ordena pelo nome da estaca
-            var sortedViews = views.OrderBy(v => v.Name);
+            var sortedViews = views.OrderBy(v => NaturalSortKey(v.Name));
             foreach (var item in sortedViews) SectionViews.Add(item);
             if (SectionViews.Any()) SelectedSectionView = SectionViews.First();
+        }
+
+        // Pads each digit run so numbers compare by value within the text ordering.
+        private static string NaturalSortKey(string name)
+        {
+            if (name == null) return null;
+            return Regex.Replace(name, @"\d+", m => m.Value.PadLeft(20, '0'));
         }
 
         // --- Lógica de Navegação Sequencial ---
