@@ -29,7 +29,7 @@ namespace RenreBex.Tools.SimplifierLines.Adapters
 
                 for (int i = 0; i < _polyline.NumberOfVertices; i++)
                 {
-                    Point3d pt = _polyline.GetPoint3dAt(i);
+                    Point2d pt = _polyline.GetPoint2dAt(i);
                     // Bulge is carried per vertex so arcs survive on the kept vertices.
                     double bulge = _polyline.GetBulgeAt(i);
                     points.Add(new MivavanPoint(pt.X, pt.Y, elevation, bulge));
