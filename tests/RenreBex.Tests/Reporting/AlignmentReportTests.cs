@@ -89,6 +89,8 @@ namespace RenreBex.Tests.Reporting
             Assert.Equal("50.00", rows[0]["{{Centro.X}}"]);
             // A station a hair short of a major one is written as that major station.
             Assert.Equal("2+00.000", FormatterHelper.FormatStation(39.99999, new ReportFormatSettings()));
+            // A station before zero counts whole intervals down and the rest up, with one minus sign.
+            Assert.Equal("-1+15.000", FormatterHelper.FormatStation(-5, new ReportFormatSettings()));
         }
     }
 }

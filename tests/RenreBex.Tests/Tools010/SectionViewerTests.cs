@@ -57,6 +57,23 @@ namespace RenreBex.Tests.Tools010
             AssertZoomedTo(drawing, 100, 0);
         }
 
+        /// <summary>Section views are browsed in station order by the numbers in their names, so "Estaca 10" comes after "Estaca 2".</summary>
+        [Fact]
+        public void SectionViews_FollowTheNumberInTheirNames_WhenItsDigitCountDiffers()
+        {
+            var drawing = new CivilDrawing();
+            ObjectId group = drawing.Add(new SampleLineGroup { Name = "SLG-1", ParentAlignmentId = drawing.Add(new Alignment { Name = "Eixo 1" }) });
+            ObjectId line = drawing.Add(new SampleLine { GroupId = group });
+            drawing.SectionView(line, "Estaca 10", 200, 0);
+            drawing.SectionView(line, "Estaca 2", 100, 0);
+
+            var viewModel = new SectionViewerViewModel();
+            viewModel.NextCommand.Execute(null);
+
+            Assert.Equal("Estaca 10", viewModel.SelectedSectionView.Name);
+            AssertZoomedTo(drawing, 200, 0);
+        }
+
         [Fact]
         public void AnAlignmentWithoutGroupsOrAnEmptyDrawingLeavesNothingToBrowseOrZoom()
         {
