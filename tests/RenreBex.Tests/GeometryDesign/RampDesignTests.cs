@@ -145,5 +145,24 @@ namespace RenreBex.Tests.GeometryDesign
             AssertNear(200 - 150 * Math.Sqrt(1 - 0.04), 30, 15, ramp.OrderByDescending(p => p.Z).First());
             Assert.All(result.Boundary, p => Assert.True(InsidePit(p), "boundary point " + p));
         }
+
+        /// <summary>A lane on the polyline's right turns a corner mitred, a full width from both legs.</summary>
+        [Fact]
+        public void LaneOnTheRightSide_TurningACorner_KeepsTheFullWidthFromBothLegs()
+        {
+            var drawing = new TestDrawing();
+            // Drawn clockwise, the floor has the pit on its right; lane L, the 30 m before the start
+            // at x 280, comes down the east side and turns the corner at (300,0).
+            RampParameters parameters = Pit(drawing, 280, 0, 0, 0, 300, 300, 300, 300, 0);
+            parameters.InvertSide = true;
+
+            GeometryResult result = Calculate(parameters);
+
+            // Lane L: its inner edge (300,10), (300,0), (280,0), then back along its outer edge, whose
+            // corner point lies 5 m (the width) inside both legs, 5·√2 from the vertex.
+            Point3dCollection laneL = result.RampBreaklines[2];
+            AssertNear(300, 0, 0, laneL[1]);
+            AssertNear(295, 5, 0, laneL[4]);
+        }
     }
 }

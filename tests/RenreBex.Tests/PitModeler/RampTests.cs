@@ -73,5 +73,22 @@ namespace RenreBex.Tests.PitModeler
             Assert.Contains(new Point2d(0, 0), Vertices(border));
             Assert.Equal(pit.NumberOfVertices + 2, border.NumberOfVertices);
         }
+
+        /// <summary>Cancelling the vertex prompt after picking the polyline makes no ramp: the pick is not taken as (0,0,0).</summary>
+        [Fact]
+        public void RampButton_DrawsNothing_WhenThePointPromptIsCancelled()
+        {
+            var drawing = new TestDrawing();
+            Polyline pit = drawing.Pline(true, 0, 0, 150, 0, 150, 120, 0, 120);
+            pit.Elevation = 100;
+            StackManager.Initialize();
+            StackManager.StartListening(drawing.Document);
+
+            drawing.Run(() => FormPit.MakeRamp(Ramp.CreatePitRamp, Parameters()), pit.Handle.ToString(), "");
+
+            Assert.Empty(drawing.All<Polyline3d>());
+            Assert.Single(drawing.All<Polyline>());
+            Assert.Equal(4, pit.NumberOfVertices);
+        }
     }
 }
