@@ -135,6 +135,25 @@ namespace RenreBex.Tests.RoadMarking
             Assert.Equal(484, band.Area, 6);
         }
 
+        /// <summary>A graded feature line picked as the axis gets its band up to its end, its stations running by 3D distance.</summary>
+        [Fact]
+        public void ASlopedFeatureLinePickedAsAxis_GetsABandToItsEnd()
+        {
+            var drawing = new MarkingDrawing();
+            // 40 m in plan rising 30 m: 50 m along the line.
+            var featureLine = drawing.Drawing.Add(new FeatureLine(TestDrawing.Points(0, 0, 0, 40, 0, 30)));
+            var strategy = new Lfo1Marking();
+
+            var picked = default(global::RoadMarking.Core.Models.AlignmentItem);
+            drawing.Drawing.Run(() => picked = Civil3DService.PromptForAlignment(), featureLine.Handle.ToString());
+            Civil3DService.ApplyMarking(strategy, picked.Id, MarkingDrawing.Config(strategy, picked.StartingStation, picked.EndingStation));
+
+            var band = MarkingDrawing.Bands(drawing.Content<Polyline>(Assert.Single(drawing.Blocks()))).Single();
+            Assert.Equal(new Point2d(0, 0), band.Start);
+            Assert.Equal(40, band.End.X, 6);
+            Assert.Equal(50, picked.EndingStation, 6);
+        }
+
         [Fact]
         public void AnEmptyStationRange_DrawsNothingAndKeepsNoLayer()
         {

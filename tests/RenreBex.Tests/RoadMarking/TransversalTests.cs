@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using Autodesk.AutoCAD.DatabaseServices;
@@ -124,6 +125,28 @@ namespace RenreBex.Tests.RoadMarking
             Assert.Equal(0, corners.Max(p => p.Y), 6);
         }
 
+        /// <summary>A crossing whose stop line before it would start ahead of the alignment still gets its stripes, the stop line cut at the alignment's start.</summary>
+        [Fact]
+        public void Ftp1_AlongAnAlignment_NearItsStartWithRetentionLines_IsDrawn()
+        {
+            var drawing = new MarkingDrawing();
+            ObjectId axis = drawing.Alignment(100, 0, 0, 0, 50, 0, 0);
+            var strategy = new Ftp1Marking();
+            MarkingConfig config = TwoPoints(strategy, 0, 0, 0, 0);
+            config.Mode = InsertionMode.ByAlignment;
+            config.StartStation = 102;
+            config.HasRetention = true;
+
+            Civil3DService.ApplyMarking(strategy, axis, config);
+
+            BlockReference[] blocks = drawing.Blocks();
+            Assert.Equal(9, drawing.Content<Polyline>(blocks.Single(b => b.Name == "FTP-1")).Length);
+            // Each stop line spans half the 7 m road. The one before runs from station 100.2 back to 99.8,
+            // so only 0.2 of its 0.4 is painted; the one after keeps all of it.
+            Assert.Equal(new[] { 0.7, 1.4 }, blocks.Where(b => b.Name.StartsWith("LRE"))
+                .Select(b => Math.Round(Area(drawing.Content<Polyline>(b)), 6)).OrderBy(a => a));
+        }
+
         [Fact]
         public void Ftp1_ProjectedOnTheSurface_EachPartGetsAFlatBlockAndADrapedOne()
         {
@@ -192,6 +215,25 @@ namespace RenreBex.Tests.RoadMarking
             Assert.Equal(Area(drawing.Content<Polyline>(symbol)), (double)properties["12 - Area (m2)"], 6);
         }
 
+        /// <summary>An LDP set at the alignment's last station is drawn, its width kept inside the alignment.</summary>
+        [Fact]
+        public void Ldp_AlongAnAlignment_AtItsEndStation_IsDrawn()
+        {
+            var drawing = new MarkingDrawing();
+            ObjectId axis = drawing.Alignment(100, 0, 0, 0, 50, 0, 0);
+            var strategy = new LdpMarking();
+            MarkingConfig config = TwoPoints(strategy, 0, 0, 0, 0);
+            config.Mode = InsertionMode.ByAlignment;
+            config.StartStation = 150;
+
+            Civil3DService.ApplyMarking(strategy, axis, config);
+
+            Polyline[] dashes = drawing.Content<Polyline>(Assert.Single(drawing.Blocks()));
+            Assert.Equal(4, dashes.Length);
+            Assert.All(dashes, d => Assert.Equal(0.2, d.Area, 6));
+            Assert.Equal(50, dashes.SelectMany(d => Enumerable.Range(0, 4).Select(i => d.GetPoint2dAt(i).X)).Max(), 6);
+        }
+
         [Fact]
         public void Lre_DrawsOneLineAsWideAsSet()
         {
@@ -208,6 +250,24 @@ namespace RenreBex.Tests.RoadMarking
             var properties = drawing.Properties(block);
             Assert.Equal(2.1, (double)properties["12 - Area (m2)"], 6);
             Assert.Equal(7.0, (double)properties["10 - Comprimento (m)"], 6);
+        }
+
+        /// <summary>An LRE set at the alignment's last station keeps its full thickness, moved back inside the alignment.</summary>
+        [Fact]
+        public void Lre_AlongAnAlignment_AtItsEndStation_KeepsItsThickness()
+        {
+            var drawing = new MarkingDrawing();
+            ObjectId axis = drawing.Alignment(100, 0, 0, 0, 50, 0, 0);
+            var strategy = new LreMarking();
+            MarkingConfig config = TwoPoints(strategy, 0, 0, 0, 0);
+            config.Mode = InsertionMode.ByAlignment;
+            config.StartStation = 150;
+
+            Civil3DService.ApplyMarking(strategy, axis, config);
+
+            BlockReference block = Assert.Single(drawing.Blocks());
+            Assert.Equal(0.4 * 3.5, Assert.Single(drawing.Content<Polyline>(block)).Area, 6);
+            Assert.Equal(0.4 * 3.5, (double)drawing.Properties(block)["12 - Area (m2)"], 6);
         }
 
         [Fact]
