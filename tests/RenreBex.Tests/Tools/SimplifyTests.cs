@@ -6,7 +6,7 @@ using Autodesk.Civil.DatabaseServices;
 using RenreBex.Tools.SimplifierLines;
 using Xunit;
 
-namespace RenreBex.Tests.Tools010
+namespace RenreBex.Tests.Tools
 {
     [Collection("Drawing")]
     public class SimplifyTests

@@ -6,12 +6,12 @@ using Autodesk.Civil.DatabaseServices;
 using RenreBex.Tools.SectionViewer.UI;
 using Xunit;
 
-namespace RenreBex.Tests.Tools010
+namespace RenreBex.Tests.Tools
 {
     [Collection("Drawing")]
     public class SectionViewerTests
     {
-        private static string[] Names(System.Collections.Generic.IEnumerable<Tools.SectionViewer.Models.CivilItemModel> items) =>
+        private static string[] Names(System.Collections.Generic.IEnumerable<RenreBex.Tools.SectionViewer.Models.CivilItemModel> items) =>
             items.Select(i => i.Name).ToArray();
 
         private static void AssertZoomedTo(CivilDrawing drawing, double minX, double minY)

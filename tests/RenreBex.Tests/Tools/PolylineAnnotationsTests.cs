@@ -4,7 +4,7 @@ using Autodesk.AutoCAD.Geometry;
 using Tools.PolylineAnnotations;
 using Xunit;
 
-namespace RenreBex.Tests.Tools010
+namespace RenreBex.Tests.Tools
 {
     [Collection("Drawing")]
     public class PolylineAnnotationsTests

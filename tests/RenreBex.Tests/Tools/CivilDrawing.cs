@@ -4,7 +4,7 @@ using Autodesk.AutoCAD.Geometry;
 using Autodesk.Civil.DatabaseServices;
 using CivilApplication = Autodesk.Civil.ApplicationServices.CivilApplication;
 
-namespace RenreBex.Tests.Tools010
+namespace RenreBex.Tests.Tools
 {
     /// <summary>A new active drawing in the stand-in, with Civil objects put in its model space.</summary>
     internal sealed class CivilDrawing

@@ -4,7 +4,7 @@ using Autodesk.AutoCAD.Geometry;
 using RenreBex.Tools.DynamicTable.Services;
 using Xunit;
 
-namespace RenreBex.Tests.Tools010
+namespace RenreBex.Tests.Tools
 {
     /// <summary>The table commands from right behind their licence check: TableBuilderService inside a transaction, as they use it.</summary>
     [Collection("Drawing")]

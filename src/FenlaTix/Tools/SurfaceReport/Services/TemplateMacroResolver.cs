@@ -16,7 +16,7 @@ namespace FenlaTix.Tools.SurfaceReport.Services
             new System.Text.RegularExpressions.Regex(@"\[\[(?<key>[A-Za-z0-9_]+)(:(?<fmt>[^\]]+))?\]\]");
 
         /// <summary>
-        /// Gives a resolved copy of the document; 003's FlowDocTemplateEngine replaces each macro
+        /// Gives a resolved copy of the document; Reporting's FlowDocTemplateEngine replaces each macro
         /// run by run.
         /// </summary>
         public static FlowDocument Resolve(FlowDocument doc, IDictionary<string, string> values)

@@ -5,7 +5,7 @@ using RenreBex.Tools.VisibilityManager.Models;
 using RenreBex.Tools.VisibilityManager.UI;
 using Xunit;
 
-namespace RenreBex.Tests.Tools010
+namespace RenreBex.Tests.Tools
 {
     [Collection("Drawing")]
     public class VisibilityTests
