@@ -145,13 +145,12 @@ namespace PitModeler
                     var rotationDirFactor = Math.PI / 2.0;
                     
 
-                    // The name is kept, but the value is IsPolylineClockWise's result. The angles
-                    // are negated when that call returns false. CreateDumpRamp and
+                    // The angles are negated when IsPolylineClockWise returns false. CreateDumpRamp and
                     // CreatePitRampUpDown negate on true instead, so each method keeps its own
                     // convention and this sign must not be copied between them.
-                    bool counterclockwise = Utils.IsPolylineClockWise(poly);
+                    bool clockwise = Utils.IsPolylineClockWise(poly);
 
-                    if (!counterclockwise)
+                    if (!clockwise)
                     {
                         directionFactor = -directionFactor;
                         rotationDirFactor = -rotationDirFactor;
@@ -222,7 +221,7 @@ namespace PitModeler
                         //Rotacionar a referência da direção conforme o ângulo entre a atual o próxima borda da polyline para ambos os lados (se for polyline clockwise):
                         double angleSideBorder = Utils.AngleBetweenTwoNormal(poly, index1);
 
-                        if (!counterclockwise)
+                        if (!clockwise)
                         {
                             angleSideBorder = -angleSideBorder;
                         }
@@ -234,7 +233,7 @@ namespace PitModeler
                         derivative = derivative.RotateBy(-angleSideBorder / 2.0);
                         var sideBorderNormal = derivative.GetNormal();
 
-                        if (!counterclockwise)
+                        if (!clockwise)
                         {
                             sideBorderNormal = sideBorderNormal.Negate();
                         }
@@ -334,7 +333,7 @@ namespace PitModeler
                         Vector3d xDir = p1 - p0;
                         Vector3d perpendicular = xDir.GetPerpendicularVector().GetNormal();
 
-                        if (!counterclockwise)
+                        if (!clockwise)
                         {
                             perpendicular = perpendicular.Negate();
                         }

@@ -85,10 +85,10 @@ namespace GeometryDesign.Services
                     ClearPreviousRamp(acTrans);
 
                     int colorIdx = 0;
-                    foreach (var breakline2d in geometry.RampBreaklines)
+                    foreach (var breakline in geometry.RampBreaklines)
                     {
                         // Empty or null breaklines are skipped without consuming a colour.
-                        if (breakline2d == null || breakline2d.Count == 0)
+                        if (breakline == null || breakline.Count == 0)
                             continue;
 
                         using (var pline3d = new Polyline3d())
@@ -102,7 +102,7 @@ namespace GeometryDesign.Services
                             // vertices can be appended to a Polyline3d.
                             acTrans.AddNewlyCreatedDBObject(pline3d, true);
 
-                            foreach (Autodesk.AutoCAD.Geometry.Point3d pt in breakline2d)
+                            foreach (Autodesk.AutoCAD.Geometry.Point3d pt in breakline)
                             {
                                 // Each vertex is appended to the polyline first and then
                                 // registered with the transaction; the using only closes the

@@ -67,9 +67,9 @@ namespace PitModeler.Helpers
 
         /// <summary>
         /// Returns the total closed-polyline area keyed by elevation, from the surface minimum up
-        /// to its maximum in steps of deltaArea. A step of zero or less never ends the loop.
+        /// to its maximum in steps of deltaElevation. A step of zero or less never ends the loop.
         /// </summary>
-        public static Dictionary<double, double> AreasAtInterval(TinSurface tin, double deltaArea)
+        public static Dictionary<double, double> AreasAtInterval(TinSurface tin, double deltaElevation)
         {
             Document doc = Manager.DocCAD;
             Database db = doc.Database;
@@ -88,7 +88,7 @@ namespace PitModeler.Helpers
 
                 // Repeated floating-point addition can drift, so the maximum elevation may be
                 // skipped, and the keys are the drifted values.
-                for (double elevacion = minimoElevacion; elevacion <= maximoElevacion; elevacion += deltaArea)
+                for (double elevacion = minimoElevacion; elevacion <= maximoElevacion; elevacion += deltaElevation)
                 {
                     ObjectIdCollection _Contour;
                     _Contour = new ObjectIdCollection();

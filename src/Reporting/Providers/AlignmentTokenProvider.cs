@@ -131,12 +131,12 @@ namespace Reporting.Providers
             {
                 foreach (var side in new[] { "Esq", "Dir" })
                 {
-                    var groupStr = side == "Esq" ? "Lado Esquerdo" : "Lado Direito";
-                    _dynamicTokens.Add(new TemplateToken { Category = groupStr, Group = $"Ponto: {code}", Label = "Nome", Macro = $"{{{{Ponto.{side}.Name.{code}}}}}" });
-                    _dynamicTokens.Add(new TemplateToken { Category = groupStr, Group = $"Ponto: {code}", Label = "Coordenada X", Macro = $"{{{{Ponto.{side}.X.{code}}}}}" });
-                    _dynamicTokens.Add(new TemplateToken { Category = groupStr, Group = $"Ponto: {code}", Label = "Coordenada Y", Macro = $"{{{{Ponto.{side}.Y.{code}}}}}" });
-                    _dynamicTokens.Add(new TemplateToken { Category = groupStr, Group = $"Ponto: {code}", Label = "Offset", Macro = $"{{{{Ponto.{side}.Offset.{code}}}}}" });
-                    _dynamicTokens.Add(new TemplateToken { Category = groupStr, Group = $"Ponto: {code}", Label = "Elevação (Z)", Macro = $"{{{{Ponto.{side}.Z.{code}}}}}" });
+                    var category = side == "Esq" ? "Lado Esquerdo" : "Lado Direito";
+                    _dynamicTokens.Add(new TemplateToken { Category = category, Group = $"Ponto: {code}", Label = "Nome", Macro = $"{{{{Ponto.{side}.Name.{code}}}}}" });
+                    _dynamicTokens.Add(new TemplateToken { Category = category, Group = $"Ponto: {code}", Label = "Coordenada X", Macro = $"{{{{Ponto.{side}.X.{code}}}}}" });
+                    _dynamicTokens.Add(new TemplateToken { Category = category, Group = $"Ponto: {code}", Label = "Coordenada Y", Macro = $"{{{{Ponto.{side}.Y.{code}}}}}" });
+                    _dynamicTokens.Add(new TemplateToken { Category = category, Group = $"Ponto: {code}", Label = "Offset", Macro = $"{{{{Ponto.{side}.Offset.{code}}}}}" });
+                    _dynamicTokens.Add(new TemplateToken { Category = category, Group = $"Ponto: {code}", Label = "Elevação (Z)", Macro = $"{{{{Ponto.{side}.Z.{code}}}}}" });
                 }
             }
 
@@ -144,8 +144,8 @@ namespace Reporting.Providers
             {
                 foreach (var side in new[] { "Esq", "Dir" })
                 {
-                    var groupStr = side == "Esq" ? "Lado Esquerdo" : "Lado Direito";
-                    _dynamicTokens.Add(new TemplateToken { Category = groupStr, Group = $"Link (Declividade): {code}", Label = "Declividade (%)", Macro = $"{{{{Link.{side}.Slope.{code}}}}}" });
+                    var category = side == "Esq" ? "Lado Esquerdo" : "Lado Direito";
+                    _dynamicTokens.Add(new TemplateToken { Category = category, Group = $"Link (Declividade): {code}", Label = "Declividade (%)", Macro = $"{{{{Link.{side}.Slope.{code}}}}}" });
                 }
             }
         }

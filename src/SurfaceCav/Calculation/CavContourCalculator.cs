@@ -10,10 +10,10 @@ namespace SurfaceCav.Calculation
     {
         /// <summary>
         /// Returns the summed closed-contour area at each elevation from the minimum up in steps of
-        /// deltaArea; the returned dictionary has no guaranteed order.
+        /// deltaElevation; the returned dictionary has no guaranteed order.
         /// </summary>
         public static Dictionary<double, double> AreasAtInterval(TinSurface tin,
-    double deltaArea, Document doc)
+    double deltaElevation, Document doc)
         {
             Database db = doc.Database;
             CivilDocument civilDoc = CivilDocument.GetCivilDocument(db);
@@ -26,13 +26,13 @@ namespace SurfaceCav.Calculation
 
                 // The maximum is only reached if it falls exactly on a step; accumulated
                 // floating-point error can drop the last level.
-                for (double i = min; i <= max; i = i + deltaArea)
+                for (double elevation = min; elevation <= max; elevation = elevation + deltaElevation)
                 {
                     ObjectIdCollection contours = new ObjectIdCollection();
 
                     // Each extraction adds contour entities to the drawing; they are erased below
                     // so the drawing is left unchanged.
-                    contours = tin.ExtractContoursAt(i);
+                    contours = tin.ExtractContoursAt(elevation);
                     double areaTotal = 0.0;
                     foreach (ObjectId contourId in contours)
                     {
@@ -46,10 +46,10 @@ namespace SurfaceCav.Calculation
                                 areaTotal += polyline.Area;
                             }
 
-                            doc.Editor.WriteMessage($"\nElevation: {i} - Area: {polyline.Area}");
+                            doc.Editor.WriteMessage($"\nElevation: {elevation} - Area: {polyline.Area}");
                             // A level gets an entry only when at least one contour is a polyline,
                             // so elevations with no contour are absent from the table.
-                            areas[i] = areaTotal;
+                            areas[elevation] = areaTotal;
                         }
 
                         entity?.UpgradeOpen();

@@ -153,19 +153,19 @@ namespace FenlaTix.Tools.BlockToCogoPoint
                 // The colour is chosen from the 16 listed ACI indices by the name's hash, so one
                 // name always gets one colour within a run.
                 int colorIndex = validColors[Math.Abs(safeLayerName.GetHashCode()) % validColors.Length];
-                Color alertColor = Color.FromColorIndex(ColorMethod.ByAci, (short)colorIndex);
+                Color layerColor = Color.FromColorIndex(ColorMethod.ByAci, (short)colorIndex);
 
                 // An existing layer is reused but recoloured.
                 if (lt.Has(safeLayerName))
                 {
                     ObjectId id = lt[safeLayerName];
                     LayerTableRecord ltr = tr.GetObject(id, OpenMode.ForWrite) as LayerTableRecord;
-                    if (ltr != null) ltr.Color = alertColor;
+                    if (ltr != null) ltr.Color = layerColor;
                     return id;
                 }
 
                 lt.UpgradeOpen();
-                LayerTableRecord newLtr = new LayerTableRecord { Name = safeLayerName, Color = alertColor };
+                LayerTableRecord newLtr = new LayerTableRecord { Name = safeLayerName, Color = layerColor };
                 ObjectId newLayerId = lt.Add(newLtr);
                 tr.AddNewlyCreatedDBObject(newLtr, true);
                 return newLayerId;

@@ -122,8 +122,8 @@ namespace FenlaTix.Tools.FormatCogoPoints
                 // stable within a process but not guaranteed across runs or platforms. Math.Abs
                 // throws OverflowException if the hash is int.MinValue.
                 int indiceCor = System.Math.Abs(safeLayerName.GetHashCode()) % coresPermitidas.Length;
-                int corAleatoria = coresPermitidas[indiceCor];
-                Color corDaCamada = Color.FromColorIndex(ColorMethod.ByAci, (short)corAleatoria);
+                int corEscolhida = coresPermitidas[indiceCor];
+                Color corDaCamada = Color.FromColorIndex(ColorMethod.ByAci, (short)corEscolhida);
 
                 if (lt.Has(safeLayerName))
                 {

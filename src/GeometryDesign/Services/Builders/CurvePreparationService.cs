@@ -110,17 +110,17 @@ namespace GeometryDesign.Services.Builders
 
                     // Arcs are cut into steps of at most 0.5 m and at least three pieces. For
                     // example, a 6 m arc gives a 0.5 m step, while a 0.9 m arc gives a 0.3 m step.
-                    double dynamicHTolerance = p.GetSegmentType(i) == SegmentType.Arc ? Math.Min(0.5, segLen / 3.0) : maxSegLen;
+                    double stepLength = p.GetSegmentType(i) == SegmentType.Arc ? Math.Min(0.5, segLen / 3.0) : maxSegLen;
                     
-                    if (segLen > dynamicHTolerance)
+                    if (segLen > stepLength)
                     {
-                        double cursor = dist + dynamicHTolerance;
+                        double cursor = dist + stepLength;
                         // The 1 cm margin stops a node from landing almost on the next vertex,
                         // which would leave a near zero-length segment.
                         while (cursor < nextDist - 0.01)
                         {
                             nodeDistances.Add(cursor);
-                            cursor += dynamicHTolerance;
+                            cursor += stepLength;
                         }
                     }
                 }

@@ -42,15 +42,15 @@ namespace GeometryDesign.Services.Builders
             // Pit sloping
             if (ctx.PitInternalPoints.Count > 1 && ctx.PitExternalPoints.Count > 1)
             {
-                Point3dCollection rampFillet = new Point3dCollection();
+                Point3dCollection pitSlopeLine = new Point3dCollection();
                 foreach (var pt in ctx.PitInternalPoints)
-                    rampFillet.Add(pt);
+                    pitSlopeLine.Add(pt);
 
                 // EndOuter bridges the internal edge to the reversed external edge at the far end.
-                rampFillet.Add(ctx.EndOuter);
+                pitSlopeLine.Add(ctx.EndOuter);
 
                 for (int i = ctx.PitExternalPoints.Count - 1; i >= (fillet ? 1 : 0); i--)
-                    rampFillet.Add(ctx.PitExternalPoints[i]);
+                    pitSlopeLine.Add(ctx.PitExternalPoints[i]);
 
                 // The arc runs from the ramp's outer edge to lane L's and the loop closes from it.
                 if (fillet)
@@ -61,10 +61,10 @@ namespace GeometryDesign.Services.Builders
                     // Fillet points are reversed to keep the same traversal direction as the rest
                     // of the loop.
                     for (int i = filletPts.Count - 1; i >= 0; i--)
-                        rampFillet.Add(filletPts[i]);
+                        pitSlopeLine.Add(filletPts[i]);
                 }
 
-                result.RampBreaklines.Add(rampFillet);
+                result.RampBreaklines.Add(pitSlopeLine);
             }
 
             // Faixa L

@@ -1089,28 +1089,28 @@ namespace RoadMarking.Infrastructure.Civil3D
             // are returned.
             int count = 2 * nv;
             
-            int n_tri = nv - 1;
+            int mid = nv - 1;
             while (nv > 2)
             {
                 if (count-- <= 0) return indices;
 
-                // i, n_tri and i1 are three consecutive entries of V, wrapping around at nv.
-                int i = n_tri;
+                // i, mid and i1 are three consecutive entries of V, wrapping around at nv.
+                int i = mid;
                 if (nv <= i) i = 0;
-                n_tri = i + 1;
-                if (nv <= n_tri) n_tri = 0;
-                int i1 = n_tri + 1;
+                mid = i + 1;
+                if (nv <= mid) mid = 0;
+                int i1 = mid + 1;
                 if (nv <= i1) i1 = 0;
 
-                if (Snip(contour, i, n_tri, i1, nv, V))
+                if (Snip(contour, i, mid, i1, nv, V))
                 {
                     indices.Add(V[i]);
-                    indices.Add(V[n_tri]);
+                    indices.Add(V[mid]);
                     indices.Add(V[i1]);
 
                     // Removing the middle vertex clips the ear. Resetting count gives the smaller
                     // polygon a fresh budget of tries.
-                    V.RemoveAt(n_tri);
+                    V.RemoveAt(mid);
                     nv--;
                     count = 2 * nv;
                 }

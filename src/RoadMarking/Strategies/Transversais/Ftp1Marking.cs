@@ -374,9 +374,9 @@ namespace RoadMarking.Strategies.Transversais
                         }
                         else if (isBoth)
                         {
-                            Point2d midP = p1_2d + clippedNormal * clippedStripeLen;
-                            drawRetentionLine(p1_2d, midP, !invFlow);
-                            drawRetentionLine(p1_2d, midP, invFlow);
+                            Point2d endPt = p1_2d + clippedNormal * clippedStripeLen;
+                            drawRetentionLine(p1_2d, endPt, !invFlow);
+                            drawRetentionLine(p1_2d, endPt, invFlow);
                         }
                         else
                         {

@@ -73,14 +73,14 @@ namespace RoadMarking.Strategies.Transversais
 
                 ObjectIdCollection mccPolys = new ObjectIdCollection();
                 // Only the last background polyline created is kept. At most one is made per call.
-                ObjectId bkgHatchId = ObjectId.Null; // El hatch se creará al final como evaluado
+                ObjectId bkgPolyId = ObjectId.Null; // El hatch se creará al final como evaluado
 
                 List<ObjectId> lrePolys = new List<ObjectId>();
 
                 // Para este módulo, la Base es Config.Width y el gap es Config.Spacing
                 double quadSize = config.Width; 
                 double gapBetweenQuads = config.Spacing;
-                double lreWidth = config.Width; 
+                double rowDepth = config.Width; 
 
                 if (config.Mode == InsertionMode.ByTwoPoints)
                 {
@@ -218,7 +218,7 @@ namespace RoadMarking.Strategies.Transversais
                     double flowSpacing = config.LineSpacing;
                     if (flowSkew > 0.1)
                     {
-                        lreWidth /= flowSkew;
+                        rowDepth /= flowSkew;
                         flowSpacing = config.LineSpacing / flowSkew;
                     }
 
@@ -243,7 +243,7 @@ namespace RoadMarking.Strategies.Transversais
                         Polyline backPoly = new Polyline();
                         backPoly.ColorIndex = config.SecondaryColorIndex;
 
-                        var bkgBase1 = basePoint + flowDir * lreWidth;
+                        var bkgBase1 = basePoint + flowDir * rowDepth;
                         var bkgBase2 = bkgBase1 + flowDir * flowSpacing;
                         var bkgBase3 = bkgBase2 + uAlong * lineLength;
                         var bkgBase4 = bkgBase1 + uAlong * lineLength;
@@ -265,7 +265,7 @@ namespace RoadMarking.Strategies.Transversais
                         {
                             btr.AppendEntity(backPoly);
                             tr.AddNewlyCreatedDBObject(backPoly, true);
-                            bkgHatchId = backPoly.ObjectId;
+                            bkgPolyId = backPoly.ObjectId;
                             _lastCalculatedArea += backPoly.Area;
                         }
                     }
@@ -279,7 +279,7 @@ namespace RoadMarking.Strategies.Transversais
                         quad1.ColorIndex = config.ColorIndex;
                         
                         var q1_1 = basePoint + uAlong * currentStartKAlong;
-                        var q1_2 = q1_1 + flowDir * lreWidth;
+                        var q1_2 = q1_1 + flowDir * rowDepth;
                         var q1_3 = q1_2 + uAlong * quadSize;
                         var q1_4 = q1_1 + uAlong * quadSize;
 
@@ -295,8 +295,8 @@ namespace RoadMarking.Strategies.Transversais
                             
                             // The second row starts one square depth plus the cycle-path width
                             // beyond the first, along flowDir.
-                            var q2_1 = q1_1 + flowDir * (lreWidth + flowSpacing);
-                            var q2_2 = q2_1 + flowDir * lreWidth;
+                            var q2_1 = q1_1 + flowDir * (rowDepth + flowSpacing);
+                            var q2_2 = q2_1 + flowDir * rowDepth;
                             var q2_3 = q2_2 + uAlong * quadSize;
                             var q2_4 = q2_1 + uAlong * quadSize;
 
@@ -348,7 +348,7 @@ namespace RoadMarking.Strategies.Transversais
                         bool invertFlow = config.RetentionInvertFlow;
 
                         // O footprint total no eixo Y (Fluxo da Ciclovia)
-                        double footprintLength = (lreWidth * 2) + flowSpacing;
+                        double footprintLength = (rowDepth * 2) + flowSpacing;
 
                         Action<Point2d, Point2d, bool> drawLRE = (pStart, pEnd, isBefore) =>
                         {
@@ -403,9 +403,9 @@ namespace RoadMarking.Strategies.Transversais
                         else if (isBoth)
                         {
                             // Duplo (desenha dos dois lados)
-                            Point2d midP = basePoint + uAlong * lineLength;
-                            drawLRE(basePoint, midP, !invertFlow);
-                            drawLRE(basePoint, midP, invertFlow);
+                            Point2d endP = basePoint + uAlong * lineLength;
+                            drawLRE(basePoint, endP, !invertFlow);
+                            drawLRE(basePoint, endP, invertFlow);
                         }
                         else 
                         {
@@ -485,7 +485,7 @@ namespace RoadMarking.Strategies.Transversais
                         {
                             btr.AppendEntity(backPolyAlign);
                             tr.AddNewlyCreatedDBObject(backPolyAlign, true);
-                            bkgHatchId = backPolyAlign.ObjectId; // Captura para ser usado como boundary no Hatch
+                            bkgPolyId = backPolyAlign.ObjectId; // Captura para ser usado como boundary no Hatch
                             _lastCalculatedArea += backPolyAlign.Area;
                         }
                     }
@@ -642,7 +642,7 @@ namespace RoadMarking.Strategies.Transversais
                 } // end else ByAlignment
 
                 // Cria Hatches de Background agora que temos os limites finais para evitar lag
-                if (bkgHatchId != ObjectId.Null)
+                if (bkgPolyId != ObjectId.Null)
                 {
                     Hatch hBkg = new Hatch();
                     btr.AppendEntity(hBkg);
@@ -653,10 +653,10 @@ namespace RoadMarking.Strategies.Transversais
                     hBkg.SetHatchPattern(HatchPatternType.PreDefined, "SOLID");
                     // The background hatch uses the possibly clipped polyline as its single
                     // boundary loop.
-                    hBkg.AppendLoop(HatchLoopTypes.Default, new ObjectIdCollection { bkgHatchId });
+                    hBkg.AppendLoop(HatchLoopTypes.Default, new ObjectIdCollection { bkgPolyId });
                     hBkg.EvaluateHatch(true);
                     generatedObjects.Add(hBkg.ObjectId);
-                    generatedObjects.Add(bkgHatchId);
+                    generatedObjects.Add(bkgPolyId);
                 }
 
                 // Hatch final: Os polígonos do MCC (que foram clippados) são unidos por este Hatch.
@@ -690,7 +690,7 @@ namespace RoadMarking.Strategies.Transversais
                     generatedObjects.Add(polyId); // Add the LRE polyline for HUD selection purposes
                     // LreObjectCounts holds, for each retention line, how many objects it added: 2
                     // normally, or 1 if creating its hatch threw.
-                    int hatchCount = 1; // 1 for the polyline itself
+                    int objectCount = 1; // 1 for the polyline itself
 
                     try
                     {
@@ -704,11 +704,11 @@ namespace RoadMarking.Strategies.Transversais
                         hLre.AppendLoop(HatchLoopTypes.Default, new ObjectIdCollection { polyId });
                         hLre.EvaluateHatch(true);
                         generatedObjects.Add(hLre.ObjectId);
-                        hatchCount++; // 1 for the hatch
+                        objectCount++; // 1 for the hatch
                     }
                     catch { }
 
-                    LreObjectCounts.Add(hatchCount);
+                    LreObjectCounts.Add(objectCount);
                 }
 
                 // Calculate separate MCC area (excluding LRE patches)

@@ -19,14 +19,14 @@ namespace GeometryDesign.Services.Geometry.Builders
             double sideSlope = 1.0 / ctx.Parameters.SideSlope;
             double startDist = ctx.StartDistance;
 
-            double lElevation = ctx.BaseCurve.GetPointAtDist(startDist).Z;
+            double baseElevation = ctx.BaseCurve.GetPointAtDist(startDist).Z;
 
             // 2. Definir cota alvo
-            double rElevation = ctx.TargetCurve.GetPointAtDist(0.0).Z;
+            double targetElevation = ctx.TargetCurve.GetPointAtDist(0.0).Z;
 
             // The ramp may climb or descend; deltaZ is the magnitude and elevDir its sign.
-            double deltaZ = System.Math.Abs(rElevation - lElevation);
-            double elevDir = rElevation > lElevation ? 1.0 : -1.0;
+            double deltaZ = System.Math.Abs(targetElevation - baseElevation);
+            double elevDir = targetElevation > baseElevation ? 1.0 : -1.0;
 
             double dirFactor = ctx.Parameters.InvertDirection ? -1.0 : 1.0;
             double sideFactor = ctx.Parameters.InvertSide ? -1.0 : 1.0;
@@ -60,7 +60,7 @@ namespace GeometryDesign.Services.Geometry.Builders
             List<Point3d> toePoints;
             // The first pass measures plan length at the target grade; only its length is used.
             double lateralDistance = TraceRampPath(ctx, startDist, actualDeviation, dirFactor, sideFactor, flatTarget,
-                                                   lElevation, out pathInternal, out pathExternal,
+                                                   baseElevation, out pathInternal, out pathExternal,
                                                    out accDistances, out toePoints);
 
             // 5. Calcular RampSlopeReal (Inclinação real "pé a pé")
@@ -76,7 +76,7 @@ namespace GeometryDesign.Services.Geometry.Builders
             ctx.BaseToePoints.Clear();
 
             // Re-traçar a rampa visual com a inclinação final preservando HasValidL e acumulando distâncias
-            TraceRampPath(ctx, startDist, finalDeviation, dirFactor, sideFactor, flatTarget, lElevation,
+            TraceRampPath(ctx, startDist, finalDeviation, dirFactor, sideFactor, flatTarget, baseElevation,
                           out var visInternal, out var visExternal, out var visDistances, out var visToePoints);
 
             // Salvar pontos de pé/base coletados
@@ -101,10 +101,10 @@ namespace GeometryDesign.Services.Geometry.Builders
             {
                 // Elevation grows with the accumulated plan distance, so inner and outer edges
                 // share a height at each station.
-                double interpZ = lElevation + visDistances[i] * realSlope * elevDir;
+                double interpZ = baseElevation + visDistances[i] * realSlope * elevDir;
                 // The last vertex snaps to the target elevation so rounding or clamping never
                 // leaves a step at the end.
-                if (i == visInternal.Count - 1) interpZ = rElevation; // Garantir fechamento preciso no alvo no último vértice
+                if (i == visInternal.Count - 1) interpZ = targetElevation; // Garantir fechamento preciso no alvo no último vértice
 
                 ctx.PitInternalPoints.Add(new Point3d(visInternal[i].X, visInternal[i].Y, interpZ));
                 ctx.PitExternalPoints.Add(new Point3d(visExternal[i].X, visExternal[i].Y, interpZ));
