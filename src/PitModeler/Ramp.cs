@@ -374,8 +374,7 @@ namespace PitModeler
 
                         if (Utils.IntersectionPoint(l0, dirL, l1, dirR, out Point2d intersection))
                         {
-                            var point2d = intersection;
-                            pointsLine.Add(new Point3d(point2d.X, point2d.Y, firstElevation + rampHeight));
+                            pointsLine.Add(new Point3d(intersection.X, intersection.Y, firstElevation + rampHeight));
                         }
 
                     }
@@ -700,8 +699,7 @@ namespace PitModeler
 
                         if (Utils.IntersectionPoint(l0, dirL, l1, dirR, out Point2d intersection))
                         {
-                            var point2d = intersection;
-                            pointsLine.Add(new Point3d(point2d.X, point2d.Y, firstElevation + rampHeight));
+                            pointsLine.Add(new Point3d(intersection.X, intersection.Y, firstElevation + rampHeight));
                         }
                     }
 
@@ -1016,10 +1014,9 @@ namespace PitModeler
 
                         if (Utils.IntersectionPoint(l0, dirL, l1, dirR, out Point2d intersection))
                         {
-                            var point2d = intersection;
                             // Crest corners sit at the lower elevation, firstElevation -
                             // rampHeight.
-                            pointsLine.Add(new Point3d(point2d.X, point2d.Y, firstElevation - rampHeight));
+                            pointsLine.Add(new Point3d(intersection.X, intersection.Y, firstElevation - rampHeight));
                         }
                     }
 
@@ -1342,8 +1339,7 @@ namespace PitModeler
 
                         if (Utils.IntersectionPoint(l0, dirL, l1, dirR, out Point2d intersection))
                         {
-                            var point2d = intersection;
-                            pointsLine.Add(new Point3d(point2d.X, point2d.Y, firstElevation - rampHeight));
+                            pointsLine.Add(new Point3d(intersection.X, intersection.Y, firstElevation - rampHeight));
                         }
                     }
 

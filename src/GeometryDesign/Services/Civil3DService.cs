@@ -212,8 +212,7 @@ namespace GeometryDesign.Services
                         {
                             try
                             {
-                                var boundaries = new Point3dCollection[] { _currentBoundary };
-                                surface.BoundariesDefinition.AddBoundaries(boundaries[0], 1.0, SurfaceBoundaryType.Outer, true);
+                                surface.BoundariesDefinition.AddBoundaries(_currentBoundary, 1.0, SurfaceBoundaryType.Outer, true);
                             }
                             catch { /* Ignorado se a fronteira não puder ser adicionada */ }
                         }

@@ -41,9 +41,8 @@ namespace FenlaTix.Tools.AnotationSurfaces
                 try
                 {
                     DBObject entity = tr.GetObject(per.ObjectId, OpenMode.ForRead);
-                    if (entity is TinSurface)
+                    if (entity is TinSurface tinSurface)
                     {
-                        TinSurface tinSurface = entity as TinSurface;
                         double tinSurfaceArea3D = tinSurface.GetTerrainProperties().SurfaceArea3D;
                         double tinSurfaceArea2D = tinSurface.GetTerrainProperties().SurfaceArea2D;
 
@@ -120,9 +119,8 @@ namespace FenlaTix.Tools.AnotationSurfaces
                         // also removes the new table.
                         tr.AddNewlyCreatedDBObject(tab, true);
                     }
-                    else if (entity is TinVolumeSurface)
+                    else if (entity is TinVolumeSurface tinVolumeSurface)
                     {
-                        TinVolumeSurface tinVolumeSurface = entity as TinVolumeSurface;
                         // Adjusted volumes include the volume surface's cut and fill factors. With
                         // factors of 1 they equal the unadjusted volumes.
                         double volAdjCut = tinVolumeSurface.GetVolumeProperties().AdjustedCutVolume;
@@ -222,9 +220,8 @@ namespace FenlaTix.Tools.AnotationSurfaces
                 try
                 {
                     DBObject entity = tr.GetObject(per.ObjectId, OpenMode.ForRead);
-                    if (entity is TinSurface)
+                    if (entity is TinSurface tinSurface)
                     {
-                        TinSurface tinSurface = entity as TinSurface;
                         ed.WriteMessage("\nSelected a TIN Surface: " + tinSurface.Name);
 
                         // Solicita ao usuário que selecione um ponto para inserir o texto de relatório
@@ -267,9 +264,8 @@ namespace FenlaTix.Tools.AnotationSurfaces
                         // the prompt ends.
                         ed.Drag(jig);
                     }
-                    else if (entity is TinVolumeSurface)
+                    else if (entity is TinVolumeSurface tinVolumeSurface)
                     {
-                        TinVolumeSurface tinVolumeSurface = entity as TinVolumeSurface;
                         double volAdjCut = tinVolumeSurface.GetVolumeProperties().AdjustedCutVolume;
                         double volAdjFill = tinVolumeSurface.GetVolumeProperties().AdjustedFillVolume;
 

@@ -217,15 +217,15 @@ namespace FenlaTix.Tools.TableExport
             using (TableStyleVisibilityScope.Apply((TableStyle)trans.GetObject(tabela.StyleId, OpenMode.ForWrite),
                 TableDisplayStyleType.Title))
             {
-                DBObjectCollection col = DoubleExplode(tabela);
+                DBObjectCollection pecas = DoubleExplode(tabela);
                 try
                 {
-                    if (col.Count == 0) return "";
+                    if (pecas.Count == 0) return "";
                     // Only the first exploded entity is read. Anything other than MText or DBText
                     // gives an empty title.
-                    return GetValueText((Entity)(DBObject)col[0]);
+                    return GetValueText((Entity)pecas[0]);
                 }
-                finally { DisposeAll(col); }
+                finally { DisposeAll(pecas); }
             }
         }
     }

@@ -258,7 +258,7 @@ namespace RoadMarking.Strategies.Transversais
                         {
                             // The clip may return null, and then no background and no background
                             // hatch are produced.
-                            backPoly = (Polyline)GeometryUtils.ClipPolylineByBoundaries(backPoly, boundaries, backPoly.StartPoint, config.BoundaryOffset, roadCenter);
+                            backPoly = GeometryUtils.ClipPolylineByBoundaries(backPoly, boundaries, backPoly.StartPoint, config.BoundaryOffset, roadCenter);
                         }
 
                         if (backPoly != null)
@@ -309,8 +309,8 @@ namespace RoadMarking.Strategies.Transversais
                         // Clipping Automático das Faixas (Coloridas e LREs com o Máximo Envelope)
                         if (boundaries.Count > 0)
                         {
-                            quad1 = (Polyline)GeometryUtils.ClipPolylineByBoundaries(quad1, boundaries, quad1.StartPoint, config.BoundaryOffset, roadCenter);
-                            quad2 = (Polyline)GeometryUtils.ClipPolylineByBoundaries(quad2, boundaries, quad2.StartPoint, config.BoundaryOffset, roadCenter);
+                            quad1 = GeometryUtils.ClipPolylineByBoundaries(quad1, boundaries, quad1.StartPoint, config.BoundaryOffset, roadCenter);
+                            quad2 = GeometryUtils.ClipPolylineByBoundaries(quad2, boundaries, quad2.StartPoint, config.BoundaryOffset, roadCenter);
                         }
                         // Append das faixas (objetos nativos mantendo a cor original)
                         if (quad1 != null)
@@ -380,7 +380,7 @@ namespace RoadMarking.Strategies.Transversais
                             // Clipping pela área total do corpo
                             if (boundaries.Count > 0)
                             {
-                                rPoly = (Polyline)GeometryUtils.ClipPolylineByBoundaries(rPoly, boundaries, rPoly.StartPoint, config.BoundaryOffset, roadCenter);
+                                rPoly = GeometryUtils.ClipPolylineByBoundaries(rPoly, boundaries, rPoly.StartPoint, config.BoundaryOffset, roadCenter);
                             }
 
                             if (rPoly != null)
@@ -479,7 +479,7 @@ namespace RoadMarking.Strategies.Transversais
 
                         if (boundaries.Count > 0)
                         {
-                            backPolyAlign = (Polyline)GeometryUtils.ClipPolylineByBoundaries(backPolyAlign, boundaries, backPolyAlign.StartPoint, config.BoundaryOffset);
+                            backPolyAlign = GeometryUtils.ClipPolylineByBoundaries(backPolyAlign, boundaries, backPolyAlign.StartPoint, config.BoundaryOffset);
                         }
                         if (backPolyAlign != null)
                         {
@@ -534,8 +534,8 @@ namespace RoadMarking.Strategies.Transversais
                         if (boundaries.Count > 0)
                         {
                             // No road centre is passed to the clip in alignment mode.
-                            trechoBrancoPoly = (Polyline)GeometryUtils.ClipPolylineByBoundaries(trechoBrancoPoly, boundaries, trechoBrancoPoly.StartPoint, config.BoundaryOffset);
-                            trechoPartnerPoly = (Polyline)GeometryUtils.ClipPolylineByBoundaries(trechoPartnerPoly, boundaries, trechoPartnerPoly.StartPoint, config.BoundaryOffset);
+                            trechoBrancoPoly = GeometryUtils.ClipPolylineByBoundaries(trechoBrancoPoly, boundaries, trechoBrancoPoly.StartPoint, config.BoundaryOffset);
+                            trechoPartnerPoly = GeometryUtils.ClipPolylineByBoundaries(trechoPartnerPoly, boundaries, trechoPartnerPoly.StartPoint, config.BoundaryOffset);
                         }
 
                         if (trechoBrancoPoly != null)
@@ -595,7 +595,7 @@ namespace RoadMarking.Strategies.Transversais
 
                             if (boundaries.Count > 0)
                             {
-                                rPoly = (Polyline)GeometryUtils.ClipPolylineByBoundaries(rPoly, boundaries, rPoly.StartPoint, config.BoundaryOffset);
+                                rPoly = GeometryUtils.ClipPolylineByBoundaries(rPoly, boundaries, rPoly.StartPoint, config.BoundaryOffset);
                             }
 
                             if (rPoly != null)

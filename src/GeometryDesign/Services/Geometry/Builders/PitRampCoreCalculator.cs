@@ -82,9 +82,7 @@ namespace GeometryDesign.Services.Geometry.Builders
             // Salvar pontos de pé/base coletados
             ctx.BaseToePoints.AddRange(visToePoints);
 
-            double finalPathLength = visDistances.Count > 0 ? visDistances.Last() : 0.0;
-
-            double rampLength2D = finalPathLength;
+            double rampLength2D = visDistances.Count > 0 ? visDistances.Last() : 0.0;
             // 3D length treats the ramp as one straight incline: 200 m plan and 20 m rise gives
             // about 201 m.
             double rampLength3D = System.Math.Sqrt(System.Math.Pow(rampLength2D, 2) + System.Math.Pow(deltaZ, 2));
