@@ -132,7 +132,7 @@ namespace GeometryDesign.Services.Builders
             {
                 // Same fillet as the breakline above, so boundary and breakline share the corner
                 // geometry.
-                if (ctx.Parameters.FilletRadius > 0.01)
+                if (fillet)
                 {
                     var filletPts = GeometryMathUtils.CreateFillet(
                         ctx.PtLOuter, ctx.StartOuter, ctx.PitExternalPoints.Take(2).Last(), ctx.Parameters.FilletRadius);

@@ -119,9 +119,9 @@ namespace RoadMarking.Strategies.Longitudinal
                 if (isClosedShape)
                 {
                     // Closed shape: use original curve directly
-                    _lastCalculatedArea += LongitudinalGeometryEngine.GenerateDonutHatch(tr, btr, originalCurve, rOut1, lOut1, output, 7);
+                    _lastCalculatedArea += LongitudinalGeometryEngine.GenerateDonutHatch(tr, btr, originalCurve, rOut1, lOut1, output, DefaultColorIndex);
                     _lastCalculatedArea += LongitudinalGeometryEngine.GenerateDonutHatch(tr, btr, originalCurve, redR, redL, output, 1);
-                    _lastCalculatedArea += LongitudinalGeometryEngine.GenerateDonutHatch(tr, btr, originalCurve, rIn2, lIn2, output, 7);
+                    _lastCalculatedArea += LongitudinalGeometryEngine.GenerateDonutHatch(tr, btr, originalCurve, rIn2, lIn2, output, DefaultColorIndex);
                 }
                 else
                 {
@@ -136,9 +136,9 @@ namespace RoadMarking.Strategies.Longitudinal
                         double end = Math.Min(d + chunkSize, eDist);
                         using (Curve chunk = LongitudinalGeometryEngine.GetSubCurve(originalCurve, d, end))
                         {
-                            _lastCalculatedArea += LongitudinalGeometryEngine.GenerateStitchedHatch(tr, btr, chunk, rOut1, lOut1, output, 7);
+                            _lastCalculatedArea += LongitudinalGeometryEngine.GenerateStitchedHatch(tr, btr, chunk, rOut1, lOut1, output, DefaultColorIndex);
                             _lastCalculatedArea += LongitudinalGeometryEngine.GenerateStitchedHatch(tr, btr, chunk, redR, redL, output, 1);
-                            _lastCalculatedArea += LongitudinalGeometryEngine.GenerateStitchedHatch(tr, btr, chunk, rIn2, lIn2, output, 7);
+                            _lastCalculatedArea += LongitudinalGeometryEngine.GenerateStitchedHatch(tr, btr, chunk, rIn2, lIn2, output, DefaultColorIndex);
                         }
                         if (Math.Abs(end - eDist) < 0.001) break;
                         d = end - overlap; // overlap to avoid gaps
