@@ -30,13 +30,13 @@ namespace RenreBex.Commands
 
             if (_paletteSet == null)
             {
-                // 1. Instancie TODOS os seus serviços especializados que criamos
+                // 1. Instancie TODOS os seus serviços especializados
               var civil3DService = new Civil3DService();
-              var curvePreparation = new CurvePreparationService();           // NOVO: Calcula ratio para anéis
-              IRampCoreCalculator rampCoreCalculator = new PitRampCoreCalculator(); // NOVO: Calcula Offsets e Layouts
-              ILaneCalculator laneCalculator = new LaneCalculator();          // NOVO: Fatiador + Flip RHW
-              var geometrySanitizer = new GeometrySanitizerService();         // NOVO: Corrige picos verticais
-              ISurfaceBuilder surfaceBuilder = new SurfaceBuilder();          // ATUALIZADO: Constrói a Surface final
+              var curvePreparation = new CurvePreparationService();           // Calcula ratio para anéis
+              IRampCoreCalculator rampCoreCalculator = new PitRampCoreCalculator(); // Calcula Offsets e Layouts
+              ILaneCalculator laneCalculator = new LaneCalculator();          // Fatiador + Flip RHW
+              var geometrySanitizer = new GeometrySanitizerService();         // Corrige picos verticais
+              ISurfaceBuilder surfaceBuilder = new SurfaceBuilder();          // Constrói a Surface final
 
                 // 2. Monte o Maestro injetando as classes na ordem EXATA do construtor
                 IGeometryService geometryService = new GeometryDesignService(

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Windows;
-// USINGS DOS SEUS NOVOS ARQUIVOS
 using Reporting.Civil3D.Extractors;
 using Reporting.Services;
 using Reporting.Storage;

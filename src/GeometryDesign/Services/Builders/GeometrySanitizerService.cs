@@ -53,7 +53,7 @@ namespace GeometryDesign.Services.Builders
                 // The L and T chains are only reassigned when they are valid. Invalid chains keep
                 // their old contents and are not part of the path.
                 if (ctx.HasValidL) ctx.LaneLExternalPoints = ExtractSegment(cleanedExternalPath, 2);
-                ctx.PitExternalPoints = ExtractSegment(cleanedExternalPath, 3); // agora puro
+                ctx.PitExternalPoints = ExtractSegment(cleanedExternalPath, 3);
             }
 
 

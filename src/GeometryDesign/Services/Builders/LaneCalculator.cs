@@ -119,7 +119,7 @@ namespace GeometryDesign.Services.Builders
             }
         }
 
-        // NOVO CALCULADOR DE BISETRIZ / NORMAL
+        // CALCULADOR DE BISSETRIZ / NORMAL
         private Point3d CalculateOffsetPoint(Curve curve, CriticalPoint cp, double width, Vector3d reference)
         {
             // At zero width the edge point coincides with the centreline point, so no direction is
