@@ -101,8 +101,7 @@ namespace RoadMarking.Strategies.Simbolos
                     // centreline.
                     alignment.PointLocation(currentStation, lateralOffset, ref startX, ref startY);
 
-                    double curveParam = alignment.GetParameterAtDistance(currentStation - alignment.StartingStation);
-                    Vector3d deriv = alignment.GetFirstDerivative(curveParam);
+                    Vector3d deriv = alignment.GetFirstDerivative(alignment.GetParameterAtDistance(currentStation - alignment.StartingStation));
                     Vector2d normal = new Vector2d(deriv.X, deriv.Y).GetNormal();
                     rotation = normal.Angle;
                 }
