@@ -53,6 +53,10 @@ namespace RenreBex.Tests.FenlaTix
             Assert.Equal("Relatório de Volumes", tables[1].Cells[0, 0].TextString);
             Assert.Equal(fill.AdjustedFillVolume.ToString("F2") + " m³", tables[1].Cells[2, 1].TextString);
             Assert.Equal(fill.AdjustedCutVolume.ToString("F2") + " m³", tables[1].Cells[3, 1].TextString);
+
+            // Escape at the insertion point places no table.
+            drawing.Run(AnotationSurface.TBSurface, ground.Handle.ToString(), "");
+            Assert.Equal(2, drawing.All<Table>().Length);
         }
 
         [Fact]
@@ -66,6 +70,11 @@ namespace RenreBex.Tests.FenlaTix
             Assert.Equal("Terreno\nÁrea 2D: 100.00 m²\nÁrea 3D: 125.00 m²", leader.MText.Contents);
             Assert.Equal(new Point3d(5, 5, 0), leader.GetFirstVertex(0));
             Assert.Equal(new Point3d(-20, 15, 0), leader.GetLastVertex(0));
+
+            // Escape at the arrow point, or while the note follows the cursor, leaves no leader.
+            drawing.Run(AnotationSurface.MLSurface, ground.Handle.ToString(), "", "-20,15");
+            drawing.Run(AnotationSurface.MLSurface, ground.Handle.ToString(), "5,5", "");
+            Assert.Single(drawing.All<MLeader>());
         }
 
         [Fact]

@@ -59,6 +59,7 @@ namespace FenlaTix.Tools.AnotationSurfaces
 
                         // Solicita ao usuário que selecione um ponto para inserir o relatório
                         PromptPointResult ppr_report = ed.GetPoint("\nGet Point Table");
+                        if (ppr_report.Status != PromptStatus.OK) return;
 
                         // Cria a tabela
                         Autodesk.AutoCAD.DatabaseServices.Table tab = new Autodesk.AutoCAD.DatabaseServices.Table();
@@ -137,6 +138,7 @@ namespace FenlaTix.Tools.AnotationSurfaces
 
                         //Solicita ao usuário que selecione um ponto para inserir o texto de relatório
                         PromptPointResult ppr_report = ed.GetPoint("\nGet Point Table");
+                        if (ppr_report.Status != PromptStatus.OK) return;
 
                         //Cria uma tabela para exibir os resultados
                         Autodesk.AutoCAD.DatabaseServices.Table table = new Autodesk.AutoCAD.DatabaseServices.Table();
@@ -185,8 +187,9 @@ namespace FenlaTix.Tools.AnotationSurfaces
                     {
                         ed.WriteMessage("\nSelected surface is not a TIN or TIN Volume Surface.");
                     }
-                    // This is reached only when no exception was thrown. It also commits when
-                    // neither type matched, in which case nothing was changed.
+                    // This is reached only when no exception was thrown and no prompt was
+                    // cancelled. It also commits when neither type matched, in which case nothing
+                    // was changed.
                     tr.Commit();
                 }
                 catch (Autodesk.AutoCAD.Runtime.Exception ex)
@@ -226,6 +229,7 @@ namespace FenlaTix.Tools.AnotationSurfaces
 
                         // Solicita ao usuário que selecione um ponto para inserir o texto de relatório
                         PromptPointResult ppr_report = ed.GetPoint("\nGet First Point");
+                        if (ppr_report.Status != PromptStatus.OK) return;
 
                         double tinSurfaceArea3D = tinSurface.GetTerrainProperties().SurfaceArea3D;
                         double tinSurfaceArea2D = tinSurface.GetTerrainProperties().SurfaceArea2D;
@@ -261,8 +265,9 @@ namespace FenlaTix.Tools.AnotationSurfaces
                         tr.AddNewlyCreatedDBObject(mLeader, true);
 
                         // Drag calls Sampler and Update repeatedly until a point is accepted or
-                        // the prompt ends.
-                        ed.Drag(jig);
+                        // the prompt ends. An ended prompt returns before the commit, so the
+                        // leader is discarded with the transaction.
+                        if (ed.Drag(jig).Status != PromptStatus.OK) return;
                     }
                     else if (entity is TinVolumeSurface tinVolumeSurface)
                     {
@@ -271,6 +276,7 @@ namespace FenlaTix.Tools.AnotationSurfaces
 
                         // Solicita ao usuário que selecione um ponto para inserir o texto de relatório
                         PromptPointResult ppr_report = ed.GetPoint("\nGet First Point");
+                        if (ppr_report.Status != PromptStatus.OK) return;
 
                         // Criar a anotação
                         MLeader mLeader = new MLeader();
@@ -296,7 +302,7 @@ namespace FenlaTix.Tools.AnotationSurfaces
                         btr?.AppendEntity(mLeader);
                         tr.AddNewlyCreatedDBObject(mLeader, true);
 
-                        ed.Drag(jig);
+                        if (ed.Drag(jig).Status != PromptStatus.OK) return;
                     }
                     else
                     {
