@@ -532,14 +532,14 @@ namespace GradingDesign.ViewModels
                 return;
             }
 
-            // The grading is recomputed from the current parameters instead of reusing the last
-            // drawn result.
-            GradingResult result = _calculatorService.CalculateGrading(_currentParams);
             // The name carries the time to the second, giving each commit its own surface name.
             string newSurfName = "Plato_" + System.DateTime.Now.ToString("HHmmss");
 
             try
             {
+                // The grading is recomputed from the current parameters instead of reusing the last
+                // drawn result.
+                GradingResult result = _calculatorService.CalculateGrading(_currentParams);
                 _civilService.CreateGradingSurface(newSurfName, result, _currentParams.BasePolylineId);
                 StatusMessage = $"Superfície '{newSurfName}' gerada com sucesso!";
             }

@@ -111,6 +111,11 @@ namespace RenreBex.Tests.GradingDesign
             Assert.Equal(1, plato.FindElevationAtXY(22, 10), 9);
             Assert.Equal(1.5, plato.FindElevationAtXY(10, -1), 9);
             Assert.ThrowsAny<System.Exception>(() => plato.FindElevationAtXY(26, 10));
+
+            // A calculation that fails is shown, not thrown out of the button.
+            viewModel.SelectedSurface = "Sem superfície";
+            viewModel.CommitSurfaceCommand.Execute(null);
+            Assert.StartsWith("Erro ao gerar", viewModel.StatusMessage);
         }
 
         [Fact]
