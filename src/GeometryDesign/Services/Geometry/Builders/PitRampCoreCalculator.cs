@@ -121,8 +121,7 @@ namespace GeometryDesign.Services.Geometry.Builders
                 ctx.StartOuter = ctx.PitExternalPoints.First();
             }
             ctx.DeltaZ = deltaZ;
-            // GeometryResult is assumed not null here, unlike the guarded block above.
-            ctx.GeometryResult.DeltaZ = deltaZ;
+            if (ctx.GeometryResult != null) ctx.GeometryResult.DeltaZ = deltaZ;
         }
 
         private double TraceRampPath(RampContext ctx, double startDist, double actualDeviation, double dirFactor, double sideFactor, Polyline flatTarget,
