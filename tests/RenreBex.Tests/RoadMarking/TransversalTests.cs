@@ -234,6 +234,29 @@ namespace RenreBex.Tests.RoadMarking
             Assert.Equal(50, dashes.SelectMany(d => Enumerable.Range(0, 4).Select(i => d.GetPoint2dAt(i).X)).Max(), 6);
         }
 
+        /// <summary>An LDP that can't be drawn, here along an alignment shorter than its width, fails; its preview keeps
+        /// the last one shown, and clearing the preview still removes that.</summary>
+        [Fact]
+        public void Ldp_APreviewThatCannotBeDrawn_KeepsTheLastOneUntilCleared()
+        {
+            var drawing = new MarkingDrawing();
+            ObjectId axis = drawing.Alignment(0, 0, 0, 0, 50, 0, 0);
+            ObjectId shortAxis = drawing.Alignment(0, 0, 10, 0, 0.2, 10, 0);
+            var strategy = new LdpMarking();
+            MarkingConfig config = TwoPoints(strategy, 0, 0, 0, 0);
+            config.Mode = InsertionMode.ByAlignment;
+            config.StartStation = 20;
+
+            Civil3DService.UpdateRealTimePreview(strategy, axis, config);
+            Polyline[] shown = drawing.Drawing.All<Polyline>();
+            Civil3DService.UpdateRealTimePreview(strategy, shortAxis, config);
+
+            Assert.Equal(4, shown.Length);
+            Assert.Equal(shown, drawing.Drawing.All<Polyline>());
+            Civil3DService.ClearPreview();
+            Assert.Empty(drawing.Drawing.All<Polyline>());
+        }
+
         [Fact]
         public void Lre_DrawsOneLineAsWideAsSet()
         {

@@ -285,10 +285,11 @@ namespace RoadMarking.Infrastructure.Civil3D
             {
                 using (var tr = doc.TransactionManager.StartTransaction())
                 {
+                    ObjectIdCollection previousPreview = _previewObjects;
                     try
                     {
                         // The previous preview is removed inside the same transaction as the new
-                        // one, so an abort leaves the old preview in place.
+                        // one, so an abort leaves the old preview in place, with its ids kept.
                         ClearPreviewEntities(tr);
 
                         // Criar layer de preview se não existir
@@ -300,6 +301,9 @@ namespace RoadMarking.Infrastructure.Civil3D
 
                         // Desenha a geometria em memória
                         _previewObjects = strategy.Draw(tr, alignmentId, config);
+                        // Draw may return null. The list is recreated so that the styling, the
+                        // marker and the next clear still work.
+                        if (_previewObjects == null) _previewObjects = new ObjectIdCollection();
 
                         // Marcador visual da linha entre os dois pontos
                         if (config.Mode == InsertionMode.ByTwoPoints)
@@ -312,9 +316,6 @@ namespace RoadMarking.Infrastructure.Civil3D
                             marker.ConstantWidth = 0.1;
                             space.AppendEntity(marker);
                             tr.AddNewlyCreatedDBObject(marker, true);
-                            // Draw may return null. The list is recreated so that the marker and
-                            // the next clear still work.
-                            if (_previewObjects == null) _previewObjects = new ObjectIdCollection();
                             _previewObjects.Add(marker.ObjectId);
                         }
 
@@ -330,6 +331,7 @@ namespace RoadMarking.Infrastructure.Civil3D
                     {
                         Logger.Error("[Civil3DService] Falha ao renderizar Preview em tempo real.", ex);
                         tr.Abort();
+                        _previewObjects = previousPreview;
                     }
                 }
                 doc.Editor.UpdateScreen();
@@ -1288,8 +1290,8 @@ namespace RoadMarking.Infrastructure.Civil3D
                     obj.Erase();
                 }
             }
-            // The list is emptied even if nothing was erased, so stale ids are never reused.
-            _previewObjects.Clear();
+            // A new list replaces it even if nothing was erased, so stale ids are never reused.
+            _previewObjects = new ObjectIdCollection();
         }
 
         private static void EnsureLayerExists(Transaction tr, Database db, string name, short color)

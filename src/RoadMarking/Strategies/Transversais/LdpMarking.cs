@@ -407,7 +407,8 @@ namespace RoadMarking.Strategies.Transversais
             }
             catch (Exception)
             {
-                // Ignore geometry errors
+                // The caller's transaction sees the failure and rolls back what was drawn.
+                throw;
             }
 
             return ids;
@@ -488,10 +489,12 @@ namespace RoadMarking.Strategies.Transversais
                 }
                 catch (Exception)
                 {
+                    throw;
                 }
             }
             catch (Exception)
             {
+                throw;
             }
         }
 
