@@ -265,7 +265,14 @@ namespace Reporting.Export
             double wpfSize = element.FontSize * 1.5;
             if (double.IsNaN(wpfSize) || wpfSize <= 0) wpfSize = 24;
 
-            SafeAppend(runProperties, new FontSize() { Val = ((int)Math.Round(wpfSize)).ToString() });
+            // The run properties follow the schema's order: fonts, bold, italic, colour, size.
+            // Demi-bold and semi-bold weights are also written as bold, because Word has only an
+            // on/off bold setting.
+            if (element.FontWeight == FontWeights.Bold || element.FontWeight == FontWeights.DemiBold || element.FontWeight == FontWeights.SemiBold)
+                SafeAppend(runProperties, new Word.Bold());
+
+            if (element.FontStyle == FontStyles.Italic || element.FontStyle == FontStyles.Oblique)
+                SafeAppend(runProperties, new Word.Italic());
 
             // Only solid brushes are converted. Alpha is dropped and the colour is written as six
             // hex digits, RRGGBB.
@@ -275,13 +282,7 @@ namespace Reporting.Export
                 SafeAppend(runProperties, new Word.Color() { Val = hex });
             }
 
-            // Demi-bold and semi-bold weights are also written as bold, because Word has only an
-            // on/off bold setting.
-            if (element.FontWeight == FontWeights.Bold || element.FontWeight == FontWeights.DemiBold || element.FontWeight == FontWeights.SemiBold)
-                SafeAppend(runProperties, new Word.Bold());
-
-            if (element.FontStyle == FontStyles.Italic || element.FontStyle == FontStyles.Oblique)
-                SafeAppend(runProperties, new Word.Italic());
+            SafeAppend(runProperties, new FontSize() { Val = ((int)Math.Round(wpfSize)).ToString() });
 
             SafeAppend(run, runProperties);
 
@@ -346,8 +347,8 @@ namespace Reporting.Export
             SafeAppend(tableProperties, new TableWidth() { Type = TableWidthUnitValues.Pct, Width = "5000" });
             SafeAppend(wordTable, tableProperties);
 
-            // Dicionário para controlar as células mescladas pra baixo (RowSpan)
-            var mergedCells = new System.Collections.Generic.Dictionary<int, System.Collections.Generic.List<int>>();
+            // Dicionário para controlar as células mescladas pra baixo (RowSpan): linha -> coluna -> ColumnSpan
+            var mergedCells = new System.Collections.Generic.Dictionary<int, System.Collections.Generic.Dictionary<int, int>>();
 
             if (wpfTable.RowGroups.Count > 0)
             {
@@ -359,18 +360,19 @@ namespace Reporting.Export
                     var wpfRow = wpfRows[i];
                     var wordRow = new Word.TableRow();
 
+                    // Grid column where the row's next cell starts.
+                    int column = 0;
+
                     // 1. Cria o espaço fantasma para as colunas mescladas da linha que estão "vindas" de cima
-                    if (mergedCells.ContainsKey(i))
+                    void AddContinuationCells()
                     {
-                        // Continuation cells are added before the row's real cells, in the order
-                        // the spanning cells were registered.
-                        foreach (var span in mergedCells[i])
+                        if (!mergedCells.ContainsKey(i)) return;
+                        // Continuation cells are added at the grid column of the spanning cell
+                        // above them, before the real cell that would start there.
+                        while (mergedCells[i].TryGetValue(column, out int span))
                         {
                             var emptyCell = new Word.TableCell();
                             var cellProps = new TableCellProperties();
-
-                            // Essa é a mágica do Word: marca a célula de baixo como continuação da de cima
-                            SafeAppend(cellProps, new VerticalMerge() { Val = MergedCellValues.Continue });
 
                             if (span > 1)
                             {
@@ -379,12 +381,18 @@ namespace Reporting.Export
                                 SafeAppend(cellProps, new GridSpan() { Val = span });
                             }
 
+                            // Essa é a mágica do Word: marca a célula de baixo como continuação da de cima
+                            // (after GridSpan, in the schema's order)
+                            SafeAppend(cellProps, new VerticalMerge() { Val = MergedCellValues.Continue });
+
                             SafeAppend(emptyCell, cellProps);
                             // A Word table cell must contain at least one paragraph.
                             SafeAppend(emptyCell, new Word.Paragraph()); // Parágrafo vazio obrigatório
                             SafeAppend(wordRow, emptyCell);
+                            column += span;
                         }
                     }
+                    AddContinuationCells();
 
                     // 2. Processa as células reais vindas do seu relatório WPF
                     foreach (var wpfCell in wpfRow.Cells)
@@ -409,9 +417,9 @@ namespace Reporting.Export
                             {
                                 if (!mergedCells.ContainsKey(r))
                                 {
-                                    mergedCells[r] = new System.Collections.Generic.List<int>();
+                                    mergedCells[r] = new System.Collections.Generic.Dictionary<int, int>();
                                 }
-                                mergedCells[r].Add(wpfCell.ColumnSpan);
+                                mergedCells[r][column] = wpfCell.ColumnSpan;
                             }
                         }
 
@@ -436,6 +444,8 @@ namespace Reporting.Export
                         if (!hasContent) SafeAppend(wordCell, new Word.Paragraph());
 
                         SafeAppend(wordRow, wordCell);
+                        column += wpfCell.ColumnSpan;
+                        AddContinuationCells();
                     }
 
                     SafeAppend(wordTable, wordRow);
